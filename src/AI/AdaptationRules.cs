@@ -2,7 +2,7 @@ using System;
 
 namespace MahoragaLC.AI;
 
-public enum AdaptationCategory { Melee, ThrownObject, BulletDamage, BulletHit, ShockBat, PrecededHit, CriticalAny, OldBirdMissile }
+public enum AdaptationCategory { Melee, Shotgun, ZapGun = 2, Explosion, StunGrenade, Shovel, Knife, OldBirdMissile = 7, EnemyMelee, VehicleImpact, EquipmentStun, Other }
 
 /// <summary>
 /// Authoring configuration for exposure-driven adaptation. Stage N becomes

@@ -20,7 +20,7 @@ namespace MahoragaLC.AI
         /// The gap after the handoff clears the flag, but before a new state is entered, therefore
         /// still counts as submerging.
         /// </summary>
-        internal bool IsSubmerging => _submergeActive || currentBehaviourStateIndex == (int)AIState.Submerging;
+        internal bool IsSubmerging => _submergeActive || currentBehaviourStateIndex == (int)MahoragaState.Submerging;
 
         /// <summary>
         /// Returns the first enabled collider found on an active child EnemyAICollisionDetect.
@@ -318,11 +318,11 @@ namespace MahoragaLC.AI
                 cooldownRemaining,
                 HasLivingOldBirdInDomainServer(),
                 isEnemyDead,
-                currentBehaviourStateIndex == (int)AIState.Chasing,
-                currentBehaviourStateIndex == (int)AIState.Confronting,
+                currentBehaviourStateIndex == (int)MahoragaState.Chasing,
+                currentBehaviourStateIndex == (int)MahoragaState.Confronting,
                 IsSummoning,
                 IsSubmerging,
-                currentBehaviourStateIndex == (int)AIState.Investigating,
+                currentBehaviourStateIndex == (int)MahoragaState.Investigating,
                 stunNormalizedTimer > 0f || stunnedIndefinitely > 0,
                 _forcingDoor != null);
 
@@ -392,8 +392,8 @@ namespace MahoragaLC.AI
             // this frame.
             EnsureBehaviourStatesArray();
             previousBehaviourStateIndex = currentBehaviourStateIndex;
-            currentBehaviourStateIndex = (int)AIState.Submerging;
-            currentBehaviourState = enemyBehaviourStates[(int)AIState.Submerging];
+            currentBehaviourStateIndex = (int)MahoragaState.Submerging;
+            currentBehaviourState = enemyBehaviourStates[(int)MahoragaState.Submerging];
 
             // An unspawned object cannot send RPCs, so the submerge runs locally instead.
             if (NetworkObject != null && NetworkObject.IsSpawned)
@@ -461,8 +461,8 @@ namespace MahoragaLC.AI
 
             EnsureBehaviourStatesArray();
             previousBehaviourStateIndex = currentBehaviourStateIndex;
-            currentBehaviourStateIndex = (int)AIState.Submerging;
-            currentBehaviourState = enemyBehaviourStates[(int)AIState.Submerging];
+            currentBehaviourStateIndex = (int)MahoragaState.Submerging;
+            currentBehaviourState = enemyBehaviourStates[(int)MahoragaState.Submerging];
 
             ResolveSummonPivot();
             if (_summonEffect == null)
@@ -649,7 +649,7 @@ namespace MahoragaLC.AI
                 return;
             }
 
-            bool confronting = currentBehaviourStateIndex == (int)AIState.Confronting;
+            bool confronting = currentBehaviourStateIndex == (int)MahoragaState.Confronting;
             var flash = ExplosionTrackingPatch.FlashGrenade;
             var held = setStunnedByPlayer?.currentlyHeldObjectServer;
             // A flash in progress takes precedence, so a patcher held during a flash counts as a

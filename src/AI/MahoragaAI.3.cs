@@ -2,12 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using GameNetcodeStuff;
-using MahoragaLC.Cognition;
-using MahoragaLC.Combat;
-using MahoragaLC.Perception;
-using MahoragaLC.Player;
-using MahoragaLC.Psyche;
-using MahoragaLC.Trophies;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
@@ -85,6 +79,7 @@ namespace MahoragaLC.AI
 
         private readonly List<MahoragaAI.PendingDestruction> _pendingDestructions =
             new List<MahoragaAI.PendingDestruction>();
+        private struct PendingDestruction { public RadMechAI OldBird; public float DespawnAt; }
 
         private SubmergeTimeline _submergeTimeline = new SubmergeTimeline(2.6f);
         private float _submergeClipLength = -1f;

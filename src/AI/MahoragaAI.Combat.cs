@@ -2,11 +2,8 @@ namespace MahoragaLC.AI;
 
 using System;
 using GameNetcodeStuff;
-using MahoragaLC.Adaptation;
 using MahoragaLC.Config;
 using MahoragaLC.Audio;
-using MahoragaLC.Network;
-using MahoragaLC.Systems;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;

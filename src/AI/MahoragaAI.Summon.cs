@@ -9,7 +9,7 @@ namespace MahoragaLC.AI;
 
 public partial class MahoragaAI
 {
-    public bool IsSummoning => _summonActive || currentBehaviourStateIndex == (int)State.Summoning;
+    public bool IsSummoning => _summonActive || currentBehaviourStateIndex == (int)MahoragaState.Summoning;
 
     internal bool IsSummonOrSubmergeActive           => IsSummoning || IsSubmerging;
 
@@ -130,8 +130,8 @@ public partial class MahoragaAI
         EnsureBehaviourStatesArray();
         previousBehaviourStateIndex = currentBehaviourStateIndex;
 
-        currentBehaviourStateIndex = (int)State.Summoning;
-        currentBehaviourState      = enemyBehaviourStates[(int)State.Summoning];
+        currentBehaviourStateIndex = (int)MahoragaState.Summoning;
+        currentBehaviourState      = enemyBehaviourStates[(int)MahoragaState.Summoning];
 
         targetPlayer = null;
         movingTowardsTargetPlayer = false;
@@ -197,8 +197,8 @@ public partial class MahoragaAI
 
         EnsureBehaviourStatesArray();
         previousBehaviourStateIndex = currentBehaviourStateIndex;
-        currentBehaviourStateIndex  = (int)State.Summoning;
-        currentBehaviourState       = enemyBehaviourStates[(int)State.Summoning];
+        currentBehaviourStateIndex  = (int)MahoragaState.Summoning;
+        currentBehaviourState       = enemyBehaviourStates[(int)MahoragaState.Summoning];
 
         // Late joiners are handed only a snapshot, so every one-shot is re-derived from elapsed
         // time: a peer who joins mid-sequence stays silent through the events it already missed.
@@ -601,6 +601,46 @@ public partial class MahoragaAI
         }
     }
 
+
+    // --------------------------------------------------------------
+
+    // Receive handlers for the three RPCs above: each reads the values in the order they were
+    // written and runs the method in its execute stage.
+    private static void __rpc_handler_1649993326(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out float remaining);
+        var stage = target.__rpc_exec_stage;
+        target.__rpc_exec_stage = __RpcExecStage.Execute;
+        ((MahoragaAI)target).SyncTimedStunClientRpc(remaining, rpcParams.Client);
+        target.__rpc_exec_stage = stage;
+    }
+
+    private static void __rpc_handler_1512085783(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out float duration);
+        var stage = target.__rpc_exec_stage;
+        target.__rpc_exec_stage = __RpcExecStage.Execute;
+        ((MahoragaAI)target).StartSummonClientRpc(duration);
+        target.__rpc_exec_stage = stage;
+    }
+
+    private static void __rpc_handler_2039631473(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out float elapsed);
+        reader.ReadValueSafe(out float duration);
+        var stage = target.__rpc_exec_stage;
+        target.__rpc_exec_stage = __RpcExecStage.Execute;
+        ((MahoragaAI)target).ApplySummonSyncClientRpc(elapsed, duration, rpcParams.Client);
+        target.__rpc_exec_stage = stage;
+    }
+
+    [RuntimeInitializeOnLoadMethod]
+    private static void InitializeRPCS_MahoragaAI()
+    {
+        NetworkManager.__rpc_func_table[1649993326u] = __rpc_handler_1649993326;
+        NetworkManager.__rpc_func_table[1512085783u] = __rpc_handler_1512085783;
+        NetworkManager.__rpc_func_table[2039631473u] = __rpc_handler_2039631473;
+    }
     #endregion
 
     // --------------------------------------------------------------
@@ -646,9 +686,9 @@ public partial class MahoragaAI
 
         // Actually rolling at some speed, measured. Charging and the Adapt brace both count.
         var rolling = _smoothedHorizontalSpeed > 0.5f
-                      || currentBehaviourStateIndex == (int)State.Chasing
-                      || currentBehaviourStateIndex == (int)State.Charging
-                      || currentBehaviourStateIndex == (int)State.Adapting;
+                      || currentBehaviourStateIndex == (int)MahoragaState.Chasing
+                      || currentBehaviourStateIndex == (int)MahoragaState.Charging
+                      || currentBehaviourStateIndex == (int)MahoragaState.Adapting;
 
         return rolling ? 1f : WheelSpinDuration;
     }
@@ -742,7 +782,7 @@ public partial class MahoragaAI
         _restoreJumpAreaAt = Time.time + 4f;
         moveTowardsDestination = false;
 
-        if (currentBehaviourStateIndex == (int)State.Patrolling && currentSearch != null && currentSearch.inProgress)
+        if (currentBehaviourStateIndex == (int)MahoragaState.Patrolling && currentSearch != null && currentSearch.inProgress)
             StopSearch(currentSearch, true);
     }
 
@@ -750,8 +790,8 @@ public partial class MahoragaAI
     {
         if (!IsServer || _jumping || Time.time < _nextJumpTime
             || StartOfRound.Instance == null || stunNormalizedTimer > 0f || stunnedIndefinitely > 0
-            || IsSummonOrSubmergeActive || currentBehaviourStateIndex == (int)State.Charging
-            || currentBehaviourStateIndex == (int)State.HittingWall)
+            || IsSummonOrSubmergeActive || currentBehaviourStateIndex == (int)MahoragaState.Charging
+            || currentBehaviourStateIndex == (int)MahoragaState.HittingWall)
             return false;
 
         var delta   = to - from;

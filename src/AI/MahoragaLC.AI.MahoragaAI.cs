@@ -11,8 +11,6 @@ namespace MahoragaLC.AI;
 
 public partial class MahoragaAI : EnemyAI, IVisibleThreat
 {
-    private EnemyAI _attackEnemyTarget;
-
     private void RunChaseInterval(MahoragaConfig cfg)
     {
         float configuredSpeed = cfg != null ? cfg.ChaseSpeed.Value : 6.2f;
@@ -650,7 +648,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         }
 
         ApplyVisualGlow(0f);
-        audioController?.OnMahoragaDied(playDeathSfx: !hasDeathSound);
+        audioController?.OnMahoragaDied(playDeathAudio: !hasDeathSound);
     }
 
     public override void OnDestroy()
@@ -672,7 +670,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
 
     // ---- server-only state + network sync ----------------------------------
 
-    private void SwitchBehaviourAndSyncServer(MahoragaState newState, int targetPlayerClientId)
+    private void SwitchBehaviourAndSyncServer(MahoragaState newState, int targetPlayerClientId = -1)
     {
         int newIndex = (int)newState;
         // The roar plays only when entering Chasing from a non-action state and once the roar

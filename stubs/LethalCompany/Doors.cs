@@ -1,0 +1,42 @@
+// Stand-in for the game's (Lethal Company, Assembly-CSharp) doors: a lock whose nav-mesh obstacle
+// blocks enemies while it is locked, and the animated open/close trigger.
+using UnityEngine;
+using UnityEngine.AI;
+
+public class AnimatedObjectTrigger : Unity.Netcode.NetworkBehaviour
+{
+    public bool boolValue;
+    public int timesTriggered;
+
+    public void TriggerAnimationNonPlayer(bool playSecondaryAudios = false, bool overrideBool = false, bool setBoolFalse = false)
+    {
+        timesTriggered++;
+        boolValue = overrideBool ? !setBoolFalse : !boolValue;
+    }
+}
+
+public class DoorLock : Unity.Netcode.NetworkBehaviour
+{
+    public bool isLocked;
+    public bool isDoorOpened;
+    public NavMeshObstacle navMeshObstacle;
+
+    public void UnlockDoorSyncWithServer() => UnlockDoor();
+
+    public void UnlockDoor()
+    {
+        if (!isLocked) return;
+        isLocked = false;
+        if (navMeshObstacle != null) navMeshObstacle.carving = false;
+    }
+
+    /// <summary>An enemy opens the unlocked door: its trigger swings it open.</summary>
+    public void OpenDoorAsEnemyServerRpc()
+    {
+        if (isLocked) return;
+        isDoorOpened = true;
+        var trigger = GetComponent<AnimatedObjectTrigger>();
+        if (trigger != null) trigger.TriggerAnimationNonPlayer(false, true, false);
+    }
+}
+

@@ -1,0 +1,272 @@
+// Stand-in for Unity Netcode for GameObjects (Unity.Netcode.Runtime): one peer, the host (server
+// and client at once) or a client. NetworkObjects spawn and despawn locally; a hand-written client
+// RPC's message is delivered to this peer's client through the handler registered for its id.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute
+    {
+        public RpcDelivery Delivery = RpcDelivery.Reliable;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ServerRpcAttribute : Attribute
+    {
+        public bool RequireOwnership = true;
+        public RpcDelivery Delivery = RpcDelivery.Reliable;
+    }
+
+    public enum RpcDelivery { Reliable, Unreliable }
+
+    public struct ClientRpcSendParams
+    {
+        public IReadOnlyList<ulong> TargetClientIds;
+    }
+
+    public struct ClientRpcReceiveParams { }
+
+    public struct ClientRpcParams
+    {
+        public ClientRpcSendParams Send;
+        public ClientRpcReceiveParams Receive;
+    }
+
+    public struct ServerRpcReceiveParams
+    {
+        public ulong SenderClientId;
+    }
+
+    public struct ServerRpcSendParams { }
+
+    public struct ServerRpcParams
+    {
+        public ServerRpcSendParams Send;
+        public ServerRpcReceiveParams Receive;
+    }
+
+    public struct __RpcParams
+    {
+        public ServerRpcParams Server;
+        public ClientRpcParams Client;
+    }
+
+    public struct FastBufferWriter : IDisposable
+    {
+        internal List<byte> Bytes;
+
+        public void WriteValueSafe<T>(in T value) where T : unmanaged
+        {
+            Bytes ??= new List<byte>();
+            T copy = value;
+            Bytes.AddRange(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)).ToArray());
+        }
+
+        public void WriteValueSafe(in NetworkObjectReference value) => WriteValueSafe(value.NetworkObjectId);
+        public void Dispose() { }
+    }
+
+    public struct FastBufferReader : IDisposable
+    {
+        private readonly byte[] _bytes;
+        private int _position;
+        internal FastBufferReader(byte[] bytes) { _bytes = bytes; _position = 0; }
+
+        public void ReadValueSafe<T>(out T value) where T : unmanaged
+        {
+            int size = Marshal.SizeOf<T>();
+            value = MemoryMarshal.Read<T>(new ReadOnlySpan<byte>(_bytes, _position, size));
+            _position += size;
+        }
+
+        public void ReadValueSafe(out NetworkObjectReference value)
+        {
+            ReadValueSafe(out ulong id);
+            value = new NetworkObjectReference { NetworkObjectId = id };
+        }
+
+        public void Dispose() { }
+    }
+
+    public class NetworkPrefab
+    {
+        public GameObject Prefab;
+    }
+
+    public class NetworkPrefabs
+    {
+        public List<NetworkPrefab> Prefabs { get; } = new();
+        public void Add(NetworkPrefab prefab) => Prefabs.Add(prefab);
+        public bool Contains(GameObject prefab) => Prefabs.Any(p => p.Prefab == prefab);
+    }
+
+    public class NetworkConfig
+    {
+        public NetworkPrefabs Prefabs { get; } = new();
+    }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public delegate void RpcReceiveHandler(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams);
+
+        /// <summary>Receive handlers by RPC id, filled by the project's RuntimeInitializeOnLoadMethods.</summary>
+        public static readonly Dictionary<uint, RpcReceiveHandler> __rpc_func_table = new();
+
+        public static NetworkManager Singleton { get; private set; }
+        private ulong _nextObjectId = 1;
+        internal readonly Dictionary<ulong, NetworkObject> Spawned = new();
+
+        public NetworkConfig NetworkConfig { get; } = new();
+        public bool IsServer { get; private set; }
+        public bool IsClient { get; private set; }
+        public bool IsHost => IsServer && IsClient;
+        public bool IsListening { get; private set; }
+        public bool ShutdownInProgress { get; private set; }
+        public ulong LocalClientId { get; private set; }
+        public List<ulong> ConnectedClientsIds { get; } = new();
+        public event Action OnServerStarted;
+
+        private void Awake() => Singleton = this;
+        private void OnDestroy() { if (Singleton == this) Singleton = null; }
+
+        public void AddNetworkPrefab(GameObject prefab)
+        {
+            if (!NetworkConfig.Prefabs.Contains(prefab)) NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = prefab });
+        }
+
+        public bool StartHost()
+        {
+            IsServer = IsClient = IsListening = true;
+            LocalClientId = 0;
+            ConnectedClientsIds.Add(0);
+            OnServerStarted?.Invoke();
+            return true;
+        }
+
+        /// <summary>A client peer; its local client id is given, as the server assigns it.</summary>
+        public bool StartClient(ulong clientId = 1)
+        {
+            IsServer = false;
+            IsClient = IsListening = true;
+            LocalClientId = clientId;
+            return true;
+        }
+
+        public void Shutdown()
+        {
+            ShutdownInProgress = true;
+            foreach (var o in Spawned.Values.ToList()) o.Despawn(false);
+            IsServer = IsClient = IsListening = false;
+            ShutdownInProgress = false;
+        }
+
+        internal ulong Register(NetworkObject o)
+        {
+            ulong id = _nextObjectId++;
+            Spawned[id] = o;
+            return id;
+        }
+
+        internal void Deliver(NetworkBehaviour target, uint rpcId, byte[] message, ClientRpcParams rpcParams)
+        {
+            if (!IsClient) return;
+            var targets = rpcParams.Send.TargetClientIds;
+            if (targets != null && !targets.Contains(LocalClientId)) return;
+            if (!__rpc_func_table.TryGetValue(rpcId, out var handler)) return;
+            handler(target, new FastBufferReader(message), new __RpcParams { Client = rpcParams });
+        }
+    }
+
+    public class NetworkObject : MonoBehaviour
+    {
+        public bool IsSpawned { get; private set; }
+        public ulong NetworkObjectId { get; private set; }
+        public ulong OwnerClientId { get; private set; }
+        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public bool DestroyWithScene { get; set; }
+
+        public void Spawn(bool destroyWithScene = false)
+        {
+            if (IsSpawned) return;
+            var nm = NetworkManager ?? throw new NotServerException("NetworkManager is not listening, start a server or host before spawning objects");
+            if (!nm.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
+            NetworkObjectId = nm.Register(this);
+            IsSpawned = true;
+            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
+        }
+
+        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
+
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) return;
+            IsSpawned = false;
+            NetworkManager?.Spawned.Remove(NetworkObjectId);
+            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
+            if (destroy) Destroy(gameObject);
+        }
+
+        public static implicit operator NetworkObjectReference(NetworkObject o) => new(o);
+    }
+
+    public class NotServerException : Exception
+    {
+        public NotServerException(string message) : base(message) { }
+    }
+
+    public struct NetworkObjectReference
+    {
+        public ulong NetworkObjectId;
+
+        public NetworkObjectReference(NetworkObject networkObject)
+        {
+            if (networkObject == null || !networkObject.IsSpawned) throw new ArgumentException("NetworkObjectReference can only be created from spawned NetworkObjects.");
+            NetworkObjectId = networkObject.NetworkObjectId;
+        }
+
+        public NetworkObjectReference(GameObject gameObject) : this(gameObject.GetComponent<NetworkObject>()) { }
+
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        {
+            var nm = networkManager ?? NetworkManager.Singleton;
+            networkObject = null;
+            return nm != null && nm.Spawned.TryGetValue(NetworkObjectId, out networkObject) && networkObject != null;
+        }
+
+        public static implicit operator NetworkObjectReference(GameObject g) => new(g);
+    }
+
+    public abstract class NetworkBehaviour : MonoBehaviour
+    {
+        public enum __RpcExecStage { None = 0, Send = 1, Execute = 2 }
+
+        /// <summary>Send while a call is made; a receive handler sets Execute around its call.</summary>
+        public __RpcExecStage __rpc_exec_stage = __RpcExecStage.Send;
+
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
+        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
+        public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
+        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
+        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
+        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
+
+        public virtual void OnNetworkSpawn() { }
+        public virtual void OnNetworkDespawn() { }
+        public virtual void OnDestroy() { }
+
+        public FastBufferWriter __beginSendClientRpc(uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery) =>
+            new() { Bytes = new List<byte>() };
+
+        public void __endSendClientRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery) =>
+            NetworkManager?.Deliver(this, rpcMethodId, bufferWriter.Bytes?.ToArray() ?? new byte[0], clientRpcParams);
+    }
+}

@@ -1,0 +1,85 @@
+// Stand-in for Unity's UnityWebRequest (UnityEngine.UnityWebRequestModule and
+// UnityWebRequestAudioModule): only file URIs, read from disk; an audio clip's length comes from
+// the file's own header (WAV here).
+using System;
+using System.IO;
+
+namespace UnityEngine.Networking
+{
+    public class UnityWebRequestAsyncOperation : YieldInstruction { }
+
+    public class DownloadHandler
+    {
+        public byte[] data { get; internal set; }
+    }
+
+    public sealed class DownloadHandlerAudioClip : DownloadHandler
+    {
+        internal AudioType Type;
+        internal AudioClip Clip;
+
+        public static AudioClip GetContent(UnityWebRequest www) =>
+            www.downloadHandler is DownloadHandlerAudioClip h ? h.Clip : null;
+    }
+
+    public class UnityWebRequest : IDisposable
+    {
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+
+        public string url { get; }
+        public Result result { get; private set; } = Result.InProgress;
+        public string error { get; private set; }
+        public bool isDone => result != Result.InProgress;
+        public DownloadHandler downloadHandler { get; set; }
+
+        public UnityWebRequest(string url) { this.url = url; }
+
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            string path;
+            try { path = new Uri(url).LocalPath; }
+            catch (UriFormatException e) { Fail(Result.ConnectionError, e.Message); return new UnityWebRequestAsyncOperation(); }
+            if (!File.Exists(path)) { Fail(Result.ConnectionError, "Cannot connect to destination host"); return new UnityWebRequestAsyncOperation(); }
+            byte[] bytes = File.ReadAllBytes(path);
+            downloadHandler ??= new DownloadHandler();
+            downloadHandler.data = bytes;
+            if (downloadHandler is DownloadHandlerAudioClip audio)
+            {
+                float? seconds = AudioDecoding.Length(bytes, audio.Type);
+                if (seconds == null) { Fail(Result.DataProcessingError, "Failed to decode audio"); return new UnityWebRequestAsyncOperation(); }
+                audio.Clip = new AudioClip { name = Path.GetFileNameWithoutExtension(path), length = seconds.Value };
+            }
+            result = Result.Success;
+            return new UnityWebRequestAsyncOperation();
+        }
+
+        private void Fail(Result r, string message) { result = r; error = message; }
+        public void Dispose() { }
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
+            new(uri) { downloadHandler = new DownloadHandlerAudioClip { Type = audioType } };
+    }
+
+    internal static class AudioDecoding
+    {
+        /// <summary>Seconds of audio in the file, or null when the file cannot be read as that type.</summary>
+        internal static float? Length(byte[] bytes, AudioType type)
+        {
+            if (type != AudioType.WAV || bytes.Length < 44) return null;
+            if (System.Text.Encoding.ASCII.GetString(bytes, 0, 4) != "RIFF" || System.Text.Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE") return null;
+            int byteRate = 0;
+            for (int pos = 12; pos + 8 <= bytes.Length;)
+            {
+                string id = System.Text.Encoding.ASCII.GetString(bytes, pos, 4);
+                int size = BitConverter.ToInt32(bytes, pos + 4);
+                if (id == "fmt ") byteRate = BitConverter.ToInt32(bytes, pos + 12);
+                if (id == "data") return byteRate > 0 ? Math.Min(size, bytes.Length - pos - 8) / (float)byteRate : null;
+                pos += 8 + size + (size & 1);
+            }
+            return null;
+        }
+    }
+}
