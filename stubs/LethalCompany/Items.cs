@@ -12,15 +12,83 @@ public class GrabbableObject : NetworkBehaviour
 {
     public PlayerControllerB playerHeldBy;
     public bool isHeld;
+
+    /// <summary>The living enemies whose colliders a ray meets within the reach, nearest first, each once with its distance.</summary>
+    protected static List<(EnemyAI enemy, float distance)> EnemiesAlong(Vector3 origin, Vector3 direction, float reach)
+    {
+        var found = new List<(EnemyAI enemy, float distance)>();
+        foreach (var hit in Physics.RaycastAll(new Ray(origin, direction), reach, LayerMask.GetMask("Enemies"), QueryTriggerInteraction.Collide))
+        {
+            var detect = hit.collider.GetComponent<EnemyAICollisionDetect>();
+            var enemy = detect != null ? detect.mainScript : null;
+            if (enemy != null && !enemy.isEnemyDead && !found.Any(f => f.enemy == enemy)) found.Add((enemy, hit.distance));
+        }
+        return found;
+    }
+
+    /// <summary>A melee swing from the holder's eyes: each enemy within reach ahead is hit by the holder.</summary>
+    protected void Swing(float reach, int force, int hitID)
+    {
+        if (playerHeldBy == null) return;
+        Transform eye = playerHeldBy.gameplayCamera != null ? playerHeldBy.gameplayCamera.transform : playerHeldBy.transform;
+        foreach (var (enemy, _) in EnemiesAlong(eye.position, eye.forward, reach))
+            enemy.HitEnemyOnLocalClient(force, eye.forward, playerHeldBy, true, hitID);
+    }
 }
 
-public class Shovel : GrabbableObject { }
+public class Shovel : GrabbableObject
+{
+    public int shovelHitForce = 1;
 
-public class KnifeItem : GrabbableObject { }
+    public void HitShovel(bool cancel = false)
+    {
+        if (!cancel) Swing(1.5f, shovelHitForce, 1);
+    }
+}
 
-public class ShotgunItem : GrabbableObject { }
+public class KnifeItem : GrabbableObject
+{
+    public int knifeHitForce = 1;
 
-public class PatcherTool : GrabbableObject { }
+    public void HitKnife(bool cancel = false)
+    {
+        if (!cancel) Swing(1.2f, knifeHitForce, 5);
+    }
+}
+
+public class ShotgunItem : GrabbableObject
+{
+    /// <summary>A shot from the holder: each enemy along the barrel within 30 m is hit, harder the closer it is (5 down to 1).</summary>
+    public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward)
+    {
+        foreach (var (enemy, distance) in EnemiesAlong(shotgunPosition, shotgunForward, 30f))
+            enemy.HitEnemyOnLocalClient(Mathf.Clamp(5 - Mathf.FloorToInt(distance / 4f), 1, 5), shotgunForward, playerHeldBy, true, -1);
+    }
+}
+
+public class PatcherTool : GrabbableObject
+{
+    public float shockStunTime = 1f;
+    public EnemyAI shockedEnemy;
+
+    /// <summary>The beam catches an enemy: it is held stunned (stunnedIndefinitely) and stunned by the holder.</summary>
+    public void ShockEnemy(EnemyAI enemy)
+    {
+        StopShocking();
+        if (enemy == null || enemy.isEnemyDead) return;
+        shockedEnemy = enemy;
+        enemy.stunnedIndefinitely++;
+        enemy.SetEnemyStunned(true, shockStunTime, playerHeldBy);
+    }
+
+    /// <summary>The beam lets go: the hold ends and the timed stun runs out.</summary>
+    public void StopShocking()
+    {
+        if (shockedEnemy == null) return;
+        shockedEnemy.stunnedIndefinitely = Mathf.Max(0, shockedEnemy.stunnedIndefinitely - 1);
+        shockedEnemy = null;
+    }
+}
 
 public class WalkieTalkie : GrabbableObject
 {
