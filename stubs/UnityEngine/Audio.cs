@@ -112,7 +112,8 @@ namespace UnityEngine
         public void Play()
         {
             if (clip == null) return;
-            _time = 0f;
+            // A stopped source starts at the position set through time; a playing one restarts.
+            if (isPlaying) _time = 0f;
             isPlaying = true;
             Played.Add(new PlayedSound(clip, volume, pitch, false, Time.time));
         }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityWebRequest (UnityEngine.UnityWebRequestModule and
 // UnityWebRequestAudioModule): only file URIs, read from disk; an audio clip's length comes from
-// the file's own header (WAV here).
+// the file's own header (WAV here), or from the served decoders NVorbis (.ogg) and NLayer (.mp3).
 using System;
 using System.IO;
 
@@ -68,6 +68,18 @@ namespace UnityEngine.Networking
         /// <summary>Seconds of audio in the file, or null when the file cannot be read as that type.</summary>
         internal static float? Length(byte[] bytes, AudioType type)
         {
+            if (type == AudioType.OGGVORBIS || type == AudioType.MPEG)
+            {
+                try
+                {
+                    using var stream = new MemoryStream(bytes);
+                    double seconds;
+                    if (type == AudioType.OGGVORBIS) { using var vorbis = new NVorbis.VorbisReader(stream, false); seconds = vorbis.TotalTime.TotalSeconds; }
+                    else { using var mpeg = new NLayer.MpegFile(stream); seconds = mpeg.Duration.TotalSeconds; }
+                    return seconds > 0 ? (float)seconds : null;
+                }
+                catch (Exception) { return null; }
+            }
             if (type != AudioType.WAV || bytes.Length < 44) return null;
             if (System.Text.Encoding.ASCII.GetString(bytes, 0, 4) != "RIFF" || System.Text.Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE") return null;
             int byteRate = 0;
