@@ -1,6 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode.Runtime): one peer, the host (server
 // and client at once) or a client. NetworkObjects spawn and despawn locally; a hand-written client
-// RPC's message is delivered to this peer's client through the handler registered for its id.
+// RPC's message is delivered to this peer's client through the handler registered for its id, and
+// to the copies held by client peers joined to this server in the same process.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -120,6 +121,7 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
         private ulong _nextObjectId = 1;
         internal readonly Dictionary<ulong, NetworkObject> Spawned = new();
+        internal readonly List<NetworkManager> Peers = new();
 
         public NetworkConfig NetworkConfig { get; } = new();
         public bool IsServer { get; private set; }
@@ -157,6 +159,25 @@ namespace Unity.Netcode
             return true;
         }
 
+        /// <summary>A client peer joined to a server running in the same process.</summary>
+        public bool StartClient(ulong clientId, NetworkManager server)
+        {
+            StartClient(clientId);
+            server.Peers.Add(this);
+            server.ConnectedClientsIds.Add(clientId);
+            return true;
+        }
+
+        /// <summary>On a client peer: its copy of the server's object of that id, spawned here.</summary>
+        public void SpawnReplica(NetworkObject copy, ulong networkObjectId)
+        {
+            copy.Manager = this;
+            copy.NetworkObjectId = networkObjectId;
+            copy.IsSpawned = true;
+            Spawned[networkObjectId] = copy;
+            foreach (var b in copy.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
+        }
+
         public void Shutdown()
         {
             ShutdownInProgress = true;
@@ -174,6 +195,9 @@ namespace Unity.Netcode
 
         internal void Deliver(NetworkBehaviour target, uint rpcId, byte[] message, ClientRpcParams rpcParams)
         {
+            foreach (var peer in Peers)
+                if (peer.Spawned.TryGetValue(target.NetworkObjectId, out var copy))
+                    peer.Deliver(copy.GetComponentsInChildren<NetworkBehaviour>(true).First(b => b.GetType() == target.GetType()), rpcId, message, rpcParams);
             if (!IsClient) return;
             var targets = rpcParams.Send.TargetClientIds;
             if (targets != null && !targets.Contains(LocalClientId)) return;
@@ -184,11 +208,13 @@ namespace Unity.Netcode
 
     public class NetworkObject : MonoBehaviour
     {
-        public bool IsSpawned { get; private set; }
-        public ulong NetworkObjectId { get; private set; }
+        public bool IsSpawned { get; internal set; }
+        public ulong NetworkObjectId { get; internal set; }
         public ulong OwnerClientId { get; private set; }
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        internal NetworkManager Manager;
+        /// <summary>The peer it was spawned on; before that, this process's Singleton.</summary>
+        public NetworkManager NetworkManager => Manager != null ? Manager : NetworkManager.Singleton;
         public bool DestroyWithScene { get; set; }
 
         public void Spawn(bool destroyWithScene = false)
@@ -197,6 +223,7 @@ namespace Unity.Netcode
             var nm = NetworkManager ?? throw new NotServerException("NetworkManager is not listening, start a server or host before spawning objects");
             if (!nm.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
             NetworkObjectId = nm.Register(this);
+            Manager = nm;
             IsSpawned = true;
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
@@ -249,7 +276,7 @@ namespace Unity.Netcode
         /// <summary>Send while a call is made; a receive handler sets Execute around its call.</summary>
         public __RpcExecStage __rpc_exec_stage = __RpcExecStage.Send;
 
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
