@@ -235,7 +235,8 @@ namespace UnityEngine.AI
             _nextPosition = transform.position;
         }
 
-        private void OnEnable() { _placed = false; _onLink = null; }
+        /// <summary>Re-enabled, the agent is placed anew where its transform is, off any link and without a path.</summary>
+        private void OnEnable() { _placed = false; _onLink = null; ResetPath(); }
 
         public bool SetDestination(Vector3 target)
         {
