@@ -154,7 +154,7 @@ namespace UnityEngine.AI
             bool blocked = Raycast(start.position, targetPosition, out var hit, areaMask);
             bool targetOnMesh = IsWalkable(targetPosition, areaMask);
             Vector3 end = blocked ? hit.position : targetPosition;
-            if (!blocked && targetOnMesh) end.y = HeightAt(end, areaMask);
+            if (!blocked) end.y = HeightAt(end, areaMask);
             path.Points = new[] { start.position, end };
             path.status = !blocked && targetOnMesh ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
