@@ -1,6 +1,6 @@
 // Stand-in for the game's (Lethal Company, Assembly-CSharp) enemy base class: state, the AI
 // interval, movement to a destination, searches of the level's AI nodes, stuns, hits and death,
-// written plainly from what its names say.
+// and one enemy that fights others (the baboon hawk), written plainly from what its names say.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -265,6 +265,32 @@ public class EnemyAI : NetworkBehaviour
     public override void OnDestroy()
     {
         RoundManager.Instance?.SpawnedEnemies.Remove(this);
+    }
+}
+
+/// <summary>A game enemy that fights others: it strikes an enemy its detector touches, at most once a second,
+/// and loses HP by the force of the hits it takes.</summary>
+public class BaboonBirdAI : EnemyAI
+{
+    public float timeSinceHitting = 1f;
+
+    public override void Update()
+    {
+        base.Update();
+        timeSinceHitting += Time.deltaTime;
+    }
+
+    public override void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null)
+    {
+        if (isEnemyDead || stunNormalizedTimer > 0f || collidedEnemy == null || collidedEnemy.isEnemyDead || timeSinceHitting < 1f) return;
+        timeSinceHitting = 0f;
+        collidedEnemy.HitEnemyOnLocalClient(1, collidedEnemy.transform.position - transform.position, null, true);
+    }
+
+    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        enemyHP -= force;
+        if (enemyHP <= 0) KillEnemyOnOwnerClient();
     }
 }
 

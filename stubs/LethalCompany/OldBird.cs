@@ -43,15 +43,16 @@ public class RadMechMissile : MonoBehaviour
 
     private void FixedUpdate() { }
 
+    /// <summary>Flies along its forward, speeding up, looking one step ahead for what it hits.</summary>
     private void Update()
     {
         if (hitWall) return;
         despawnTimer += Time.deltaTime;
         if (despawnTimer > 5f) { Destroy(gameObject); return; }
+        currentMissileSpeed += 30f * Time.deltaTime;
         CheckCollision();
         if (hitWall) return;
-        currentMissileSpeed += 0.05f;
-        transform.position += transform.forward * currentMissileSpeed;
+        transform.position += transform.forward * currentMissileSpeed * Time.deltaTime;
     }
 
     /// <summary>Explodes at the first solid thing within the next step of flight.</summary>
@@ -72,6 +73,7 @@ public class RadMechMissile : MonoBehaviour
 public class RadMechAI : EnemyAI
 {
     public Threat targetedThreat;
+    public Collider targetedThreatCollider;
     public Transform focusedThreatTransform;
     public bool hasLOS;
     public bool SyncedLOSState;
@@ -110,15 +112,18 @@ public class RadMechAI : EnemyAI
     public AudioSource chargeForwardAudio;
     private float _stepTimer;
 
+    /// <summary>Chasing a threat (state 1): the server raises the gun once the threat is in sight and the gun has cooled.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Update()
     {
         base.Update();
         if (isEnemyDead || stunNormalizedTimer > 0f) return;
+        shootCooldown = Mathf.Max(0f, shootCooldown - Time.deltaTime);
         _stepTimer += Time.deltaTime;
         if (_stepTimer > 1f && agent != null && agent.velocity.sqrMagnitude > 0.01f) { _stepTimer = 0f; DoFootstepCycle(); }
         if (currentBehaviourStateIndex == 1 && targetedThreat != null)
         {
+            if (IsServer && !aimingGun && hasLOS && shootCooldown <= 0f && !chargingForward) SetAimingGun(true);
             AimGunArmTowardsTarget();
             if (aimingGun) AimAndShootCycle();
         }
@@ -139,7 +144,6 @@ public class RadMechAI : EnemyAI
         hasLOS = CheckSightForThreat();
         if (hasLOS) targetedThreat.lastSeenPosition = targetedThreat.threatScript.GetThreatTransform().position;
         SetDestinationToPosition(targetedThreat.lastSeenPosition);
-        SetAimingGun(hasLOS);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -149,14 +153,22 @@ public class RadMechAI : EnemyAI
         gunArm.LookAt(targetedThreat.lastSeenPosition);
     }
 
+    /// <summary>Fires every fireRate seconds while aiming; lowers the gun when it is hot or charging, or when a shot
+    /// made without sight is not followed by sight.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AimAndShootCycle()
     {
-        if (!IsServer) return;
-        shootTimer += Time.deltaTime;
-        if (shootTimer <= fireRate) return;
-        shootTimer = 0f;
+        if (takingStep || stunNormalizedTimer > 0f || !IsServer) return;
+        if (shootTimer <= fireRate) { shootTimer += Time.deltaTime; return; }
+        float distance = Vector3.Distance(targetedThreat.lastSeenPosition, transform.position);
+        if (shootCooldown > 4.75f || chargingForward || (!hadLOSDuringLastShot && (!hasLOS || distance < 1.5f)))
+        {
+            SetAimingGun(false);
+            return;
+        }
+        shootTimer = Random.Range(-fireRateVariance * 0.5f, fireRateVariance * 0.5f);
         StartShootGun();
+        hadLOSDuringLastShot = hasLOS && distance < 40f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -242,8 +254,11 @@ public class RadMechAI : EnemyAI
     public void StartExplosion(Vector3 explosionPosition, Vector3 forwardRotation, bool hitWall) =>
         SetExplosion(explosionPosition, forwardRotation);
 
-    /// <summary>The blast: a landmine-like explosion where the missile struck.</summary>
+    /// <summary>The blast: its effect and a landmine-like explosion where the missile struck.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetExplosion(Vector3 explosionPosition, Vector3 forwardRotation) =>
+    public void SetExplosion(Vector3 explosionPosition, Vector3 forwardRotation)
+    {
+        if (explosionPrefab != null) Instantiate(explosionPrefab, explosionPosition, Quaternion.LookRotation(forwardRotation));
         Landmine.SpawnExplosion(explosionPosition - forwardRotation * 0.1f, true, 1f, 7f, 30, 35f);
+    }
 }
