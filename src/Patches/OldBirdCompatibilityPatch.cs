@@ -489,7 +489,7 @@ namespace MahoragaLC.Patches
             // blast.
             uint previousBlastId = ExplosionTrackingPatch.LastOldBirdBlastId;
             owner.StartExplosion(
-                missilePosition - missileForward * 0.5f,
+                missilePosition + missileForward * (hitDistance - 0.5f),
                 missileForward,
                 false);
             uint blastId = ExplosionTrackingPatch.LastOldBirdBlastId;
