@@ -32,7 +32,7 @@ namespace UnityEngine
         internal static readonly List<Object> PendingDestroys = new();
         internal static readonly List<Coroutine> Coroutines = new();
 
-        /// <summary>Runs one frame of deltaTime seconds: Start, Update, engine work, coroutines, LateUpdate, destroys.</summary>
+        /// <summary>Runs one frame of deltaTime seconds: Start, trigger stays, Update, engine work, coroutines, LateUpdate, destroys.</summary>
         public static void Step(float deltaTime)
         {
             Time.deltaTime = deltaTime;
@@ -40,6 +40,7 @@ namespace UnityEngine
             Time.frameCount++;
             foreach (var b in Running())
                 if (!b.Started && IsRunning(b)) { b.Started = true; Messages.Send(b, "Start"); }
+            SendTriggerStays();
             foreach (var b in Running())
                 if (b.Started && IsRunning(b)) Messages.Send(b, "Update");
             foreach (var c in Object.Live.OfType<Component>().Where(c => c is IEngineTick && InScene(c)).ToList())
@@ -71,6 +72,29 @@ namespace UnityEngine
             Time.time = 0f;
             Time.deltaTime = 0f;
             Time.frameCount = 0;
+        }
+
+        /// <summary>Each enabled trigger collider's scripts (disabled ones too, as in Unity) get OnTriggerStay(other) for every
+        /// enabled collider on another object overlapping its box.</summary>
+        private static void SendTriggerStays()
+        {
+            var colliders = Object.Live.OfType<Collider>().Where(c => !c.Destroyed && c.enabled && InScene(c)).ToList();
+            foreach (var trigger in colliders.Where(c => c.isTrigger))
+                foreach (var other in colliders)
+                {
+                    if (other.gameObject == trigger.gameObject || trigger.Destroyed || !trigger.enabled || other.Destroyed || !other.enabled ||
+                        !trigger.bounds.Intersects(other.bounds)) continue;
+                    foreach (var b in trigger.GetComponents<MonoBehaviour>())
+                    {
+                        MethodInfo m = null;
+                        for (Type t = b.GetType(); t != null && m == null; t = t.BaseType)
+                            m = t.GetMethod("OnTriggerStay", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                                null, new[] { typeof(Collider) }, null);
+                        if (m == null || b.Destroyed) continue;
+                        try { m.Invoke(b, new object[] { other }); }
+                        catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+                    }
+                }
         }
 
         private static List<MonoBehaviour> Running() =>
