@@ -58,7 +58,7 @@ namespace GameNetcodeStuff
         public void PlayFootstepLocal()
         {
             if (isPlayerDead) return;
-            RoundManager.Instance?.PlayAudibleNoise(transform.position, isCrouching ? 6f : 13f, isCrouching ? 0.2f : 0.6f, 0, isInHangarShipRoom);
+            RoundManager.Instance?.PlayAudibleNoise(transform.position, isCrouching ? 6f : 13f, 0.6f, 0, isInHangarShipRoom);
         }
 
         /// <summary>Another client's player's footstep, as the server hears it.</summary>
