@@ -349,9 +349,12 @@ namespace MahoragaLC.AI
                          currentBehaviourStateIndex == (int)MahoragaState.Chasing)
                 {
                     // From patrol or chase, engaging an enemy takes priority. The player who hit
-                    // becomes the resume target instead of the chase target.
+                    // becomes the resume target instead of the chase target. A running chase keeps
+                    // its target: the retaliation retarget switches it, after the lockout and lead.
                     if (!EvaluateEnemyEngagementServer(cfg))
-                        EnterChaseStateServer(playerWhoHit);
+                    {
+                        if (targetPlayer == null) EnterChaseStateServer(playerWhoHit);
+                    }
                     else if (_resumePlayerAfterEngage == null)
                         _resumePlayerAfterEngage = playerWhoHit;
                 }
