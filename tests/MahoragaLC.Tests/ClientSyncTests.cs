@@ -84,7 +84,8 @@ public class ClientSyncTests
         Assert.Equal(ai.wheelBone.localRotation, client.wheelBone.localRotation);
         host.Player.transform.position = ai.transform.position + Vector3.right * 0.5f;
         Assert.True(RunUntil(() => client.targetPlayer == host.Player, 1f));
-        Assert.Equal((int)MahoragaState.Chasing, client.currentBehaviourStateIndex);
+        Assert.Contains(client.currentBehaviourStateIndex, new[] { (int)MahoragaState.Chasing, (int)MahoragaState.Attacking });
+        Assert.Equal(ai.currentBehaviourStateIndex, client.currentBehaviourStateIndex);
     }
 
     [Fact]

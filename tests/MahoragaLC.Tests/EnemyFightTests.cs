@@ -80,10 +80,16 @@ public class EnemyFightTests
         return t;
     }
 
-    /// <summary>What Unity sends while the attacker's detector overlaps the victim's collider.</summary>
-    private static void Touch(EnemyAI attacker, EnemyAI victim) =>
+    /// <summary>One strike: what Unity sends while the attacker's detector overlaps the victim's collider.
+    /// The detector is left unable to strike again, so each strike is the test's own.</summary>
+    private static void Touch(EnemyAI attacker, EnemyAI victim)
+    {
+        var detect = attacker.GetComponentInChildren<EnemyAICollisionDetect>();
+        detect.canCollideWithEnemies = true;
         typeof(EnemyAICollisionDetect).GetMethod("OnTriggerStay", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(attacker.GetComponentInChildren<EnemyAICollisionDetect>(), new object[] { Collider(victim) });
+            .Invoke(detect, new object[] { Collider(victim) });
+        detect.canCollideWithEnemies = false;
+    }
 
     private static Collider Collider(EnemyAI enemy) => enemy.GetComponentInChildren<EnemyAICollisionDetect>().GetComponent<Collider>();
 
