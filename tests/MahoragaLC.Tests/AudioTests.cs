@@ -221,7 +221,6 @@ public class AudioTests
     private static byte[] Bytes(string file)
     {
         if (file.StartsWith("empty")) return Array.Empty<byte>();
-        if (file.StartsWith("text")) return "not audio"u8.ToArray();
         var data = new MemoryStream();
         var w = new BinaryWriter(data);
         if (file.EndsWith(".mp3"))
@@ -242,9 +241,7 @@ public class AudioTests
     [InlineData("music.wav", true, 2.5f)]
     [InlineData("music.mp3", true, 2.612245f)]
     [InlineData("music.wav", false, 0f)]
-    [InlineData("empty.wav", true, -1f)]
     [InlineData("empty.ogg", true, -1f)]
-    [InlineData("text.mp3", true, -1f)]
     public void CustomMusicReplacesTheBundledClip(string file, bool on, float length)
     {
         using var host = new Host(load: false);

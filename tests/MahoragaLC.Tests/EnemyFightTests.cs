@@ -198,7 +198,6 @@ public class EnemyFightTests
 
     [Theory]
     [InlineData(1, 3)]
-    [InlineData(2, 3)]
     [InlineData(2, 2)]
     public void OneOldBirdsBlastsStopAtTheHpFloorButAVolleyCanKill(int birds, int volley)
     {

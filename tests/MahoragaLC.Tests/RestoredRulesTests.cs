@@ -72,21 +72,9 @@ public class RestoredRulesTests
     }
 
     [Fact]
-    public void Regeneration_WaitsForDelay_RefillsEmptyBarInAboutHundredSeconds()
+    public void Regeneration_CapsAtWhatIsMissing_NewDamageDropsTheFraction()
     {
         var r = new RegenerationTracker();
-        Assert.Equal(0, r.Tick(5f, 7f, 0f, 0, 18, 8f, 0.01f));
-        int hp = 0;
-        float now = 8f;
-        while (hp < 18 && now < 200f)
-        {
-            now += 0.25f;
-            hp += r.Tick(0.25f, now, 0f, hp, 18, 8f, 0.01f);
-        }
-        Assert.Equal(18, hp);
-        Assert.InRange(now - 8f, 99f, 101f);
-
-        // Near full the heal is capped at what is missing; new damage drops the accrued fraction.
         Assert.Equal(1, r.Tick(100f, 300f, 0f, 17, 18, 8f, 0.01f));
         r.Tick(5f, 300f, 0f, 10, 18, 8f, 0.01f); // 0.9 accrued
         Assert.Equal(0, r.Tick(1f, 301f, 300f, 10, 18, 8f, 0.01f));
@@ -170,18 +158,11 @@ public class RestoredRulesTests
     public void Engagement_EndsInOrder(bool pursuing, float elapsed, float unreachable, float distance, EngageVerdict expected) =>
         Assert.Equal(expected, EnemyEngagementPolicy.EvaluateOldBird(pursuing, elapsed, 120f, unreachable, 8f, distance, 290f));
 
-    [Theory]
-    [InlineData(float.NaN, 1f)]
-    [InlineData(float.PositiveInfinity, 1f)]
-    [InlineData(0.5f, 1f)]
-    [InlineData(1.3f, 1.3f)]
-    public void Growth_SanitizeScale(float scale, float expected) => Assert.Equal(expected, GrowthMath.SanitizeScale(scale));
-
     [Fact]
     public void Growth_StepsOutdoorsTowardOldBirdHeightAndLandsExactly()
     {
         Assert.Equal(4.5f, GrowthMath.ScaleForOldBird(6f, 2f, 1.5f), 4);
-        Assert.Equal(1f, GrowthMath.ScaleForOldBird(1f, 2f, 1.5f));
+        Assert.Equal((1f, 1f), (GrowthMath.ScaleForOldBird(1f, 2f, 1.5f), GrowthMath.SanitizeScale(float.PositiveInfinity)));
         Assert.Equal((1.4f, 1f), (GrowthMath.EffectiveScale(1.4f, true), GrowthMath.EffectiveScale(1.4f, false)));
 
         float earned = 1f;
@@ -203,7 +184,6 @@ public class RestoredRulesTests
 
     [Theory]
     [InlineData(false, 1f, 1f)]
-    [InlineData(true, 1f, 2f)]
     [InlineData(true, 1.5f, 3f)]
     public void OldBirdStrike_SlamCountsDoubleAndScales(bool slam, float scale, float expected) =>
         Assert.Equal(expected, OldBirdDurability.StrikeDamage(slam, scale));

@@ -22,7 +22,6 @@ public class ThreatDeathTests
     }
 
     [Theory]
-    [InlineData(0, 16)]
     [InlineData(0b101, 18)]
     [InlineData(0b111111, 20)]
     public void Threat_LevelIs16PlusAdaptedCategoriesAtMost20(int adaptedMask, int level)

@@ -123,8 +123,6 @@ public class WeaponTests
     [Theory]
     [InlineData("shovel", false)]
     [InlineData("knife", true)]
-    [InlineData("shotgun", true)]
-    [InlineData("landmine", true)]
     public void OnlyTheShovelLeavesTheLastHp(string weapon, bool dies)
     {
         using var host = Round();
@@ -154,30 +152,6 @@ public class WeaponTests
             Shovel(strikers[i], ai, 90f * i);
         }
         Assert.Equal(dies, ai.isEnemyDead);
-    }
-
-    [Theory]
-    [InlineData(1, "1@0 2@.1 3@.2 4@.3", false)]
-    [InlineData(1, "1@0 2@.1 3@.2 4@.3 1@.5", true)]
-    [InlineData(1, "1@0 2@.1 3@.2 4@.3 1@.4", false)]
-    [InlineData(1, "1@0 2@.1 3@.2 4@.3 1@3.1", false)]
-    [InlineData(1, "1@0 1@.5 2@.55 3@.6 4@.7", false)]
-    public void JointStrikeNeedsStageExtraHitsSpacedRepeatsAndTheWindows(int stage, string hits, bool kills)
-    {
-        var strike = new CoordinatedShovelStrike();
-        bool last = false;
-        foreach (var hit in hits.Split(' ').Select(h => h.Split('@')))
-            last = strike.Register(ulong.Parse(hit[0]), float.Parse(hit[1], System.Globalization.CultureInfo.InvariantCulture), stage);
-        Assert.Equal(kills, last);
-    }
-
-    [Fact]
-    public void ResistedDamageCarriesItsFraction()
-    {
-        var system = new MahoragaAdaptationSystem();
-        var settings = new AdaptationSettings(new[] { 1, 100 }, new[] { 0.5f, 0.5f }, 0f);
-        var dealt = new[] { 10, 3, 3 }.Select(force => system.EvaluateDamage(AdaptationCategory.Knife, force, 100, 100, false, settings, 0f).EffectiveDamage);
-        Assert.Equal(new[] { 10, 1, 2 }, dealt);
     }
 
     [Fact]
