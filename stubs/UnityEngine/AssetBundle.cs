@@ -30,11 +30,6 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object =>
             _assets.TryGetValue(name, out var o) && o is T t ? t : null;
 
-        public Object LoadAsset(string name) => _assets.TryGetValue(name, out var o) ? o : null;
-        public T[] LoadAllAssets<T>() where T : Object => _assets.Values.OfType<T>().Distinct().ToArray();
-        public string[] GetAllAssetNames() => _assets.Keys.ToArray();
-        public void Unload(bool unloadAllLoadedObjects) { }
-
         private void Read(string[] lines)
         {
             var objects = new Dictionary<string, Object>(StringComparer.Ordinal);

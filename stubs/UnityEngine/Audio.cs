@@ -12,18 +12,14 @@ namespace UnityEngine.Audio
             groups.Where(g => g.name.Contains(subPath)).ToArray();
     }
 
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; set; }
-    }
+    public class AudioMixerGroup : Object { }
 }
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Logarithmic, Custom }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public struct Keyframe
     {
@@ -35,9 +31,6 @@ namespace UnityEngine
     {
         private readonly List<Keyframe> _keys;
         public AnimationCurve(params Keyframe[] keys) { _keys = keys.OrderBy(k => k.time).ToList(); }
-        public Keyframe[] keys => _keys.ToArray();
-        public int length => _keys.Count;
-        public int AddKey(float time, float value) { _keys.Add(new Keyframe(time, value)); _keys.Sort((a, b) => a.time.CompareTo(b.time)); return _keys.Count - 1; }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new(new Keyframe(t0, v0), new Keyframe(t1, v1));
 
         /// <summary>Linear between keys, held flat beyond the ends.</summary>
@@ -55,14 +48,6 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public float length { get; set; }
-        public int frequency { get; set; } = 44100;
-        public int channels { get; set; } = 2;
-        public int samples => Mathf.RoundToInt(length * frequency);
-        public AudioDataLoadState loadState { get; set; } = AudioDataLoadState.Loaded;
-        public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new() { name = name, length = frequency > 0 ? (float)lengthSamples / frequency : 0f, channels = channels, frequency = frequency };
     }
 
     /// <summary>What a source was told to play: the clip, at what volume and pitch, and when.</summary>
@@ -86,16 +71,12 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
         public int priority { get; set; } = 128;
-        public bool bypassEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
@@ -118,10 +99,7 @@ namespace UnityEngine
             Played.Add(new PlayedSound(clip, volume, pitch, false, Time.time));
         }
 
-        public void PlayDelayed(float delay) => Play();
         public void Stop() { isPlaying = false; _time = 0f; }
-        public void Pause() => isPlaying = false;
-        public void UnPause() { if (clip != null) isPlaying = true; }
 
         public void PlayOneShot(AudioClip oneShot) => PlayOneShot(oneShot, 1f);
 
@@ -145,12 +123,5 @@ namespace UnityEngine
     {
         public float cutoffFrequency { get; set; } = 5000f;
         public float lowpassResonanceQ { get; set; } = 1f;
-    }
-
-    public class AudioReverbFilter : Behaviour { }
-
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
     }
 }

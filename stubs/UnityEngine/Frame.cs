@@ -12,12 +12,7 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float realtimeSinceStartup => time;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     /// <summary>Engine components that do per-frame work of their own (agents, audio).</summary>
@@ -282,23 +277,13 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
     }
 
     public static class Resources
     {
         /// <summary>Every live object of the type, assets and inactive objects included.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().Where(o => !o.Destroyed).ToArray();
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static string dataPath => AppContext.BaseDirectory;
     }
 }

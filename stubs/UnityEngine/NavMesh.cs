@@ -7,7 +7,6 @@ namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
     public enum OffMeshLinkType { LinkTypeManual, LinkTypeDropDown, LinkTypeJumpAcross }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
 
     public struct NavMeshHit
     {
@@ -31,7 +30,6 @@ namespace UnityEngine.AI
     {
         internal Vector3[] Points = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners => Points.ToArray();
         public int GetCornersNonAlloc(Vector3[] results)
         {
             int n = Mathf.Min(results.Length, Points.Length);
@@ -172,7 +170,6 @@ namespace UnityEngine.AI
 
         public int agentTypeID { get; set; }
         public float speed { get; set; } = 3.5f;
-        public float acceleration { get; set; } = 8f;
         public float angularSpeed { get; set; } = 120f;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
@@ -180,17 +177,12 @@ namespace UnityEngine.AI
         public float stoppingDistance { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public bool autoTraverseOffMeshLink { get; set; } = true;
-        public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
-        public int avoidancePriority { get; set; } = 50;
         public Vector3 velocity { get; set; }
         public bool pathPending => false;
         public bool hasPath => _path.Points.Length > 0;
-        public NavMeshPath path => _path;
         public NavMeshPathStatus pathStatus => _path.status;
         public Vector3 destination { get => _destination; set => SetDestination(value); }
 
@@ -298,12 +290,6 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void Move(Vector3 offset)
-        {
-            _nextPosition += offset;
-            if (updatePosition) transform.position = _nextPosition;
-        }
-
         public void CompleteOffMeshLink()
         {
             if (_onLink == null) return;
@@ -357,7 +343,5 @@ namespace UnityEngine.AI
     public class NavMeshObstacle : Behaviour
     {
         public bool carving { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public Vector3 center { get; set; }
     }
 }

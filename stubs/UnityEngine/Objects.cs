@@ -10,26 +10,14 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type type) { } }
-
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeOnLoadMethodAttribute() { }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 
     public class Object
@@ -54,7 +42,6 @@ namespace UnityEngine
         private static bool IsNull(Object o) => o is null || o.Destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsNull(this);
         public override int GetHashCode() => _id;
 
@@ -70,10 +57,7 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Cloner.Clone(original, null, position, rotation);
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
             (GameObject)Cloner.Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
@@ -92,10 +76,8 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => Frame.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { if (target is GameObject go) go.DontDestroy = true; else if (target is Component c) c.gameObject.DontDestroy = true; }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Live.OfType<T>().Where(o => !o.Destroyed && InScene(o)).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
 
         private static bool InScene(Object o) => o switch
         {
@@ -126,19 +108,12 @@ namespace UnityEngine
             Components.Add(new Transform { GameObjectRef = this });
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components) AddComponent(type);
-        }
-
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => default;
 
         public void SetActive(bool value)
         {
@@ -168,18 +143,10 @@ namespace UnityEngine
         public T GetComponent<T>() => transform.GetComponent<T>();
         public Component GetComponent(Type type) => transform.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => transform.TryGetComponent(out component);
-        public T[] GetComponents<T>() => transform.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public static GameObject Find(string name) =>
             Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && !g.IsAsset && g.name == name && g.activeInHierarchy);
-    }
-
-    public struct Scene
-    {
-        public string name => "SampleSceneRelay";
-        public bool IsValid() => true;
     }
 
     public class Component : Object
@@ -188,7 +155,6 @@ namespace UnityEngine
         public GameObject gameObject => GameObjectRef;
         public Transform transform => GameObjectRef?.transform;
         public new string name { get => GameObjectRef?.name ?? base.name; set { if (GameObjectRef != null) GameObjectRef.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
         private static bool Live(Component c) => c is not null && !c.Destroyed;
@@ -220,13 +186,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) list.AddRange(t.GetComponents<T>());
-            return list.ToArray();
-        }
     }
 
     public class Behaviour : Component
@@ -246,8 +205,6 @@ namespace UnityEngine
                 else Messages.Send(this, "OnDisable");
             }
         }
-
-        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class Coroutine
@@ -269,8 +226,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class WaitUntil : YieldInstruction
     {
         internal readonly Func<bool> Predicate;
@@ -288,18 +243,6 @@ namespace UnityEngine
             Frame.Advance(co);
             return co;
         }
-
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (var co in Frame.Coroutines.Where(c => c.Owner == this)) co.Done = true; }
-
-        public void Invoke(string methodName, float time) =>
-            StartCoroutine(InvokeLater(methodName, time));
-
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Messages.Send(this, methodName);
-        }
     }
 
     public class Transform : Component, IEnumerable
@@ -311,7 +254,6 @@ namespace UnityEngine
         private Vector3 _localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
@@ -355,8 +297,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
@@ -369,16 +309,7 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 1E-10f) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = _localRotation * q;
-            else rotation = q * rotation;
-        }
         public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
@@ -387,8 +318,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) localRotation = _localRotation * q;
             else rotation = q * rotation;
         }
-
-        public void Rotate(float x, float y, float z) => localRotation = _localRotation * Quaternion.Euler(x, y, z);
 
         public bool IsChildOf(Transform p)
         {

@@ -13,15 +13,10 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public struct LayerMask
     {
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string name) => name switch
         {
             "Default" => 0, "TransparentFX" => 1, "Ignore Raycast" => 2, "Water" => 4, "UI" => 5,
@@ -37,7 +32,6 @@ namespace UnityEngine
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get; set; }
         public Vector3 center { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         /// <summary>The box in the collider's local space; its bounds are the world box around it.</summary>
         protected virtual Vector3 LocalSize => Vector3.zero;
@@ -66,32 +60,11 @@ namespace UnityEngine
         protected override Vector3 LocalSize => size;
     }
 
-    public class SphereCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        protected override Vector3 LocalSize => Vector3.one * radius * 2f;
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        protected override Vector3 LocalSize => new(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f);
-    }
-
     public class MeshCollider : Collider
     {
         public bool convex { get; set; }
         public Mesh sharedMesh { get; set; }
         protected override Vector3 LocalSize => sharedMesh != null ? sharedMesh.bounds.size : Vector3.zero;
-    }
-
-    public class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-        public void AddForce(Vector3 force) => velocity += force;
     }
 
     public static class Physics
@@ -149,9 +122,6 @@ namespace UnityEngine
             hitInfo = hits.Length > 0 ? hits[0] : default;
             return hits.Length > 0;
         }
-
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray, out _, maxDistance, layerMask, q);
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)

@@ -1,7 +1,6 @@
 // Stand-in for Unity's rendering, lights, animation and particles (UnityEngine.CoreModule,
 // AnimationModule, ParticleSystemModule): nothing is drawn; each keeps the state it was given.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine.Rendering
 {
@@ -19,56 +18,26 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> Ids = new();
         public static int PropertyToID(string name) => Ids.TryGetValue(name, out int id) ? id : Ids[name] = Ids.Count + 1;
-        public static Shader Find(string name) => new() { name = name };
     }
 
     public class Material : Object
     {
-        private readonly Dictionary<int, object> _values = new();
         private Material() { }
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var p in source._values) _values[p.Key] = p.Value; }
-        public Shader shader { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public bool HasProperty(string n) => _values.ContainsKey(Shader.PropertyToID(n));
-        public bool HasProperty(int id) => _values.ContainsKey(id);
-        public void SetColor(string n, Color c) => _values[Shader.PropertyToID(n)] = c;
-        public void SetColor(int id, Color c) => _values[id] = c;
-        public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
-        public Color GetColor(int id) => _values.TryGetValue(id, out var v) && v is Color c ? c : default;
-        public void SetFloat(string n, float f) => _values[Shader.PropertyToID(n)] = f;
-        public void SetFloat(int id, float f) => _values[id] = f;
-        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
-        public float GetFloat(int id) => _values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> Values = new();
-        public bool isEmpty => Values.Count == 0;
-        public void Clear() => Values.Clear();
         public void SetColor(int id, Color c) => Values[id] = c;
-        public void SetColor(string n, Color c) => Values[Shader.PropertyToID(n)] = c;
-        public void SetFloat(int id, float f) => Values[id] = f;
-        public void SetFloat(string n, float f) => Values[Shader.PropertyToID(n)] = f;
         public Color GetColor(int id) => Values.TryGetValue(id, out var v) && v is Color c ? c : default;
         public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
-        public float GetFloat(int id) => Values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
     }
 
     public class Renderer : Component
     {
         private readonly Dictionary<int, Dictionary<int, object>> _blocks = new();
         public bool enabled { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
         /// <summary>The box the mesh fills in local space; bounds is its world box.</summary>
         public Bounds localBounds { get; set; }
@@ -108,23 +77,12 @@ namespace UnityEngine
     {
         private Mesh _mesh;
         public Mesh sharedMesh { get => _mesh; set { _mesh = value; if (value != null) localBounds = value.bounds; } }
-        public bool updateWhenOffscreen { get; set; }
     }
-
-    public class MeshFilter : Component
-    {
-        public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
-    }
-
-    public enum LightType { Spot, Directional, Point, Area }
 
     public class Light : Behaviour
     {
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
-        public LightType type { get; set; } = LightType.Point;
     }
 
     public class RuntimeAnimatorController : Object
@@ -137,7 +95,7 @@ namespace UnityEngine
         public float length { get; set; }
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Trigger = 9 }
 
     public class AnimatorControllerParameter
     {
@@ -146,20 +104,12 @@ namespace UnityEngine
         public int nameHash => Animator.StringToHash(name);
     }
 
-    public struct AnimatorStateInfo
-    {
-        public int shortNameHash;
-        public float normalizedTime;
-        public bool IsName(string n) => shortNameHash == Animator.StringToHash(n);
-    }
-
     /// <summary>Keeps its parameters and the last state it was told to play.</summary>
     public class Animator : Behaviour
     {
         private static readonly Dictionary<int, string> Names = new();
         private readonly Dictionary<int, object> _values = new();
         private readonly HashSet<int> _triggers = new();
-        public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
         public int PlayedState { get; private set; }
@@ -182,12 +132,6 @@ namespace UnityEngine
         public bool GetBool(int id) => _values.TryGetValue(id, out var v) && v is bool b && b;
         public bool GetBool(string n) => GetBool(StringToHash(n));
         public void SetFloat(int id, float v) => _values[id] = v;
-        public void SetFloat(string n, float v) => SetFloat(StringToHash(n), v);
-        public float GetFloat(int id) => _values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public float GetFloat(string n) => GetFloat(StringToHash(n));
-        public void SetInteger(int id, int v) => _values[id] = v;
-        public void SetInteger(string n, int v) => SetInteger(StringToHash(n), v);
-        public int GetInteger(int id) => _values.TryGetValue(id, out var v) && v is int i ? i : 0;
 
         public void SetTrigger(int id)
         {
@@ -195,13 +139,8 @@ namespace UnityEngine
             TriggersSet.Add(Names.TryGetValue(id, out var n) ? n : id.ToString());
         }
 
-        public void SetTrigger(string n) => SetTrigger(StringToHash(n));
         public void ResetTrigger(int id) => _triggers.Remove(id);
-        public void ResetTrigger(string n) => ResetTrigger(StringToHash(n));
-        public bool IsTriggerSet(string n) => _triggers.Contains(StringToHash(n));
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) { PlayedState = stateNameHash; PlayedTime = normalizedTime; }
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => Play(StringToHash(stateName), layer, normalizedTime);
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => new() { shortNameHash = PlayedState, normalizedTime = PlayedTime };
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -221,40 +160,22 @@ namespace UnityEngine
         public int particleCount { get; private set; }
 
         public EmissionModule emission => new(this);
-        public MainModule main => new(this);
 
         public void Play() => Play(true);
         public void Play(bool withChildren) { isPlaying = true; isEmitting = true; }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             isEmitting = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { isPlaying = false; particleCount = 0; }
         }
-        public void Clear() => particleCount = 0;
-        public void Emit(int count) => particleCount += count;
 
         public struct EmissionModule
         {
             private readonly ParticleSystem _system;
             internal EmissionModule(ParticleSystem system) { _system = system; }
-            public bool enabled { get => true; set { } }
             public MinMaxCurve rateOverTime { get => new(_system._rate); set => _system._rate = value.constant; }
-            public float rateOverTimeMultiplier { get => _system._rate; set => _system._rate = value; }
-        }
-
-        public struct MainModule
-        {
-            private readonly ParticleSystem _system;
-            internal MainModule(ParticleSystem system) { _system = system; }
-            public float simulationSpeed { get; set; }
-            public bool loop { get; set; }
         }
     }
 
-    public class Camera : Behaviour
-    {
-        public static Camera main => FindObjectOfType<Camera>();
-        public float fieldOfView { get; set; } = 60f;
-    }
+    public class Camera : Behaviour { }
 }

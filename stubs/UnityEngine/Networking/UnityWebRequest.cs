@@ -24,12 +24,11 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
         public string url { get; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
         public DownloadHandler downloadHandler { get; set; }
 
         public UnityWebRequest(string url) { this.url = url; }
