@@ -11,31 +11,24 @@ using UnityEngine;
 namespace Unity.Netcode
 {
     [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute
-    {
-        public RpcDelivery Delivery = RpcDelivery.Reliable;
-    }
+    public class ClientRpcAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : Attribute
     {
         public bool RequireOwnership = true;
-        public RpcDelivery Delivery = RpcDelivery.Reliable;
     }
 
-    public enum RpcDelivery { Reliable, Unreliable }
+    public enum RpcDelivery { Reliable }
 
     public struct ClientRpcSendParams
     {
         public IReadOnlyList<ulong> TargetClientIds;
     }
 
-    public struct ClientRpcReceiveParams { }
-
     public struct ClientRpcParams
     {
         public ClientRpcSendParams Send;
-        public ClientRpcReceiveParams Receive;
     }
 
     public struct ServerRpcReceiveParams
@@ -43,17 +36,13 @@ namespace Unity.Netcode
         public ulong SenderClientId;
     }
 
-    public struct ServerRpcSendParams { }
-
     public struct ServerRpcParams
     {
-        public ServerRpcSendParams Send;
         public ServerRpcReceiveParams Receive;
     }
 
     public struct __RpcParams
     {
-        public ServerRpcParams Server;
         public ClientRpcParams Client;
     }
 
@@ -68,7 +57,6 @@ namespace Unity.Netcode
             Bytes.AddRange(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)).ToArray());
         }
 
-        public void WriteValueSafe(in NetworkObjectReference value) => WriteValueSafe(value.NetworkObjectId);
         public void Dispose() { }
     }
 
@@ -83,12 +71,6 @@ namespace Unity.Netcode
             int size = Marshal.SizeOf<T>();
             value = MemoryMarshal.Read<T>(new ReadOnlySpan<byte>(_bytes, _position, size));
             _position += size;
-        }
-
-        public void ReadValueSafe(out NetworkObjectReference value)
-        {
-            ReadValueSafe(out ulong id);
-            value = new NetworkObjectReference { NetworkObjectId = id };
         }
 
         public void Dispose() { }
@@ -178,14 +160,6 @@ namespace Unity.Netcode
             foreach (var b in copy.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
 
-        public void Shutdown()
-        {
-            ShutdownInProgress = true;
-            foreach (var o in Spawned.Values.ToList()) o.Despawn(false);
-            IsServer = IsClient = IsListening = false;
-            ShutdownInProgress = false;
-        }
-
         internal ulong Register(NetworkObject o)
         {
             ulong id = _nextObjectId++;
@@ -215,7 +189,6 @@ namespace Unity.Netcode
         internal NetworkManager Manager;
         /// <summary>The peer it was spawned on; before that, this process's Singleton.</summary>
         public NetworkManager NetworkManager => Manager != null ? Manager : NetworkManager.Singleton;
-        public bool DestroyWithScene { get; set; }
 
         public void Spawn(bool destroyWithScene = false)
         {
@@ -227,8 +200,6 @@ namespace Unity.Netcode
             IsSpawned = true;
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
-
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
 
         public void Despawn(bool destroy = true)
         {
@@ -257,16 +228,12 @@ namespace Unity.Netcode
             NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject) : this(gameObject.GetComponent<NetworkObject>()) { }
-
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
             var nm = networkManager ?? NetworkManager.Singleton;
             networkObject = null;
             return nm != null && nm.Spawned.TryGetValue(NetworkObjectId, out networkObject) && networkObject != null;
         }
-
-        public static implicit operator NetworkObjectReference(GameObject g) => new(g);
     }
 
     public abstract class NetworkBehaviour : MonoBehaviour
@@ -279,12 +246,8 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
