@@ -179,12 +179,6 @@ namespace BepInEx.Configuration
         /// <summary>Values read from the file for keys that no Bind has claimed yet.</summary>
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new();
 
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public int Count => _entries.Count;
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
