@@ -12,8 +12,6 @@ using UnityEngine.AI;
 public class EnemyBehaviourState
 {
     public string name;
-    public bool playOneShotVoice;
-    public bool boolValue;
 }
 
 /// <summary>A walk over the level's AI nodes, nearest unvisited first.</summary>
@@ -25,7 +23,6 @@ public class AISearchRoutine
     public Vector3 searchCenter;
     public GameObject currentTargetNode;
     public List<GameObject> unsearchedNodes = new();
-    public bool waitingForTargetNode;
 }
 
 public class EnemyAI : NetworkBehaviour
@@ -38,7 +35,6 @@ public class EnemyAI : NetworkBehaviour
     public AudioSource creatureVoice;
     public AudioClip dieSFX;
     public SkinnedMeshRenderer[] skinnedMeshRenderers = new SkinnedMeshRenderer[0];
-    public MeshRenderer[] meshRenderers = new MeshRenderer[0];
     public EnemyBehaviourState[] enemyBehaviourStates = new EnemyBehaviourState[0];
     public EnemyBehaviourState currentBehaviourState;
     public int currentBehaviourStateIndex;
@@ -299,7 +295,6 @@ public class EnemyAICollisionDetect : MonoBehaviour
 {
     public EnemyAI mainScript;
     public bool canCollideWithEnemies;
-    public bool onlyCollideWhenGrounded;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerStay(Collider other)

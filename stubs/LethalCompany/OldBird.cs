@@ -27,11 +27,8 @@ public class Threat
     public ThreatType type;
     public IVisibleThreat threatScript;
     public Vector3 lastSeenPosition;
-    public int threatLevel;
-    public int interestLevel;
     public float timeLastSeen;
     public float distanceToThreat;
-    public bool hasAttacked;
 }
 
 public class RadMechMissile : MonoBehaviour
@@ -40,8 +37,6 @@ public class RadMechMissile : MonoBehaviour
     public float currentMissileSpeed = 0.35f;
     public bool hitWall;
     public float despawnTimer;
-
-    private void FixedUpdate() { }
 
     /// <summary>Flies along its forward, speeding up, looking one step ahead for what it hits.</summary>
     private void Update()

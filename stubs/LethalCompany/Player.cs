@@ -9,16 +9,12 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public ulong playerClientId;
-        public ulong actualClientId;
-        public string playerUsername = "Player";
         public int health = 100;
         public bool isPlayerDead;
         public bool isPlayerControlled = true;
         public bool isInsideFactory;
         public bool isInHangarShipRoom;
-        public bool isInElevator;
         public bool isCrouching;
-        public bool isSprinting;
         public bool inVehicleAnimation;
         public bool inSpecialInteractAnimation;
         public Camera gameplayCamera;

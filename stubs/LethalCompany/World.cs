@@ -9,9 +9,9 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Audio;
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Small, Big }
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped }
+public enum CauseOfDeath { Unknown, Blast, Mauling, Crushing }
 
 public class EnemyType : ScriptableObject
 {
@@ -40,7 +40,6 @@ public class TerminalNode : ScriptableObject
 public class TerminalKeyword : ScriptableObject
 {
     public string word;
-    public bool isVerb;
 }
 
 public class ScanNodeProperties : MonoBehaviour
@@ -49,7 +48,6 @@ public class ScanNodeProperties : MonoBehaviour
     public string subText;
     public int creatureScanID = -1;
     public int maxRange = 13;
-    public int minRange = 1;
 }
 
 public class MineshaftElevatorController : NetworkBehaviour
@@ -116,12 +114,9 @@ public class StartOfRound : NetworkBehaviour
     public bool hangarDoorsClosed;
     public Transform elevatorTransform;
     public Collider shipBounds;
-    public Collider shipInnerRoomBounds;
     public Transform shipDoorNode;
     public GameObject explosionPrefab;
     public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
-    public int collidersAndRoomMask = (1 << 8) | (1 << 11);
-    public int playersMask = 1 << 3;
 
     private void Awake() => Instance = this;
     public override void OnDestroy() { if (Instance == this) Instance = null; }
@@ -131,8 +126,6 @@ public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance { get; private set; }
     public float normalizedTimeOfDay;
-    public float currentDayTime;
-    public float totalTime = 900f;
     private void Awake() => Instance = this;
     public override void OnDestroy() { if (Instance == this) Instance = null; }
 }

@@ -50,7 +50,7 @@ namespace LethalLib.Modules
 
     public static class Enemies
     {
-        public enum SpawnType { Default, Daytime, Outside }
+        public enum SpawnType { Default, Outside }
 
         public class SpawnableEnemy
         {
