@@ -197,8 +197,14 @@ public class EnemyAI : NetworkBehaviour
             allAINodes = outside ? RoundManager.Instance.outsideAINodes : RoundManager.Instance.insideAINodes;
     }
 
-    /// <summary>The stand-in's levels have no mineshaft elevator, so nothing is separated by one.</summary>
-    public bool IsSeparatedByMineshaftElevator(Vector3 position) => false;
+    /// <summary>A position on the other floor of the level's mineshaft elevator from this enemy, when there is one.</summary>
+    public bool IsSeparatedByMineshaftElevator(Vector3 position)
+    {
+        var elevator = RoundManager.Instance != null ? RoundManager.Instance.currentMineshaftElevator : null;
+        if (elevator == null || elevator.elevatorTopPoint == null || elevator.elevatorBottomPointDoor == null) return false;
+        float middle = (elevator.elevatorTopPoint.position.y + elevator.elevatorBottomPointDoor.position.y) * 0.5f;
+        return transform.position.y > middle != position.y > middle;
+    }
 
     /// <summary>A living, controlled player on this enemy's side (inside or outside), and out of the ship when asked.</summary>
     public bool PlayerIsTargetable(PlayerControllerB playerScript, bool cannotBeInShip = false, bool overrideInsideFactoryCheck = false, bool requireControl = true)

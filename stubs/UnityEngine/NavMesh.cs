@@ -181,6 +181,7 @@ namespace UnityEngine.AI
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
+        /// <summary>Paths are calculated at once here, so none is ever waiting.</summary>
         public bool pathPending => false;
         public bool hasPath => _path.Points.Length > 0;
         public NavMeshPathStatus pathStatus => _path.status;
