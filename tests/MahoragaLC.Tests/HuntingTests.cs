@@ -197,25 +197,49 @@ public class HuntingTests
     {
         using var host = Round(canForce ? "" : "[Combat]\nCanForceLockedDoors = false\n");
         var ai = host.Spawn(Node);
-        var door = new GameObject("Door") { layer = 9 };
-        door.transform.position = Node + new Vector3(4f, 0f, 0f);
-        var box = door.AddComponent<BoxCollider>();
-        box.center = new Vector3(0f, 1.25f, 0f);
-        box.size = new Vector3(0.2f, 2.5f, 2f);
-        var doorLock = door.AddComponent<DoorLock>();
-        doorLock.isLocked = true;
-        doorLock.navMeshObstacle = door.AddComponent<NavMeshObstacle>();
-        door.AddComponent<AnimatedObjectTrigger>();
-        Host.Run(0.02f);
-        host.Player.transform.position = Node + new Vector3(8f, 0f, 0f);
-        host.Player.PlayFootstepLocal();
-        host.Player.transform.position = new Vector3(30f, -200f, 30f);
+        var doorLock = DoorAheadOfAChase(host, locked: true);
         Host.Run(1.5f);
         Assert.True(doorLock.isLocked);
         Host.Run(1.5f);
         Assert.Equal(!canForce, doorLock.isLocked);
         Assert.Equal(canForce, doorLock.isDoorOpened);
         Assert.Equal(canForce ? 2 : 0, Attacks(ai));
+    }
+
+    [Fact]
+    public void AnUnlockedDoorStillBlockingTheWayOnlySlowsTheChase()
+    {
+        using var host = Round();
+        var ai = host.Spawn(Node);
+        var doorLock = DoorAheadOfAChase(host, locked: false);
+        float slowest = float.MaxValue;
+        for (int i = 0; i < 150 && ai.transform.position.x < doorLock.transform.position.x; i++)
+        {
+            Host.Run(0.02f);
+            if (Vector3.Distance(ai.transform.position, doorLock.transform.position) < 1.5f) slowest = Mathf.Min(slowest, ai.agent.speed);
+        }
+        Assert.Equal(0.8f, slowest, 3);
+        Assert.Equal(0, Attacks(ai));
+        Assert.False(doorLock.isDoorOpened);
+    }
+
+    /// <summary>A door 4 m ahead, with its nav-mesh obstacle, and a footstep beyond it that starts a chase through it.</summary>
+    private static DoorLock DoorAheadOfAChase(Host host, bool locked)
+    {
+        var door = new GameObject("Door") { layer = 9 };
+        door.transform.position = Node + new Vector3(4f, 0f, 0f);
+        var box = door.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 1.25f, 0f);
+        box.size = new Vector3(0.2f, 2.5f, 2f);
+        var doorLock = door.AddComponent<DoorLock>();
+        doorLock.isLocked = locked;
+        doorLock.navMeshObstacle = door.AddComponent<NavMeshObstacle>();
+        door.AddComponent<AnimatedObjectTrigger>();
+        Host.Run(0.02f);
+        host.Player.transform.position = Node + new Vector3(8f, 0f, 0f);
+        host.Player.PlayFootstepLocal();
+        host.Player.transform.position = new Vector3(30f, -200f, 30f);
+        return doorLock;
     }
 
     [Fact]
