@@ -1,5 +1,5 @@
-// Stand-in for the game's (Lethal Company, Assembly-CSharp) doors: a lock whose nav-mesh obstacle
-// blocks enemies while it is locked, and the animated open/close trigger.
+// Stand-in for the game's (Lethal Company, Assembly-CSharp) doors: a lock with its nav-mesh obstacle
+// (carving while locked; the nav-mesh stand-in does not carve), and the animated open/close trigger.
 using UnityEngine;
 using UnityEngine.AI;
 

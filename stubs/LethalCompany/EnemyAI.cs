@@ -9,6 +9,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 
+[System.Serializable]
 public class EnemyBehaviourState
 {
     public string name;

@@ -226,7 +226,7 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (Bookkeeping.Contains(f.Name) || f.IsNotSerialized) continue;
-                    if (!engine && (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField))))) continue;
+                    if (!engine && (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || !Serialized(f.FieldType))) continue;
                     if (engine && f.IsInitOnly && !IsCollection(f.FieldType)) continue;
                     var value = CopyValue(f.GetValue(src), map);
                     if (f.IsInitOnly && value is IEnumerable items && f.GetValue(dst) is IList target)
@@ -237,6 +237,16 @@ namespace UnityEngine
                     else if (!f.IsInitOnly) f.SetValue(dst, value);
                 }
             }
+        }
+
+        /// <summary>What Unity keeps of a script's field: primitives, enums, strings, structs, Unity
+        /// objects, [Serializable] classes, and arrays or lists of these.</summary>
+        private static bool Serialized(Type t)
+        {
+            if (t.IsArray) return Serialized(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serialized(t.GetGenericArguments()[0]);
+            return t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t) ||
+                   (t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t));
         }
 
         private static bool IsCollection(Type t) => typeof(IList).IsAssignableFrom(t);
