@@ -102,6 +102,7 @@ public sealed class Host : IDisposable
         new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
         new Harmony(LethalLib.Plugin.ModGUID).UnpatchAll(LethalLib.Plugin.ModGUID);
         Frame.Reset();
+        UnityEngine.Random.InitState(1);
         Chainloader.Reset();
         NavMesh.RemoveAllNavMeshData();
         Enemies.spawnableEnemies.Clear();
