@@ -6,11 +6,9 @@ using UnityEngine.AI;
 public class AnimatedObjectTrigger : Unity.Netcode.NetworkBehaviour
 {
     public bool boolValue;
-    public int timesTriggered;
 
     public void TriggerAnimationNonPlayer(bool playSecondaryAudios = false, bool overrideBool = false, bool setBoolFalse = false)
     {
-        timesTriggered++;
         boolValue = overrideBool ? !setBoolFalse : !boolValue;
     }
 }
@@ -21,22 +19,17 @@ public class DoorLock : Unity.Netcode.NetworkBehaviour
     public bool isDoorOpened;
     public NavMeshObstacle navMeshObstacle;
 
-    public void UnlockDoorSyncWithServer() => UnlockDoor();
-
-    public void UnlockDoor()
+    public void UnlockDoorSyncWithServer()
     {
         if (!isLocked) return;
         isLocked = false;
         if (navMeshObstacle != null) navMeshObstacle.carving = false;
     }
 
-    /// <summary>An enemy opens the unlocked door: its trigger swings it open.</summary>
+    /// <summary>An enemy opens the unlocked door (the enemy swings its trigger itself).</summary>
     public void OpenDoorAsEnemyServerRpc()
     {
-        if (isLocked) return;
-        isDoorOpened = true;
-        var trigger = GetComponent<AnimatedObjectTrigger>();
-        if (trigger != null) trigger.TriggerAnimationNonPlayer(false, true, false);
+        if (!isLocked) isDoorOpened = true;
     }
 }
 

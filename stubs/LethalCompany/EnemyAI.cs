@@ -49,7 +49,6 @@ public class EnemyAI : NetworkBehaviour
     public int enemyHP = 3;
     public bool isOutside;
     public float AIIntervalTime = 0.2f;
-    public float updatePositionThreshold = 1f;
     public float openDoorSpeedMultiplier = 1f;
     public float stunNormalizedTimer;
     public PlayerControllerB stunnedByPlayer;
@@ -68,7 +67,6 @@ public class EnemyAI : NetworkBehaviour
     public bool removedPowerLevel;
     public bool inSpecialAnimation;
     public int agentMask = NavMesh.AllAreas;
-    public float timeSinceSpawn;
     public NavMeshPath path1;
     private float _intervalTimer;
 
@@ -89,7 +87,6 @@ public class EnemyAI : NetworkBehaviour
     public virtual void Update()
     {
         if (isEnemyDead) return;
-        timeSinceSpawn += Time.deltaTime;
         if (stunnedIndefinitely <= 0 && stunNormalizedTimer > 0f)
         {
             float multiplier = enemyType != null && enemyType.stunTimeMultiplier > 0f ? enemyType.stunTimeMultiplier : 1f;
@@ -99,17 +96,12 @@ public class EnemyAI : NetworkBehaviour
         else if (postStunInvincibilityTimer > 0f) postStunInvincibilityTimer -= Time.deltaTime;
         if (!IsOwner) return;
         if (movingTowardsTargetPlayer && targetPlayer != null) NavigateTowardsTargetPlayer();
-        if (moveTowardsDestination && agent != null && agent.enabled && agent.isOnNavMesh && destination != prevDestination)
-        {
-            prevDestination = destination;
-            agent.SetDestination(destination);
-        }
-        if ((transform.position - serverPosition).magnitude > updatePositionThreshold) SyncPositionToClients();
+        if ((transform.position - serverPosition).magnitude > 1f) SyncPositionToClients();
         _intervalTimer += Time.deltaTime;
         if (_intervalTimer >= AIIntervalTime)
         {
             _intervalTimer = 0f;
-            if (IsServer || IsOwner) DoAIInterval();
+            DoAIInterval();
         }
     }
 

@@ -38,22 +38,12 @@ public class GrabbableObject : NetworkBehaviour
 
 public class Shovel : GrabbableObject
 {
-    public int shovelHitForce = 1;
-
-    public void HitShovel(bool cancel = false)
-    {
-        if (!cancel) Swing(1.5f, shovelHitForce, 1);
-    }
+    public void HitShovel() => Swing(1.5f, 1, 1);
 }
 
 public class KnifeItem : GrabbableObject
 {
-    public int knifeHitForce = 1;
-
-    public void HitKnife(bool cancel = false)
-    {
-        if (!cancel) Swing(1.2f, knifeHitForce, 5);
-    }
+    public void HitKnife() => Swing(1.2f, 1, 5);
 }
 
 public class ShotgunItem : GrabbableObject

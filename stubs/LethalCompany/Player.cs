@@ -22,7 +22,6 @@ namespace GameNetcodeStuff
         public PlayerControllerB spectatedPlayerScript;
         public GrabbableObject currentlyHeldObjectServer;
         public CauseOfDeath causeOfDeath;
-        public int takeDamageCount;
 
         /// <summary>No death while the ship is in orbit or for a player no one controls.</summary>
         public bool AllowPlayerDeath() =>
@@ -32,7 +31,6 @@ namespace GameNetcodeStuff
             int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
         {
             if (isPlayerDead || !AllowPlayerDeath()) return;
-            takeDamageCount++;
             health -= damageNumber;
             if (health > 0) return;
             health = 0;

@@ -22,17 +22,14 @@ public class EnemyType : ScriptableObject
     public bool isOutsideEnemy;
     public bool isDaytimeEnemy;
     public bool canBeStunned = true;
-    public bool canDie = true;
     public bool destroyOnDeath;
     public float stunTimeMultiplier = 1f;
     public GameObject nestSpawnPrefab;
     public bool requireNestObjectsToSpawn;
-    public int numberSpawned;
 }
 
 public class TerminalNode : ScriptableObject
 {
-    public string displayText;
     public int creatureFileID = -1;
     public string creatureName;
 }
@@ -44,10 +41,7 @@ public class TerminalKeyword : ScriptableObject
 
 public class ScanNodeProperties : MonoBehaviour
 {
-    public string headerText;
-    public string subText;
     public int creatureScanID = -1;
-    public int maxRange = 13;
 }
 
 public class MineshaftElevatorController : NetworkBehaviour
@@ -87,7 +81,6 @@ public class RoundManager : NetworkBehaviour
         networkObject.Spawn(true);
         var enemy = go.GetComponent<EnemyAI>();
         SpawnedEnemies.Add(enemy);
-        enemyType.numberSpawned++;
         return networkObject;
     }
 
@@ -152,12 +145,11 @@ public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance { get; private set; }
     public PlayerControllerB localPlayerController;
-    public bool isHostingGame;
 
     private void Awake() => Instance = this;
     private void OnDestroy() { if (Instance == this) Instance = null; }
 
-    /// <summary>The game starts its network manager here; its prefab list is then complete.</summary>
+    /// <summary>The game starts its network manager here; mods add their network prefabs after it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() => isHostingGame = NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
+    private void Start() { }
 }

@@ -170,9 +170,7 @@ namespace UnityEngine.AI
 
         public int agentTypeID { get; set; }
         public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
         public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
         public float baseOffset { get; set; }
         public float stoppingDistance { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;

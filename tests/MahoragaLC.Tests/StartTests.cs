@@ -67,7 +67,7 @@ public class StartTests
     [InlineData("[Spawning]\nEnableMod = false\n", "disabled via configuration")]
     [InlineData("", "Missing AssetBundle", null)]
     [InlineData("", "missing 'MahoragaEnemyType'", @"\bMahoragaEnemyType\b", "Other")]
-    [InlineData("", "missing 'MahoragaPrefab'", "enemyPrefab=MahoragaPrefab ", "", @"\bMahoragaPrefab\b", "Other")]
+    [InlineData("", "missing 'MahoragaPrefab'", @"enemyPrefab=MahoragaPrefab$", "", @"\bMahoragaPrefab\b", "Other")]
     [InlineData("", "missing its MahoragaAI", @"(?<=^MahoragaPrefab .*) MahoragaAI\S*", "")]
     public void Load_EarlyReturn_LogsAndRegistersNothing(string cfg, string error, params string[] edits)
     {
