@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>Engine components that do per-frame work of their own (agents, audio).</summary>
@@ -32,7 +31,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             foreach (var b in Running())
                 if (!b.Started && IsRunning(b)) { b.Started = true; Messages.Send(b, "Start"); }
             SendTriggerStays();
@@ -66,7 +64,6 @@ namespace UnityEngine
             Coroutines.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
-            Time.frameCount = 0;
         }
 
         /// <summary>Each enabled trigger collider's scripts (disabled ones too, as in Unity) get OnTriggerStay(other) for every
@@ -80,15 +77,7 @@ namespace UnityEngine
                     if (other.gameObject == trigger.gameObject || trigger.Destroyed || !trigger.enabled || other.Destroyed || !other.enabled ||
                         !trigger.bounds.Intersects(other.bounds)) continue;
                     foreach (var b in trigger.GetComponents<MonoBehaviour>())
-                    {
-                        MethodInfo m = null;
-                        for (Type t = b.GetType(); t != null && m == null; t = t.BaseType)
-                            m = t.GetMethod("OnTriggerStay", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                                null, new[] { typeof(Collider) }, null);
-                        if (m == null || b.Destroyed) continue;
-                        try { m.Invoke(b, new object[] { other }); }
-                        catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-                    }
+                        if (!b.Destroyed) Messages.Send(b, "OnTriggerStay", other);
                 }
         }
 
@@ -225,16 +214,9 @@ namespace UnityEngine
                 bool engine = IsEngine(t);
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (Bookkeeping.Contains(f.Name) || f.IsNotSerialized) continue;
-                    if (!engine && (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || !Serialized(f.FieldType))) continue;
-                    if (engine && f.IsInitOnly && !IsCollection(f.FieldType)) continue;
-                    var value = CopyValue(f.GetValue(src), map);
-                    if (f.IsInitOnly && value is IEnumerable items && f.GetValue(dst) is IList target)
-                    {
-                        target.Clear();
-                        foreach (var item in items) target.Add(item);
-                    }
-                    else if (!f.IsInitOnly) f.SetValue(dst, value);
+                    if (Bookkeeping.Contains(f.Name) || f.IsNotSerialized || f.IsInitOnly) continue;
+                    if (!engine && (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || !Serialized(f.FieldType))) continue;
+                    f.SetValue(dst, CopyValue(f.GetValue(src), map));
                 }
             }
         }
@@ -248,8 +230,6 @@ namespace UnityEngine
             return t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t) ||
                    (t.IsClass && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t));
         }
-
-        private static bool IsCollection(Type t) => typeof(IList).IsAssignableFrom(t);
 
         private static bool IsEngine(Type t)
         {
@@ -272,10 +252,6 @@ namespace UnityEngine
                     var newList = (IList)Activator.CreateInstance(value.GetType());
                     foreach (var item in list) newList.Add(CopyValue(item, map));
                     return newList;
-                case IDictionary dict:
-                    var newDict = (IDictionary)Activator.CreateInstance(value.GetType());
-                    foreach (DictionaryEntry e in dict) newDict[e.Key] = CopyValue(e.Value, map);
-                    return newDict;
             }
             Type type = value.GetType();
             if (type.IsValueType || type.IsSubclassOf(typeof(Delegate)) || !type.IsDefined(typeof(SerializableAttribute))) return value;

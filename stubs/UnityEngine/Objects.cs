@@ -17,7 +17,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { }
     }
 
     public class Object
@@ -74,7 +73,8 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => Frame.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { if (target is GameObject go) go.DontDestroy = true; else if (target is Component c) c.gameObject.DontDestroy = true; }
+        /// <summary>Scenes are never unloaded here, so every object already outlives its scene.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Live.OfType<T>().Where(o => !o.Destroyed && InScene(o)).ToArray();
@@ -97,8 +97,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new();
         private bool _activeSelf = true;
         internal bool IsAsset;
-        internal bool DontDestroy;
-        internal bool Awoken;
 
         public GameObject() : this("New Game Object") { }
 
@@ -157,11 +155,11 @@ namespace UnityEngine
         public new string name { get => GameObjectRef?.name ?? base.name; set { if (GameObjectRef != null) GameObjectRef.name = value; else base.name = value; } }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
-        private static bool Live(Component c) => c is not null && !c.Destroyed;
+        private static bool IsLive(Component c) => c is not null && !c.Destroyed;
 
-        public Component GetComponent(Type type) => gameObject.Components.FirstOrDefault(c => Live(c) && type.IsInstanceOfType(c));
-        public T GetComponent<T>() => gameObject.Components.Where(Live).OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() => gameObject.Components.Where(Live).OfType<T>().ToArray();
+        public Component GetComponent(Type type) => gameObject.Components.FirstOrDefault(c => IsLive(c) && type.IsInstanceOfType(c));
+        public T GetComponent<T>() => gameObject.Components.Where(IsLive).OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() => gameObject.Components.Where(IsLive).OfType<T>().ToArray();
 
         public bool TryGetComponent<T>(out T component)
         {
@@ -174,7 +172,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             transform.SelfAndDescendants()
                 .Where(t => includeInactive || t.gameObject.activeInHierarchy)
-                .SelectMany(t => t.gameObject.Components.Where(Live).OfType<T>())
+                .SelectMany(t => t.gameObject.Components.Where(IsLive).OfType<T>())
                 .ToArray();
 
         public T GetComponentInParent<T>()
@@ -245,7 +243,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform _parent;
         internal readonly List<Transform> Children = new();
@@ -256,7 +254,6 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -354,20 +351,21 @@ namespace UnityEngine
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Cache = new();
 
-        internal static MethodInfo Find(Type type, string message)
+        /// <summary>The message with no argument, or (OnTriggerStay) the one taking the collider it is sent.</summary>
+        private static MethodInfo Find(Type type, string message, Type[] parameters)
         {
             if (Cache.TryGetValue((type, message), out var m)) return m;
             for (Type t = type; t != null && m == null; t = t.BaseType)
                 m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Type.EmptyTypes, null);
+                    null, parameters, null);
             return Cache[(type, message)] = m;
         }
 
-        internal static void Send(Component c, string message)
+        internal static void Send(Component c, string message, Collider other = null)
         {
-            var m = Find(c.GetType(), message);
+            var m = Find(c.GetType(), message, other == null ? Type.EmptyTypes : new[] { typeof(Collider) });
             if (m == null) return;
-            try { m.Invoke(c, null); }
+            try { m.Invoke(c, other == null ? null : new object[] { other }); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
@@ -380,7 +378,6 @@ namespace UnityEngine
 
         internal static void Activate(GameObject go)
         {
-            go.Awoken = true;
             foreach (var c in go.Components.ToList()) AwakeAndEnable(c);
         }
     }
