@@ -17,7 +17,7 @@ public class GrabbableObject : NetworkBehaviour
     protected static List<(EnemyAI enemy, float distance)> EnemiesAlong(Vector3 origin, Vector3 direction, float reach)
     {
         var found = new List<(EnemyAI enemy, float distance)>();
-        foreach (var hit in Physics.RaycastAll(new Ray(origin, direction), reach, LayerMask.GetMask("Enemies"), QueryTriggerInteraction.Collide))
+        foreach (var hit in Physics.RaycastAll(new Ray(origin, direction), reach, 1 << 19 /* Enemies */, QueryTriggerInteraction.Collide))
         {
             var detect = hit.collider.GetComponent<EnemyAICollisionDetect>();
             var enemy = detect != null ? detect.mainScript : null;

@@ -13,7 +13,6 @@ namespace UnityEngine.AI
         public Vector3 position;
         public Vector3 normal;
         public float distance;
-        public int mask;
         public bool hit;
     }
 
@@ -22,7 +21,6 @@ namespace UnityEngine.AI
         public Vector3 startPos;
         public Vector3 endPos;
         public bool valid;
-        public bool activated;
         public OffMeshLinkType linkType;
     }
 
@@ -97,7 +95,7 @@ namespace UnityEngine.AI
                 if (d <= maxDistance && d < best)
                 {
                     best = d;
-                    hit = new NavMeshHit { position = p, normal = Vector3.up, distance = d, mask = 1 << a.AreaIndex, hit = true };
+                    hit = new NavMeshHit { position = p, normal = Vector3.up, distance = d, hit = true };
                 }
             }
             return hit.hit;
@@ -121,7 +119,7 @@ namespace UnityEngine.AI
         /// <summary>Walks the straight segment; true with the last walkable point where it leaves the walkable area.</summary>
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, mask = areaMask };
+            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up };
             if (!IsWalkable(sourcePosition, areaMask)) { hit.hit = true; return true; }
             float length = Vector3.Distance(sourcePosition, targetPosition);
             int steps = Mathf.Max(1, Mathf.CeilToInt(length / Step));
@@ -216,7 +214,7 @@ namespace UnityEngine.AI
 
         public OffMeshLinkData currentOffMeshLinkData => _onLink == null ? default : new OffMeshLinkData
         {
-            startPos = _onLink.Start, endPos = _onLink.End, valid = true, activated = true, linkType = _onLink.Type
+            startPos = _onLink.Start, endPos = _onLink.End, valid = true, linkType = _onLink.Type
         };
 
         private void Place()
@@ -302,7 +300,7 @@ namespace UnityEngine.AI
             if (!enabled) return;
             Place();
             if (!updatePosition) { velocity = Vector3.zero; return; }
-            if (!_placed || isStopped || !hasPath || _onLink != null || dt <= 0f) { velocity = Vector3.zero; if (updatePosition) _nextPosition = transform.position; return; }
+            if (isStopped || !hasPath || _onLink != null || dt <= 0f) { velocity = Vector3.zero; _nextPosition = transform.position; return; }
             _nextPosition = transform.position;
             Vector3 before = _nextPosition;
             float budget = speed * dt;

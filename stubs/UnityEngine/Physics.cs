@@ -15,17 +15,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
     }
 
-    public struct LayerMask
-    {
-        public static int NameToLayer(string name) => name switch
-        {
-            "Default" => 0, "TransparentFX" => 1, "Ignore Raycast" => 2, "Water" => 4, "UI" => 5,
-            "Player" => 3, "Room" => 8, "InteractableObject" => 9, "Colliders" => 11, "Enemies" => 19,
-            "PlayerRagdoll" => 20, "MapHazards" => 21, "ScanNode" => 22, _ => -1
-        };
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | (1 << l));
-    }
-
     public class Collider : Component
     {
         private bool _enabled = true;
@@ -49,9 +38,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) =>
-            Physics.HitBox(this, ray, maxDistance, out hit);
     }
 
     public class BoxCollider : Collider
@@ -71,16 +57,15 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public static bool queriesHitTriggers = true;
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q) =>
             Object.Live.OfType<Collider>().Where(c =>
                 !c.Destroyed && c.enabled && c.gameObject != null && !c.gameObject.IsAsset && c.gameObject.activeInHierarchy &&
                 (layerMask & (1 << c.gameObject.layer)) != 0 &&
-                (!c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers)))
+                (!c.isTrigger || q != QueryTriggerInteraction.Ignore))
             .ToList();
 
-        internal static bool HitBox(Collider c, Ray ray, float maxDistance, out RaycastHit hit)
+        private static bool HitBox(Collider c, Ray ray, float maxDistance, out RaycastHit hit)
         {
             hit = default;
             Bounds b = c.bounds;

@@ -291,8 +291,8 @@ public class EnemyFightTests
             (missile, speed) = (first, first?.currentMissileSpeed ?? 0f);
             var ray = first == null ? default : new Ray(first.transform.position, first.transform.forward);
             // Mahoraga comes within the missile's look-ahead next frame: put the obstacle half way to it now.
-            if (float.IsNaN(gain) || !Collider(ai).Raycast(ray, out RaycastHit hit, 0.6f * (speed + gain))) return false;
-            obstacle = ray.GetPoint(hit.distance / 2f);
+            if (float.IsNaN(gain) || !Collider(ai).bounds.IntersectRay(ray, out float hit) || hit > 0.6f * (speed + gain)) return false;
+            obstacle = ray.GetPoint(hit / 2f);
             before = Explosions().Length;
             var block = layer == 3 ? host.AddPlayer(obstacle - Vector3.up, 1, false).gameObject : new GameObject("Wall") { layer = layer };
             if (layer != 3) (block.transform.position, block.AddComponent<BoxCollider>().size) = (obstacle, Vector3.one * 0.5f);
