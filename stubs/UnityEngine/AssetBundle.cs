@@ -2,10 +2,10 @@
 // Unity editor; this one reads a placeholder text bundle, one asset a line:
 //   path type [Component ...] [field=value ...] [Component.field=value ...]
 // A path "Parent/Child" is a child object of the prefab "Parent". A value is a number, true/false,
-// x,y,z, a string, or a reference to another asset of the bundle by path ("Prefab/Child:Type" for a
-// component). Objects are blank: no mesh, texture or sample data.
+// x,y,z (a box: centre x,y,z then size x,y,z), a word, or a reference to another asset of the bundle
+// by path (a component field takes that object's component; a|b makes an array). Objects are blank:
+// no mesh, texture or sample data.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -38,7 +38,7 @@ namespace UnityEngine
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
-                string[] parts = Tokens(line).ToArray();
+                string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 string path = parts[0];
                 Type type = FindType(parts[1]) ?? throw new InvalidDataException($"unknown type '{parts[1]}'");
                 Object obj;
@@ -61,10 +61,7 @@ namespace UnityEngine
                     if (eq < 0)
                     {
                         var go = (GameObject)obj;
-                        Type componentType = FindType(token) ?? throw new InvalidDataException($"unknown component '{token}'");
-                        if (componentType == typeof(Transform)) continue;
-                        var c = go.AddComponent(componentType);
-                        objects[path + ":" + componentType.Name] = c;
+                        go.AddComponent(FindType(token) ?? throw new InvalidDataException($"unknown component '{token}'"));
                         continue;
                     }
                     assignments.Add((obj, token.Substring(0, eq), token.Substring(eq + 1)));
@@ -87,23 +84,6 @@ namespace UnityEngine
             }
         }
 
-        private static IEnumerable<string> Tokens(string line)
-        {
-            var sb = new System.Text.StringBuilder();
-            bool quoted = false;
-            foreach (char c in line)
-            {
-                if (c == '"') { quoted = !quoted; continue; }
-                if (char.IsWhiteSpace(c) && !quoted)
-                {
-                    if (sb.Length > 0) { yield return sb.ToString(); sb.Clear(); }
-                    continue;
-                }
-                sb.Append(c);
-            }
-            if (sb.Length > 0) yield return sb.ToString();
-        }
-
         private static void Assign(object target, string member, string value, Dictionary<string, Object> objects)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -124,7 +104,6 @@ namespace UnityEngine
             if (type == typeof(int)) return int.Parse(value, inv);
             if (type == typeof(float)) return float.Parse(value, inv);
             if (type == typeof(bool)) return bool.Parse(value);
-            if (type.IsEnum) return Enum.Parse(type, value);
             if (type == typeof(Vector3))
             {
                 var n = value.Split(',').Select(s => float.Parse(s, inv)).ToArray();
@@ -142,15 +121,8 @@ namespace UnityEngine
                 for (int i = 0; i < items.Length; i++) array.SetValue(Parse(type.GetElementType(), items[i], objects), i);
                 return array;
             }
-            if (typeof(IList).IsAssignableFrom(type) && type.IsGenericType)
-            {
-                var list = (IList)Activator.CreateInstance(type);
-                foreach (var item in value.Split('|', StringSplitOptions.RemoveEmptyEntries)) list.Add(Parse(type.GetGenericArguments()[0], item, objects));
-                return list;
-            }
             if (typeof(Object).IsAssignableFrom(type))
             {
-                if (value == "null") return null;
                 if (!objects.TryGetValue(value, out var o)) throw new InvalidDataException($"no asset '{value}'");
                 if (type.IsInstanceOfType(o)) return o;
                 if (o is GameObject g && typeof(Component).IsAssignableFrom(type)) return g.GetComponent(type);

@@ -156,17 +156,14 @@ namespace UnityEngine
     {
         private float _rate = 10f;
         public bool isPlaying { get; private set; }
-        public bool isEmitting { get; private set; }
-        public int particleCount { get; private set; }
 
         public EmissionModule emission => new(this);
 
         public void Play() => Play(true);
-        public void Play(bool withChildren) { isPlaying = true; isEmitting = true; }
+        public void Play(bool withChildren) => isPlaying = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            isEmitting = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { isPlaying = false; particleCount = 0; }
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) isPlaying = false;
         }
 
         public struct EmissionModule
