@@ -22,16 +22,13 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
@@ -48,30 +45,34 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => $"# Acceptable value range: From {Format(MinValue)} to {Format(MaxValue)}";
         private static string Format(object v) => Convert.ToString(v, CultureInfo.InvariantCulture);
     }
 
+    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    {
+        public AcceptableValueList(params T[] acceptableValues)
+        {
+            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
+            AcceptableValues = acceptableValues;
+        }
+
+        public T[] AcceptableValues { get; }
+        public override object Clamp(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v)) ? value : AcceptableValues[0];
+        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
+    }
+
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new(string.Empty);
-    }
-
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     public abstract class ConfigEntryBase
@@ -124,7 +125,7 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -173,8 +174,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         /// <summary>Values read from the file for keys that no Bind has claimed yet.</summary>
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new();
@@ -197,7 +196,7 @@ namespace BepInEx.Configuration
                     entry.SetSerializedValue(text);
                     OrphanedEntries.Remove(definition);
                 }
-                if (SaveOnConfigSet) Save();
+                Save();
                 return entry;
             }
         }
@@ -245,27 +244,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
-        }
+        internal void OnSettingChanged() => Save();
     }
 }
 
-namespace BepInEx.Configuration
-{
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
-
-        public T[] AcceptableValues { get; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
-    }
-}

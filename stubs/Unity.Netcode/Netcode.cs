@@ -52,7 +52,6 @@ namespace Unity.Netcode
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
-            Bytes ??= new List<byte>();
             T copy = value;
             Bytes.AddRange(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)).ToArray());
         }
@@ -110,10 +109,9 @@ namespace Unity.Netcode
         public bool IsClient { get; private set; }
         public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
+        /// <summary>No peer shuts down here, so a shutdown is never under way.</summary>
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; private set; }
-        public List<ulong> ConnectedClientsIds { get; } = new();
-        public event Action OnServerStarted;
 
         private void Awake() => Singleton = this;
         private void OnDestroy() { if (Singleton == this) Singleton = null; }
@@ -127,8 +125,6 @@ namespace Unity.Netcode
         {
             IsServer = IsClient = IsListening = true;
             LocalClientId = 0;
-            ConnectedClientsIds.Add(0);
-            OnServerStarted?.Invoke();
             return true;
         }
 
@@ -146,7 +142,6 @@ namespace Unity.Netcode
         {
             StartClient(clientId);
             server.Peers.Add(this);
-            server.ConnectedClientsIds.Add(clientId);
             return true;
         }
 
@@ -193,8 +188,8 @@ namespace Unity.Netcode
         public void Spawn(bool destroyWithScene = false)
         {
             if (IsSpawned) return;
-            var nm = NetworkManager ?? throw new NotServerException("NetworkManager is not listening, start a server or host before spawning objects");
-            if (!nm.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
+            var nm = NetworkManager;
+            if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only a server can spawn NetworkObjects");
             NetworkObjectId = nm.Register(this);
             Manager = nm;
             IsSpawned = true;
@@ -213,10 +208,6 @@ namespace Unity.Netcode
         public static implicit operator NetworkObjectReference(NetworkObject o) => new(o);
     }
 
-    public class NotServerException : Exception
-    {
-        public NotServerException(string message) : base(message) { }
-    }
 
     public struct NetworkObjectReference
     {
@@ -257,6 +248,6 @@ namespace Unity.Netcode
             new() { Bytes = new List<byte>() };
 
         public void __endSendClientRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery) =>
-            NetworkManager?.Deliver(this, rpcMethodId, bufferWriter.Bytes?.ToArray() ?? new byte[0], clientRpcParams);
+            NetworkManager?.Deliver(this, rpcMethodId, bufferWriter.Bytes.ToArray(), clientRpcParams);
     }
 }
