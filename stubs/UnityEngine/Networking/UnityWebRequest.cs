@@ -8,10 +8,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequestAsyncOperation : YieldInstruction { }
 
-    public class DownloadHandler
-    {
-        public byte[] data { get; internal set; }
-    }
+    public class DownloadHandler { }
 
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
@@ -33,26 +30,24 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest(string url) { this.url = url; }
 
+        /// <summary>Reads the file at once; an audio clip's request fails when the file is not audio of its type.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            string path;
-            try { path = new Uri(url).LocalPath; }
-            catch (UriFormatException e) { Fail(Result.ConnectionError, e.Message); return new UnityWebRequestAsyncOperation(); }
-            if (!File.Exists(path)) { Fail(Result.ConnectionError, "Cannot connect to destination host"); return new UnityWebRequestAsyncOperation(); }
-            byte[] bytes = File.ReadAllBytes(path);
-            downloadHandler ??= new DownloadHandler();
-            downloadHandler.data = bytes;
-            if (downloadHandler is DownloadHandlerAudioClip audio)
+            string path = new Uri(url).LocalPath;
+            var audio = downloadHandler as DownloadHandlerAudioClip;
+            float? seconds = audio != null && File.Exists(path) ? AudioDecoding.Length(File.ReadAllBytes(path), audio.Type) : null;
+            if (!File.Exists(path))
+                (result, error) = (Result.ConnectionError, "Cannot connect to destination host");
+            else if (audio != null && seconds == null)
+                (result, error) = (Result.DataProcessingError, "Failed to decode audio");
+            else
             {
-                float? seconds = AudioDecoding.Length(bytes, audio.Type);
-                if (seconds == null) { Fail(Result.DataProcessingError, "Failed to decode audio"); return new UnityWebRequestAsyncOperation(); }
-                audio.Clip = new AudioClip { name = Path.GetFileNameWithoutExtension(path), length = seconds.Value };
+                if (audio != null) audio.Clip = new AudioClip { name = Path.GetFileNameWithoutExtension(path), length = seconds.Value };
+                result = Result.Success;
             }
-            result = Result.Success;
             return new UnityWebRequestAsyncOperation();
         }
 
-        private void Fail(Result r, string message) { result = r; error = message; }
         public void Dispose() { }
     }
 
