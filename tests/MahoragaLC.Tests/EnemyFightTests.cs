@@ -249,15 +249,22 @@ public class EnemyFightTests
         Assert.Equal(outside ? radius * Mathf.Lerp(1f, s, 0.7f) : radius, ai.agent.radius, 3);
     }
 
-    [Fact]
-    public void OldBirdTargetingItWalksToGroundAimsAtTheChestAndItsMissileExplodesOnIt()
+    /// <summary>Mahoraga, and an Old Bird 25 m away alerted to it as its threat.</summary>
+    private static (MahoragaAI, RadMechAI) OldBirdTargetingIt(Host host)
     {
-        using var host = Round(true, c => { c.FightOldBirds.Value = false; c.GrowthEnabled.Value = false; });
         var ai = SpawnMahoraga(host, Vector3.zero);
         var bird = SpawnOldBird(host, new Vector3(0f, 0f, 25f));
         Host.Run(0.2f);
         bird.SetTargetedThreat(ai, ai.transform.position, 25f);
         bird.SetMechAlertedToThreat();
+        return (ai, bird);
+    }
+
+    [Fact]
+    public void OldBirdTargetingItWalksToGroundAimsAtTheChestAndItsMissileExplodesOnIt()
+    {
+        using var host = Round(true, c => { c.FightOldBirds.Value = false; c.GrowthEnabled.Value = false; });
+        var (ai, bird) = OldBirdTargetingIt(host);
         Assert.True(RunUntil(() => UnityEngine.Object.FindObjectsOfType<RadMechMissile>().Any(), 5f));
         Vector3 flat = bird.destination - ai.transform.position;
         Assert.Equal(0f, flat.y, 3);
@@ -275,11 +282,7 @@ public class EnemyFightTests
     public void WallOrPlayerInFrontOfItHandsTheMissileToTheOriginalCollision(int layer)
     {
         using var host = Round(true, c => { c.FightOldBirds.Value = false; c.GrowthEnabled.Value = false; });
-        var ai = SpawnMahoraga(host, Vector3.zero);
-        var bird = SpawnOldBird(host, new Vector3(0f, 0f, 25f));
-        Host.Run(0.2f);
-        bird.SetTargetedThreat(ai, ai.transform.position, 25f);
-        bird.SetMechAlertedToThreat();
+        var (ai, bird) = OldBirdTargetingIt(host);
         Vector3 obstacle = default;
         RadMechMissile missile = null;
         float speed = 0f;

@@ -163,6 +163,6 @@ public class StartTests
         Assert.Equal((int)MahoragaState.Patrolling, ai.currentBehaviourStateIndex);
         Assert.True(ai.currentSearch.inProgress && ai.skinnedMeshRenderers[0].enabled);
         Assert.NotEqual(new Vector3(0f, -200f, 0f), ai.transform.position);
-        Assert.Empty(ai.GetComponentsInChildren<AudioSource>(true).SelectMany(s => s.Played).Where(p => p.Clip.name == "mahoraga_summon"));
+        Assert.DoesNotContain(ai.GetComponentsInChildren<AudioSource>(true).SelectMany(s => s.Played), p => p.Clip.name == "mahoraga_summon");
     }
 }
