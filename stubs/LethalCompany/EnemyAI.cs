@@ -242,11 +242,18 @@ public class EnemyAI : NetworkBehaviour
         stunnedByPlayer = setStunnedByPlayer;
     }
 
+    /// <summary>The owner's kill reaches every copy: through the server, then a client RPC to all.</summary>
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false)
     {
         if (!IsOwner || isEnemyDead) return;
-        KillEnemy(overrideDestroy || (enemyType != null && enemyType.destroyOnDeath));
+        KillEnemyServerRpc(overrideDestroy || (enemyType != null && enemyType.destroyOnDeath));
     }
+
+    [ServerRpc(RequireOwnership = false)]
+    public void KillEnemyServerRpc(bool destroy) => KillEnemyClientRpc(destroy);
+
+    [ClientRpc]
+    public void KillEnemyClientRpc(bool destroy) => KillEnemy(destroy);
 
     public virtual void KillEnemy(bool destroy = false)
     {

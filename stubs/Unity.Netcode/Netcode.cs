@@ -1,11 +1,14 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode.Runtime): one peer, the host (server
 // and client at once) or a client. NetworkObjects spawn and despawn locally; a hand-written client
 // RPC's message is delivered to this peer's client through the handler registered for its id, and
-// to the copies held by client peers joined to this server in the same process.
+// to the copies held by client peers joined to this server in the same process. For those peers it
+// also plays the part of Netcode's generated RPC code (see Rpcs below).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -103,6 +106,7 @@ namespace Unity.Netcode
         private ulong _nextObjectId = 1;
         internal readonly Dictionary<ulong, NetworkObject> Spawned = new();
         internal readonly List<NetworkManager> Peers = new();
+        private NetworkManager _server;
 
         public NetworkConfig NetworkConfig { get; } = new();
         public bool IsServer { get; private set; }
@@ -142,8 +146,14 @@ namespace Unity.Netcode
         {
             StartClient(clientId);
             server.Peers.Add(this);
+            _server = server;
+            Rpcs.Carry();
             return true;
         }
+
+        /// <summary>This peer's spawned copy of another peer's behaviour, or null.</summary>
+        internal NetworkBehaviour CopyOf(NetworkBehaviour b) =>
+            Spawned.TryGetValue(b.NetworkObjectId, out var o) && o != null ? o.GetComponentsInChildren<NetworkBehaviour>(true).First(c => c.GetType() == b.GetType()) : null;
 
         /// <summary>On a client peer: its copy of the server's object of that id, spawned here.</summary>
         public void SpawnReplica(NetworkObject copy, ulong networkObjectId)
@@ -165,13 +175,57 @@ namespace Unity.Netcode
         internal void Deliver(NetworkBehaviour target, uint rpcId, byte[] message, ClientRpcParams rpcParams)
         {
             foreach (var peer in Peers)
-                if (peer.Spawned.TryGetValue(target.NetworkObjectId, out var copy))
-                    peer.Deliver(copy.GetComponentsInChildren<NetworkBehaviour>(true).First(b => b.GetType() == target.GetType()), rpcId, message, rpcParams);
+                if (peer.CopyOf(target) is { } copy) peer.Deliver(copy, rpcId, message, rpcParams);
             if (!IsClient) return;
             var targets = rpcParams.Send.TargetClientIds;
             if (targets != null && !targets.Contains(LocalClientId)) return;
             if (!__rpc_func_table.TryGetValue(rpcId, out var handler)) return;
             handler(target, new FastBufferReader(message), new __RpcParams { Client = rpcParams });
+        }
+
+        /// <summary>
+        /// What Netcode's generated code does for the [ClientRpc]/[ServerRpc] methods that are not
+        /// written out by hand: once a client peer joins, every such method of every NetworkBehaviour
+        /// is patched so that a client RPC called on the server's object also runs on each targeted
+        /// joined peer's copy, and a server RPC called on a joined peer's copy runs on the server's
+        /// object instead, with the peer's id as sender. Hand-written ones do nothing on a copy's call.
+        /// </summary>
+        private static class Rpcs
+        {
+            private static readonly Harmony Harmony = new("Unity.Netcode.Rpcs");
+            private static readonly HashSet<MethodBase> Carried = new();
+
+            public static void Carry()
+            {
+                string netcode = typeof(NetworkBehaviour).Assembly.GetName().Name;
+                foreach (var type in AppDomain.CurrentDomain.GetAssemblies()
+                             .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == netcode)).SelectMany(a => a.GetTypes())
+                             .Where(t => t.IsSubclassOf(typeof(NetworkBehaviour))))
+                foreach (var m in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (m.IsDefined(typeof(ClientRpcAttribute)) && Carried.Add(m)) Harmony.Patch(m, postfix: new HarmonyMethod(typeof(Rpcs), nameof(ToClients)));
+                    if (m.IsDefined(typeof(ServerRpcAttribute)) && Carried.Add(m)) Harmony.Patch(m, prefix: new HarmonyMethod(typeof(Rpcs), nameof(ToServer)));
+                }
+            }
+
+            private static void ToClients(NetworkBehaviour __instance, MethodBase __originalMethod, object[] __args)
+            {
+                var nm = __instance.NetworkManager;
+                if (nm == null || !nm.IsServer) return;
+                var targets = __args.OfType<ClientRpcParams>().FirstOrDefault().Send.TargetClientIds;
+                foreach (var peer in nm.Peers.ToList())
+                    if ((targets == null || targets.Contains(peer.LocalClientId)) && peer.CopyOf(__instance) is { } copy)
+                        __originalMethod.Invoke(copy, __args);
+            }
+
+            private static bool ToServer(NetworkBehaviour __instance, MethodBase __originalMethod, object[] __args)
+            {
+                var nm = __instance.NetworkManager;
+                if (nm == null || nm._server == null) return true;
+                if (nm._server.CopyOf(__instance) is { } original)
+                    __originalMethod.Invoke(original, __args.Select(a => a is ServerRpcParams ? new ServerRpcParams { Receive = { SenderClientId = nm.LocalClientId } } : a).ToArray());
+                return false;
+            }
         }
     }
 

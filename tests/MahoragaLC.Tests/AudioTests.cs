@@ -228,9 +228,9 @@ public class AudioTests
             for (int i = 0; i < 100; i++) { w.Write(new byte[] { 0xFF, 0xFB, 0x90, 0xC0 }); w.Write(new byte[413]); }
         else
         {
-            // 2.5 s of 8-bit mono PCM at 8 kHz.
-            w.Write("RIFF"u8); w.Write(36 + 20000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
-            w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8); w.Write("data"u8); w.Write(20000); w.Write(new byte[20000]);
+            // 2.5 s of 16-bit stereo PCM at 8 kHz: its byte rate (32000) is not its sample rate.
+            w.Write("RIFF"u8); w.Write(36 + 80000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)2);
+            w.Write(8000); w.Write(32000); w.Write((short)4); w.Write((short)16); w.Write("data"u8); w.Write(80000); w.Write(new byte[80000]);
         }
         return data.ToArray();
     }

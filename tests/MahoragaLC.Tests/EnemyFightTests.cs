@@ -228,7 +228,7 @@ public class EnemyFightTests
         var ai = SpawnMahoraga(host, new Vector3(0f, y, 0f));
         var bird = SpawnOldBird(host, new Vector3(0f, y, 20f));
         Host.Run(0.2f);
-        using var wire = new Wire(host, ai); // a client peer, which gets the target with each step
+        var client = host.Join(ai); // a client peer, which gets the target with each step
         Transform model = Find(ai, "ModelContainer"), scan = Find(ai, "ScanNode"), collision = Collider(ai).transform;
         Vector3 eye = ai.eye.localPosition;
         float scanY = scan.localPosition.y, radius = ai.agent.radius;
@@ -239,7 +239,7 @@ public class EnemyFightTests
             bird.StartExplosion(ai.transform.position + Vector3.up * 2f, Vector3.forward, true);
             Host.Run(3f);
             Assert.Equal(outside ? Math.Min(1f + blast * (target - 1f) / 6f, target) : 1f, ai.ScaleFactor, 3);
-            Assert.Equal(ai.ScaleFactor, wire.Client.ScaleFactor, 3);
+            Assert.Equal(ai.ScaleFactor, client.ScaleFactor, 3);
         }
         float s = ai.ScaleFactor;
         Assert.Equal(s, model.localScale.y, 3);

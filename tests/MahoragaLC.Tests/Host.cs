@@ -95,6 +95,17 @@ public sealed class Host : IDisposable
         return networkObject.GetComponent<MahoragaAI>();
     }
 
+    /// <summary>A client peer joins the round: its copy of the server's Mahoraga is spawned on it, as a game client's is.</summary>
+    public MahoragaAI Join(MahoragaAI server, ulong clientId = 1)
+    {
+        var peer = new GameObject("ClientPeer" + clientId);
+        peer.SetActive(false); // no Awake: this process's Singleton stays the host's
+        peer.AddComponent<NetworkManager>().StartClient(clientId, Network);
+        var copy = UnityEngine.Object.Instantiate(server.enemyType.enemyPrefab, server.transform.position, server.transform.rotation);
+        peer.GetComponent<NetworkManager>().SpawnReplica(copy.GetComponent<NetworkObject>(), server.NetworkObjectId);
+        return copy.GetComponent<MahoragaAI>();
+    }
+
     public static void Run(float seconds, float dt = 0.02f) => Frame.Run(seconds, dt);
 
     public static void Reset()

@@ -86,19 +86,22 @@ public class ThreatDeathTests
         Assert.True(before > 0.4f && before - music.volume > 0.26f); // 3/s, not the usual 2.2/s
     }
 
-    [Fact]
-    public void Death_AClientToldItIsDeadReplaysTheDeathOnce()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Death_AJoinedPeersCopyDiesOnceWhetherItJoinedBeforeOrAfterTheKill(bool late)
     {
         using var host = new Host();
         var ai = Spawned(host);
         Host.Run(5.5f);
+        var client = late ? null : host.Join(ai);
+        Host.Run(0.1f);
         ai.HitEnemy(40, host.Player);
         Assert.True(RunUntil(() => ai.isEnemyDead, 0.5f));
-        using var wire = new Wire(host, ai);
+        client ??= host.Join(ai);
         Host.Run(0.1f);
-        wire.Client.RequestFullSyncServerRpc();
-        Host.Run(0.1f);
-        Assert.True(wire.Client.isEnemyDead && wire.Client.creatureAnimator.GetBool("IsDead"));
-        Assert.Equal(1, wire.Client.creatureVoice.Played.Count(p => p.Clip.name == "mahoraga_death"));
+        Assert.True(client.isEnemyDead && client.creatureAnimator.GetBool("IsDead"));
+        Assert.All(client.GetComponentsInChildren<EnemyAICollisionDetect>(true), d => Assert.False(d.GetComponent<Collider>().enabled));
+        Assert.Equal(1, client.creatureVoice.Played.Count(p => p.Clip.name == "mahoraga_death"));
     }
 }

@@ -81,7 +81,7 @@ namespace UnityEngine.Networking
             {
                 string id = System.Text.Encoding.ASCII.GetString(bytes, pos, 4);
                 int size = BitConverter.ToInt32(bytes, pos + 4);
-                if (id == "fmt ") byteRate = BitConverter.ToInt32(bytes, pos + 12);
+                if (id == "fmt ") byteRate = BitConverter.ToInt32(bytes, pos + 16);
                 if (id == "data") return byteRate > 0 ? Math.Min(size, bytes.Length - pos - 8) / (float)byteRate : null;
                 pos += 8 + size + (size & 1);
             }
