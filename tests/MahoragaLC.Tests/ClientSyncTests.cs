@@ -1,6 +1,5 @@
 using MahoragaLC.AI;
 using MahoragaLC.Config;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using static MahoragaLC.Tests.AmbushTraversalTests;

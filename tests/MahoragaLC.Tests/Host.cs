@@ -100,9 +100,10 @@ public sealed class Host : IDisposable
     {
         var peer = new GameObject("ClientPeer" + clientId);
         peer.SetActive(false); // no Awake: this process's Singleton stays the host's
-        peer.AddComponent<NetworkManager>().StartClient(clientId, Network);
+        var network = peer.AddComponent<NetworkManager>();
+        network.StartClient(clientId, Network);
         var copy = UnityEngine.Object.Instantiate(server.enemyType.enemyPrefab, server.transform.position, server.transform.rotation);
-        peer.GetComponent<NetworkManager>().SpawnReplica(copy.GetComponent<NetworkObject>(), server.NetworkObjectId);
+        network.SpawnReplica(copy.GetComponent<NetworkObject>(), server.NetworkObjectId);
         return copy.GetComponent<MahoragaAI>();
     }
 
