@@ -94,7 +94,13 @@ public class EnemyAI : NetworkBehaviour
             if (stunNormalizedTimer <= 0f) { stunNormalizedTimer = 0f; stunnedByPlayer = null; postStunInvincibilityTimer = 0.5f; }
         }
         else if (postStunInvincibilityTimer > 0f) postStunInvincibilityTimer -= Time.deltaTime;
-        if (!IsOwner) return;
+        if (!IsOwner)
+        {
+            // A copy follows the owner's synced position and heading.
+            transform.position = Vector3.SmoothDamp(transform.position, serverPosition, ref tempVelocity, syncMovementSpeed);
+            transform.rotation = Quaternion.Euler(0f, Mathf.LerpAngle(transform.eulerAngles.y, targetYRotation, 15f * Time.deltaTime), 0f);
+            return;
+        }
         if (movingTowardsTargetPlayer && targetPlayer != null) NavigateTowardsTargetPlayer();
         if ((transform.position - serverPosition).magnitude > 1f) SyncPositionToClients();
         _intervalTimer += Time.deltaTime;
@@ -181,7 +187,18 @@ public class EnemyAI : NetworkBehaviour
         if (stateIndex >= 0 && stateIndex < enemyBehaviourStates.Length) currentBehaviourState = enemyBehaviourStates[stateIndex];
     }
 
-    public void SyncPositionToClients() => serverPosition = transform.position;
+    public void SyncPositionToClients()
+    {
+        serverPosition = transform.position;
+        UpdateEnemyPositionClientRpc(serverPosition, transform.eulerAngles.y);
+    }
+
+    [ClientRpc]
+    public void UpdateEnemyPositionClientRpc(Vector3 position, float yRotation)
+    {
+        serverPosition = position;
+        targetYRotation = yRotation;
+    }
 
     public void SetEnemyOutside(bool outside = false)
     {

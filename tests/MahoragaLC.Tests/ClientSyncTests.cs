@@ -1,3 +1,4 @@
+using System.Linq;
 using MahoragaLC.AI;
 using MahoragaLC.Config;
 using UnityEngine;
@@ -28,6 +29,14 @@ public class ClientSyncTests
         Assert.False(client.IsSummoning);
         Assert.Equal((int)MahoragaState.Patrolling, client.currentBehaviourStateIndex);
         Assert.Equal(ai.wheelBone.localRotation, client.wheelBone.localRotation);
+        // The copy follows the host's patrol and steps on its own body source, feet alternating.
+        Vector3 start = ai.transform.position;
+        Host.Run(6f);
+        Assert.True(Vector3.Distance(ai.transform.position, start) > 5f);
+        Assert.True(Vector3.Distance(ai.transform.position, client.transform.position) < 2f);
+        var steps = client.transform.Find("BodySFXSource").GetComponent<AudioSource>().Played
+            .Select(p => p.Clip.name).Where(n => n.StartsWith("mahoraga_footstep")).ToList();
+        Assert.True(steps.Count >= 2 && steps.Zip(steps.Skip(1)).All(s => s.First != s.Second));
         host.Player.transform.position = ai.transform.position + Vector3.right * 0.5f;
         Assert.True(RunUntil(() => client.targetPlayer == host.Player, 1f));
         Assert.Contains(client.currentBehaviourStateIndex, new[] { (int)MahoragaState.Chasing, (int)MahoragaState.Attacking });
