@@ -187,11 +187,8 @@ public class EnemyAI : NetworkBehaviour
         if (stateIndex >= 0 && stateIndex < enemyBehaviourStates.Length) currentBehaviourState = enemyBehaviourStates[stateIndex];
     }
 
-    public void SyncPositionToClients()
-    {
-        serverPosition = transform.position;
-        UpdateEnemyPositionClientRpc(serverPosition, transform.eulerAngles.y);
-    }
+    /// <summary>The client RPC also runs on this (the owner's) object, where it stores the position.</summary>
+    public void SyncPositionToClients() => UpdateEnemyPositionClientRpc(transform.position, transform.eulerAngles.y);
 
     [ClientRpc]
     public void UpdateEnemyPositionClientRpc(Vector3 position, float yRotation)
