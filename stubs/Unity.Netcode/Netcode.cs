@@ -155,13 +155,14 @@ namespace Unity.Netcode
         internal NetworkBehaviour CopyOf(NetworkBehaviour b) =>
             Spawned.TryGetValue(b.NetworkObjectId, out var o) && o != null ? o.GetComponentsInChildren<NetworkBehaviour>(true).First(c => c.GetType() == b.GetType()) : null;
 
-        /// <summary>On a client peer: its copy of the server's object of that id, spawned here.</summary>
+        /// <summary>On a client peer: its copy of the server's object of that id, spawned here, outside the server's physics.</summary>
         public void SpawnReplica(NetworkObject copy, ulong networkObjectId)
         {
             copy.Manager = this;
             copy.NetworkObjectId = networkObjectId;
             copy.IsSpawned = true;
             Spawned[networkObjectId] = copy;
+            foreach (var t in copy.GetComponentsInChildren<Transform>(true)) t.gameObject.OnJoinedPeer = true;
             foreach (var b in copy.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
 

@@ -97,6 +97,8 @@ namespace UnityEngine
         internal readonly List<Component> Components = new();
         private bool _activeSelf = true;
         internal bool IsAsset;
+        /// <summary>Stand-in only: part of a joined peer's replica, which lives on that peer's machine, outside this scene's physics.</summary>
+        public bool OnJoinedPeer { get; set; }
 
         public GameObject() : this("New Game Object") { }
 

@@ -1,5 +1,6 @@
 // Stand-in for Unity's physics (UnityEngine.PhysicsModule): every collider is the axis-aligned box
-// of its bounds, on its GameObject's layer; queries test the enabled colliders in the layer mask.
+// of its bounds, on its GameObject's layer; queries test the enabled colliders in the layer mask,
+// leaving out joined peers' replicas.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -60,7 +61,7 @@ namespace UnityEngine
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q) =>
             Object.Live.OfType<Collider>().Where(c =>
-                !c.Destroyed && c.enabled && c.gameObject != null && !c.gameObject.IsAsset && c.gameObject.activeInHierarchy &&
+                !c.Destroyed && c.enabled && c.gameObject != null && !c.gameObject.IsAsset && c.gameObject.activeInHierarchy && !c.gameObject.OnJoinedPeer &&
                 (layerMask & (1 << c.gameObject.layer)) != 0 &&
                 (!c.isTrigger || q != QueryTriggerInteraction.Ignore))
             .ToList();
