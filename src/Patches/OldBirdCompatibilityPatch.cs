@@ -178,13 +178,13 @@ namespace MahoragaLC.Patches
                 }
 
                 // Grace window: for up to 2 s after losing sight, within 14 m, it still counts as
-                // tracked. Alert rises by at least 0.3 of an interval, e.g. a 0.2 s interval at
+                // tracked, while the loss timer runs. Alert rises by at least 0.3 of an interval, e.g. a 0.2 s interval at
                 // visibility 0.1 adds 0.06.
                 if (__instance.hasLOS ||
                     (__instance.losTimer < 2f &&
                      Vector3.Distance(chestTarget, __instance.transform.position) < 14f))
                 {
-                    __instance.losTimer = 0f;
+                    __instance.losTimer = __instance.hasLOS ? 0f : __instance.losTimer + __instance.AIIntervalTime;
                     __instance.alertTimer +=
                         __instance.AIIntervalTime *
                         Mathf.Max(threatVisibility, 0.3f);
@@ -219,6 +219,7 @@ namespace MahoragaLC.Patches
                     if (__instance.syncLOSInterval > 0.6f)
                     {
                         __instance.SyncedLOSState = __instance.hasLOS;
+                        __instance.syncLOSInterval = 0f;
                         __instance.SetHasLineOfSightClientRpc(
                             __instance.hasLOS);
                     }
