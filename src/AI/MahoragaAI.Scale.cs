@@ -87,7 +87,7 @@ public partial class MahoragaAI
             // when no base radius was recorded. Stopping distance is 0.5 per unit of scale, so 1
             // at scale 2.
             float baseR = _baseAgentRadius > 0.01f ? _baseAgentRadius : 0.85f;
-            agent.radius = baseR * Mathf.Lerp(1f, s, JumpDuration);
+            agent.radius = baseR * Mathf.Lerp(1f, s, 0.7f);
             agent.stoppingDistance = 0.5f * s;
         }
 
@@ -133,7 +133,7 @@ public partial class MahoragaAI
         if (_lastGrowthBlast == 0u && mainRenderer != null)
         {
             float h = mainRenderer.bounds.size.y;
-            if (h > 0.01f && (_baseVisualHeight < 0.01f || (h >= _baseVisualHeight * 0.85f && h <= _baseVisualHeight * CleaveDuration)))
+            if (h > 0.01f && (_baseVisualHeight < 0.01f || (h >= _baseVisualHeight * 0.85f && h <= _baseVisualHeight * 1.15f)))
                 _baseVisualHeight = h;
         }
 
