@@ -178,7 +178,7 @@ namespace MahoragaLC.Patches
                 }
 
                 // Grace window: for up to 2 s after losing sight, within 14 m, it still counts as
-                // tracked, while the loss timer runs. Alert rises by at least 0.3 of an interval, e.g. a 0.2 s interval at
+                // tracked. Alert rises by at least 0.3 of an interval, e.g. a 0.2 s interval at
                 // visibility 0.1 adds 0.06.
                 if (__instance.hasLOS ||
                     (__instance.losTimer < 2f &&
