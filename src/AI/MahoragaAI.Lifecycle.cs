@@ -134,7 +134,7 @@ public partial class MahoragaAI {
         if (toward.sqrMagnitude > reach * reach) return false;
         // The 75-degree facing cone applies only to plain strikes. Slams and points very close by
         // skip it.
-        if (requireFacing && !isSlam && toward.sqrMagnitude > WheelSpinDelay && Vector3.Angle(transform.forward, toward) > 75f) return false;
+        if (requireFacing && !isSlam && toward.sqrMagnitude > 0.25f && Vector3.Angle(transform.forward, toward) > 75f) return false;
         return HasClearStrikePath(from, point, bird);
     }
 
@@ -170,7 +170,7 @@ public partial class MahoragaAI {
                 }
             }
         }
-        if (!found) point = e.transform.position + Vector3.up * WheelSpinDuration;
+        if (!found) point = e.transform.position + Vector3.up * 0.8f;
         return true;
     }
 
@@ -217,7 +217,7 @@ public partial class MahoragaAI {
         }
         ConfigureTraversal();
         MeasureBaseVisualHeight();
-        _baseAgentRadius = agent != null ? agent.radius : isOutside ? 0.85f : SlamWindupTime;
+        _baseAgentRadius = agent != null ? agent.radius : isOutside ? 0.85f : 0.55f;
         SyncBestiaryScanNodeId();
         MahoragaConfig cfg = MahoragaConfig.Current;
         // Without config the HP falls back to 18, which matches the fallback in the stun
@@ -711,7 +711,7 @@ public partial class MahoragaAI {
 
     private void RunPatrolInterval(MahoragaConfig cfg) {
         if (agent != null && agent.enabled) {
-            agent.speed = cfg != null ? cfg.PatrolSpeed.Value : LockedDoorScanRange;
+            agent.speed = cfg != null ? cfg.PatrolSpeed.Value : 3.2f;
         }
         openDoorSpeedMultiplier = 0.85f;
 

@@ -26,7 +26,7 @@ public partial class MahoragaAI
         if (localPlayer.isPlayerDead || !localPlayer.AllowPlayerDeath()) return;
 
         localPlayer.DamagePlayer(damage, true, true, (CauseOfDeath)causeOfDeath, 0, false, knockbackForce);
-        if (localPlayer.isPlayerDead || !(knockbackForce.sqrMagnitude > WheelSpinDelay)) return;
+        if (localPlayer.isPlayerDead || !(knockbackForce.sqrMagnitude > 0.25f)) return;
 
         // Only pushes with a magnitude above 10 break the player out of special trigger
         // animations.
@@ -90,7 +90,7 @@ public partial class MahoragaAI
         _wheelSpinActive = true;
         _emissiveDelayTimer = 0.35f;
         _emissivePeakIntensity = 60f;
-        _emissiveFlashDuration = VerticalHitTolerance;
+        _emissiveFlashDuration = 1.8f;
         _emissiveFlashTimer = _emissiveFlashDuration;
         audioController?.PlayWheelTurn(1f);
     }
@@ -122,11 +122,11 @@ public partial class MahoragaAI
         // The flash grows with stage. At stage 2 a click peaks at 22 + 12 = 34 and a reveal at 36
         // + 12 = 48.
         _emissivePeakIntensity = (playSpinAnim ? 36f : 22f) + stage * 6f;
-        _emissiveFlashDuration = playSpinAnim ? 1f : JumpDuration;
+        _emissiveFlashDuration = playSpinAnim ? 1f : 0.7f;
         _emissiveFlashTimer = _emissiveFlashDuration;
 
         if (playSpinAnim) audioController?.PlayWheelTurn(0.85f);
-        else audioController?.PlayWheelClick(SlamWindupTime + 0.1f * stage);
+        else audioController?.PlayWheelClick(0.55f + 0.1f * stage);
     }
 
     // Server -> all clients: a prop was deflected, flicker the emissive.

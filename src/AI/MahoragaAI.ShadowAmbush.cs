@@ -225,7 +225,7 @@ namespace MahoragaLC.AI
         /// <summary>
         /// Builds a throwaway fully 3D source with doppler off. It is parented under the map props
         /// container when that exists, keeping its world position, and destroyed after the clip
-        /// length plus WheelSpinDelay.
+        /// length plus 0.25 seconds.
         /// </summary>
         private static void PlaySpatialClipAtPoint(AudioClip clip, Vector3 position, AudioSource? mixerTemplate, AudioSource? spatialTemplate)
         {
@@ -267,7 +267,7 @@ namespace MahoragaLC.AI
             }
 
             source.Play();
-            UnityEngine.Object.Destroy(temporaryAudioObject, clip.length + WheelSpinDelay);
+            UnityEngine.Object.Destroy(temporaryAudioObject, clip.length + 0.25f);
         }
 
         // ----- Shadow Ambush (host) -----------------------------------------
@@ -514,7 +514,7 @@ namespace MahoragaLC.AI
             // Stretches the clip to fit the duration, with the duration floored at 0.5. A 2.6 s
             // clip over 5.2 s gives 0.5 before clamping, and over 0.5 s it gives 5.2, clamped to
             // 3.
-            return Mathf.Clamp(_submergeClipLength / Mathf.Max(0.5f, duration), WheelSpinDelay, 3f);
+            return Mathf.Clamp(_submergeClipLength / Mathf.Max(0.5f, duration), 0.25f, 3f);
         }
 
         private void UpdateSubmerge(float dt)

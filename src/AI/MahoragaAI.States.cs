@@ -41,11 +41,11 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         }
 
         float timeSinceContact = Time.time - _lastPlayerContactTime;
-        // Chase gives up after 8 seconds without contact. It also gives up once WheelSpinDuration
-        // has passed and it stands within 0.85 of the last known spot, or when no navmesh point
+        // Chase gives up after 8 seconds without contact. It also gives up once 0.8 seconds
+        // have passed and it stands within 0.85 of the last known spot, or when no navmesh point
         // lies within 1.5 of that spot.
         if (timeSinceContact >= 8f
-            || (timeSinceContact > WheelSpinDuration && Vector3.Distance(transform.position, _lastKnownTargetPos) < 0.85f)
+            || (timeSinceContact > 0.8f && Vector3.Distance(transform.position, _lastKnownTargetPos) < 0.85f)
             || !SetSafeDestinationServer(_lastKnownTargetPos, 1.5f))
         {
             EnterInvestigateStateServer(_lastKnownTargetPos);
@@ -60,7 +60,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
 
         // An attack is allowed once the cooldown is done and either the target is sensed now, or
         // contact is recent and the target is still within 1 unit of the remembered spot.
-        if (_attackCooldownTimer <= 0f && (senseNow || (timeSinceContact < WheelSpinDuration && (retainedTarget.transform.position - _lastKnownTargetPos).sqrMagnitude < 1f)))
+        if (_attackCooldownTimer <= 0f && (senseNow || (timeSinceContact < 0.8f && (retainedTarget.transform.position - _lastKnownTargetPos).sqrMagnitude < 1f)))
         {
             Vector3 toTarget = retainedTarget.transform.position - transform.position;
             float flatToTarget = new Vector2(toTarget.x, toTarget.z).magnitude;
@@ -394,8 +394,8 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
             // back to the door's pivot.
             Vector3 facingRef = toCollider.sqrMagnitude > 0.04f ? toCollider : toDoor;
             // Only doors roughly ahead count, with the dot product compared against
-            // WheelSpinDelay. When both reference vectors are within 0.2, no facing test is made.
-            if (facingRef.sqrMagnitude > 0.04f && Vector3.Dot(transform.forward, facingRef.normalized) < WheelSpinDelay) continue;
+            // 0.25. When both reference vectors are within 0.2, no facing test is made.
+            if (facingRef.sqrMagnitude > 0.04f && Vector3.Dot(transform.forward, facingRef.normalized) < 0.25f) continue;
 
             // A locked door starts a fresh breach, and returning true ends the chase tick.
             if (door.isLocked)
@@ -409,7 +409,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
             }
 
             // An unlocked door still blocking the navmesh close by only slows movement.
-            if (Mathf.Min(flatDist, colliderFlatDist) > VerticalHitTolerance) continue;
+            if (Mathf.Min(flatDist, colliderFlatDist) > 1.8f) continue;
             if (door.navMeshObstacle == null || !door.navMeshObstacle.enabled) continue;
             sawBlockedDoor = true;
         }
@@ -417,7 +417,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         if (sawBlockedDoor && agent != null && agent.enabled)
         {
             // Min keeps any lower speed already set.
-            agent.speed = Mathf.Min(agent.speed, WheelSpinDuration);
+            agent.speed = Mathf.Min(agent.speed, 0.8f);
         }
 
         return false;
@@ -612,7 +612,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         if (player == null) return;
 
         // The cooldown is set before the RPC so repeated collisions send one request.
-        _clientContactCooldown = OldBirdDestructionDelay;
+        _clientContactCooldown = 0.45f;
         RequestContactAttackServerRpc((int)player.playerClientId);
     }
 
@@ -784,7 +784,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         }
         if (isSlam)
         {
-            audioController?.PlayRoar(WheelSpinDuration);
+            audioController?.PlayRoar(0.8f);
         }
         else if (!isDoorBash)
         {

@@ -370,7 +370,7 @@ public partial class MahoragaAI
             _summonGongDone = true;
             _emissiveDelayTimer = 0f;
             _emissivePeakIntensity = 60f;
-            _emissiveFlashDuration = VerticalHitTolerance;
+            _emissiveFlashDuration = 1.8f;
             _emissiveFlashTimer = _emissiveFlashDuration;
             audioController?.PlayWheelTurn(1f);
         }
@@ -690,7 +690,7 @@ public partial class MahoragaAI
                       || currentBehaviourStateIndex == (int)MahoragaState.Charging
                       || currentBehaviourStateIndex == (int)MahoragaState.Adapting;
 
-        return rolling ? 1f : WheelSpinDuration;
+        return rolling ? 1f : 0.8f;
     }
 
     // --------------------------------------------------------------
@@ -801,7 +801,7 @@ public partial class MahoragaAI
 
         // A large boss outdoors jumps farther and higher.
         var rooftopBoss     = isOutside && ScaleFactor >= 1.3f;
-        var reach           = rooftopBoss ? 6f : SlamReach;
+        var reach           = rooftopBoss ? 6f : 3.5f;
         var upReach         = rooftopBoss ? 2.6f : 0.9f;
 
         // The jump is refused when the horizontal distance is under 0.6 m or beyond reach, or the
@@ -827,8 +827,8 @@ public partial class MahoragaAI
         // The height scales with distance, 0.28 per metre. Indoors a 4 m jump gives 1.12, capped
         // at 0.85.
         var height = Mathf.Clamp(horizontal * 0.28f,
-            OldBirdDestructionDelay,
-            rooftopBoss ? JumpRecovery : 0.85f);
+            0.45f,
+            rooftopBoss ? 1.25f : 0.85f);
         if (!HasJumpClearance(from, endPosition, height, mask))
             return false;
 
@@ -901,7 +901,7 @@ public partial class MahoragaAI
         // the target.
         return isOutside && ScaleFactor >= 1.3f && round != null && round.shipBounds != null && round.shipDoorNode != null
             && round.shipHasLanded && !round.shipIsLeaving && !round.hangarDoorsClosed
-            && round.shipBounds.bounds.Contains(target + Vector3.up * WheelSpinDelay);
+            && round.shipBounds.bounds.Contains(target + Vector3.up * 0.25f);
     }
 
     /// <summary>Ground point just outside the ship door, used as the approach target for a
@@ -920,7 +920,7 @@ public partial class MahoragaAI
         // the target itself is kept.
         var anchored = door + outward * 2.6f;
 
-        if (!Physics.Raycast(anchored + Vector3.up * WheelSpinDuration, Vector3.down,
+        if (!Physics.Raycast(anchored + Vector3.up * 0.8f, Vector3.down,
                 out var hit, 5f,
                 round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             return false;
@@ -939,8 +939,8 @@ public partial class MahoragaAI
         for (var candidate = 0; candidate < candidateCount; candidate++)
         {
             var outwardOffset = rooftop
-                ? 0.6f - candidate * OldBirdDestructionDelay
-                : 1.6f - candidate * OldBirdDestructionDelay;
+                ? 0.6f - candidate * 0.45f
+                : 1.6f - candidate * 0.45f;
 
             for (var lateral = -2; lateral <= 2; lateral++)
             {
@@ -949,7 +949,7 @@ public partial class MahoragaAI
                 var scanHeight = rooftop ? 8f
                     : 0.15f;
                 var scanDistance = rooftop ? 7f
-                    : LockedDoorScanRange;
+                    : 3.2f;
 
                 if (!Physics.Raycast(center + Vector3.up * scanHeight, Vector3.down,
                                      out var hit, scanDistance, mask, QueryTriggerInteraction.Ignore)
@@ -962,7 +962,7 @@ public partial class MahoragaAI
                 var distance = horizontal.magnitude;
                 var rise = landing.y - from.y;
 
-                if (distance < WheelSpinDuration || distance > 5.5f
+                if (distance < 0.8f || distance > 5.5f
                     || rise < -0.8f || rise > (rooftop
                         ? 5.8f : 2.1f)
                     || (rooftop && rise < 1.5f))
@@ -971,8 +971,8 @@ public partial class MahoragaAI
                 if (!HasLandingSupport(landing, horizontal / distance, mask)) continue;
 
                 var jumpHeight = rooftop
-                    ? Mathf.Clamp(rise * 0.78f, 1.7f, SlamReach)
-                    : Mathf.Clamp(distance * WheelSpinDelay, OldBirdDestructionDelay, CleaveDuration);
+                    ? Mathf.Clamp(rise * 0.78f, 1.7f, 3.5f)
+                    : Mathf.Clamp(distance * 0.25f, 0.45f, 1.15f);
 
                 // The way back must be clear too.
                 if (HasJumpClearance(from, landing, jumpHeight, mask) && HasJumpClearance(landing, from, jumpHeight, mask)) {
