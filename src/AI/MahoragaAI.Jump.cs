@@ -56,8 +56,8 @@ namespace MahoragaLC.AI
         private int _wheelMaterialIndex = -1;
         private Quaternion _wheelRestLocalRotation = Quaternion.identity;
         private float _wheelSpinElapsed = 999f;
-        private float _wheelSpinDelay = 0.25f;
-        private float _wheelSpinDuration = 0.8f;
+        private float _wheelSpinDelay = WheelSpinDelay;
+        private float _wheelSpinDuration = WheelSpinDuration;
 
         private float _emissiveFlashDuration = 1.8f;
 

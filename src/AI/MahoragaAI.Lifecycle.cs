@@ -130,7 +130,7 @@ public partial class MahoragaAI {
         toward.y = 0f;
         // A plain strike reaches 3 m times scale, so at scale 2 it is 6 m, compared as 36 in
         // squared units.
-        float reach = (isSlam ? SlamReach : 3f) * ScaleFactor;
+        float reach = (isSlam ? SlamReach : CleaveReach) * ScaleFactor;
         if (toward.sqrMagnitude > reach * reach) return false;
         // The 75-degree facing cone applies only to plain strikes. Slams and points very close by
         // skip it.
@@ -625,7 +625,7 @@ public partial class MahoragaAI {
             }
             _adaptationElapsed += dt;
             // Adaptation holds the creature in place for 2.2 s before it resumes.
-            if (_adaptationElapsed >= 2.2f) {
+            if (_adaptationElapsed >= AdaptationDuration) {
                 ResumeAfterAdaptationServer();
             }
             return;
@@ -747,7 +747,7 @@ public partial class MahoragaAI {
         float distToInvestigate = Vector3.Distance(transform.position, _investigatePos);
         if (!_investigateArrived && distToInvestigate <= 2.2f) {
             _investigateArrived = true;
-            _investigateArrivalTimer = 1.5f;
+            _investigateArrivalTimer = InvestigateArrivalPause;
             moveTowardsDestination = false;
         } else if (!_investigateArrived) {
             // An unreachable investigate point counts as an arrival with at most 0.4 s of

@@ -66,7 +66,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
             float flatToTarget = new Vector2(toTarget.x, toTarget.z).magnitude;
             float verticalToTarget = Mathf.Abs(toTarget.y);
             float scale = ScaleFactor;
-            bool inMeleeRange = flatToTarget <= 2.6f * scale && verticalToTarget <= VerticalHitTolerance * scale;
+            bool inMeleeRange = flatToTarget <= AttackEntryRange * scale && verticalToTarget <= VerticalHitTolerance * scale;
             // The slam can reach past melee range (2.6 < d <= 3.35 at scale 1), but only when the
             // agent cannot get closer: its path is partial or it is nearly at its destination.
             bool canSlamApproach =
@@ -153,9 +153,9 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         movingTowardsTargetPlayer = false;
 
         _investigatePos = targetPos;
-        _investigateTimer = 8f;
+        _investigateTimer = InvestigateTimeout;
         _investigateArrived = false;
-        _investigateArrivalTimer = 1.5f;
+        _investigateArrivalTimer = InvestigateArrivalPause;
 
         SwitchBehaviourAndSyncServer(MahoragaState.Investigating, -1);
         // With no reachable point within 5, it counts as arrived with a short 0.4 timer instead of
@@ -302,7 +302,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         CauseOfDeath cause = isSlam ? CauseOfDeath.Crushing : CauseOfDeath.Mauling;
 
         float scale = ScaleFactor;
-        float reach = (isSlam ? SlamReach : 3f) * scale;
+        float reach = (isSlam ? SlamReach : CleaveReach) * scale;
         float verticalTolerance = VerticalHitTolerance * scale;
         // Knockback grows with the square root of scale, so scale 4 doubles it.
         float knockUpTakeHomeMultiplier = (cfg != null ? cfg.PlayerKnockbackMultiplier.Value : 1f) * Mathf.Sqrt(scale);
@@ -455,7 +455,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
             PlayAttackImpactClientRpc(false, _forcingDoor.transform.position);
         }
 
-        if (_doorForceElapsed >= 2.2f)
+        if (_doorForceElapsed >= LockedDoorForceDuration)
         {
             DoorLock door = _forcingDoor;
             _forcingDoor = null;
@@ -577,7 +577,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
                 if (!_investigateArrived && currentBehaviourStateIndex == (int)MahoragaState.Investigating &&
                     (_investigatePos - noisePosition).sqrMagnitude < 0.5625f)
                 {
-                    _investigateTimer = 8f;
+                    _investigateTimer = InvestigateTimeout;
                     return;
                 }
                 EnterInvestigateStateServer(noisePosition);

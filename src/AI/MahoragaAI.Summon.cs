@@ -280,7 +280,7 @@ public partial class MahoragaAI
     {
         // A model hidden at spawn whose rise never starts is shown after 1.5 s so it is not left
         // invisible.
-        if (_summonPreHidden && !_summonActive && !_submergeActive && Time.time - _summonSpawnTime > 1.5f)
+        if (_summonPreHidden && !_summonActive && !_submergeActive && Time.time - _summonSpawnTime > PreHideTimeoutSeconds)
             RevealModel();
 
         if (!_summonActive)
@@ -340,7 +340,7 @@ public partial class MahoragaAI
         // The rumble starts 2.6 s before EmergeEnd, and rumbleIn is how far into that sound this
         // peer already is. With EmergeEnd at 3.0, the rumble starts at t = 0.4, and a peer that
         // joins at t = 1.4 starts the clip 1.0 s in rather than from the top.
-        var rumbleIn = t - (timeline.EmergeEnd - 2.6f);
+        var rumbleIn = t - (timeline.EmergeEnd - SummonClipBoomTime);
 
         if (!_summonRumbleStarted && rumbleIn >= 0f)
         {

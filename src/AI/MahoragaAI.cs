@@ -500,7 +500,7 @@ namespace MahoragaLC.AI
             }
             if (_enemyAggro.TryGetTop(now, out int id, out float weight, _acceptEnemyAggressor) &&
                 _aggressorLookup.TryGetValue(id, out EnemyAI aggressor) && !(aggressor is RadMechAI) &&
-                DistanceToEnemySurface(aggressor, chest) <= 40f)
+                DistanceToEnemySurface(aggressor, chest) <= EnemyAggressorMaxDistance)
             {
                 EnterEngageEnemyStateServer(aggressor, fallback);
                 return true;
@@ -598,10 +598,10 @@ namespace MahoragaLC.AI
             // The Old Bird distance limit is at least 120. With the default seek range it is 250 +
             // 40 = 290.
             float distanceLimit = oldBird != null
-                ? Mathf.Max(120f, oldBirdSeek + 40f)
+                ? Mathf.Max(EnemyMaxChaseDistance, oldBirdSeek + 40f)
                 : 40f;
             EngageVerdict verdict = EnemyEngagementPolicy.EvaluateOldBird(pursuing,
-                now - _engageStartTime, timeLimit, _engageUnreachableTimer, 8f, surface,
+                now - _engageStartTime, timeLimit, _engageUnreachableTimer, EnemyUnreachableLimitSeconds, surface,
                 distanceLimit);
             if (verdict != EngageVerdict.None)
             {
@@ -635,16 +635,16 @@ namespace MahoragaLC.AI
                 // surface is still beyond 2.6 * scale * 1.6, which is 4.16 at scale 1.
                 bool reached = agent != null && agent.enabled && agent.isOnNavMesh &&
                                agent.pathStatus == NavMeshPathStatus.PathPartial && !agent.pathPending &&
-                               agent.remainingDistance <= 1.2f && surface > 2.6f * ScaleFactor * 1.6f;
-                bool success = moving && !reached || surface <= 2.6f * ScaleFactor * 1.6f;
+                               agent.remainingDistance <= 1.2f && surface > EngageEntryRangeBase * ScaleFactor * 1.6f;
+                bool success = moving && !reached || surface <= EngageEntryRangeBase * ScaleFactor * 1.6f;
                 _engageUnreachableTimer = success ? 0f : _engageUnreachableTimer + AIIntervalTime * 3f;
             }
             // Melee on other enemies needs the surface within 2.6 * scale. The height gap must be
             // within 1.8 * scale * 1.4, which is 2.52 at scale 1.
-            if (oldBird == null && !_jumping && _attackCooldownTimer <= 0 && surface <= 2.6f * ScaleFactor)
+            if (oldBird == null && !_jumping && _attackCooldownTimer <= 0 && surface <= EngageEntryRangeBase * ScaleFactor)
             {
                 TryGetEnemySurfacePoint(enemy, chest, _enemyTargetDetectors, out Vector3 strikePoint);
-                if (Mathf.Abs(strikePoint.y - chest.y) <= 1.8f * ScaleFactor * 1.4f &&
+                if (Mathf.Abs(strikePoint.y - chest.y) <= VerticalHitTolerance * ScaleFactor * 1.4f &&
                     HasClearStrikePath(transform.position + Vector3.up * 1.8f * ScaleFactor, strikePoint, enemy))
                     EnterAttackStateServer(ShouldUseSlamAttack(false), enemy);
             }
