@@ -231,7 +231,7 @@ public partial class MahoragaAI {
         if (IsServer) {
             // The server forces the first state (Patrolling) before an intro summon or search can
             // change it.
-            currentBehaviourStateIndex = 0;
+            currentBehaviourStateIndex = (int)MahoragaState.Patrolling;
             currentBehaviourState = enemyBehaviourStates[0];
             EnsureAgentOnNavMeshServer();
             InitShadowAmbushServer();
@@ -430,7 +430,7 @@ public partial class MahoragaAI {
             _clientContactCooldown -= dt;
         }
 
-        bool adapting = currentBehaviourStateIndex == 4;
+        bool adapting = currentBehaviourStateIndex == (int)MahoragaState.Adapting;
         bool summonOrSubmerge = IsSummonOrSubmergeActive;
         // Dead, adapting, summoning or submerging creatures drop any stun. Zap-gun adaptation
         // clears only the indefinite zap stun, so timed stuns still apply after it.
@@ -492,9 +492,9 @@ public partial class MahoragaAI {
         // the stun pose.
         bool stunned = (stunNormalizedTimer > 0f || stunnedIndefinitely > 0)
             && !isEnemyDead && !summonOrSubmerge
-            && currentBehaviourStateIndex != 4;
+            && currentBehaviourStateIndex != (int)MahoragaState.Adapting;
         bool chasing = !isEnemyDead && !summonOrSubmerge
-            && (currentBehaviourStateIndex == 2 || currentBehaviourStateIndex == 3 || currentBehaviourStateIndex == 6);
+            && (currentBehaviourStateIndex == (int)MahoragaState.Chasing || currentBehaviourStateIndex == (int)MahoragaState.Attacking || currentBehaviourStateIndex == (int)MahoragaState.EngagingEnemy);
 
         if (creatureAnimator != null) {
             creatureAnimator.SetFloat(SpeedHash, isEnemyDead || summonOrSubmerge ? 0f : _smoothedHorizontalSpeed);
@@ -503,7 +503,7 @@ public partial class MahoragaAI {
             creatureAnimator.SetBool(IsDeadHash, isEnemyDead);
         }
 
-        if (!isEnemyDead && !stunned && !summonOrSubmerge && currentBehaviourStateIndex != 4) {
+        if (!isEnemyDead && !stunned && !summonOrSubmerge && currentBehaviourStateIndex != (int)MahoragaState.Adapting) {
             if (Time.time >= _stopStridesUntil && _smoothedHorizontalSpeed > 0.35f) {
                 audioController?.TickStrideFootsteps(frameDistance, chasing);
             }
@@ -604,7 +604,7 @@ public partial class MahoragaAI {
 
         // Sustained zap damage is evaluated before the stun hold below. Reaching adaptation leaves
         // the stun immediately.
-        if (stunnedIndefinitely > 0 && currentBehaviourStateIndex != 4) {
+        if (stunnedIndefinitely > 0 && currentBehaviourStateIndex != (int)MahoragaState.Adapting) {
             MahoragaConfig cfg = MahoragaConfig.Current;
             int maxHp = cfg != null ? cfg.MaxHP.Value : 18;
             AdaptationSettings settings = cfg != null ? cfg.Adaptation : _fallbackAdaptation;
@@ -619,7 +619,7 @@ public partial class MahoragaAI {
             }
         }
 
-        if (currentBehaviourStateIndex == 4) {
+        if (currentBehaviourStateIndex == (int)MahoragaState.Adapting) {
             if (agent != null && agent.enabled) {
                 agent.speed = 0f;
             }
@@ -644,12 +644,12 @@ public partial class MahoragaAI {
             return;
         }
 
-        if (currentBehaviourStateIndex == 3) {
+        if (currentBehaviourStateIndex == (int)MahoragaState.Attacking) {
             TickAttackStateServer(dt);
             return;
         }
 
-        if (currentBehaviourStateIndex == 1) {
+        if (currentBehaviourStateIndex == (int)MahoragaState.Investigating) {
             _investigateTimer -= dt;
             if (_investigateArrived) {
                 _investigateArrivalTimer -= dt;
@@ -668,7 +668,7 @@ public partial class MahoragaAI {
 
         base.DoAIInterval();
         // Attacking and adapting are driven from Update, not from the AI interval.
-        if (currentBehaviourStateIndex == 4 || currentBehaviourStateIndex == 3) return;
+        if (currentBehaviourStateIndex == (int)MahoragaState.Adapting || currentBehaviourStateIndex == (int)MahoragaState.Attacking) return;
 
         if (stunNormalizedTimer > 0f || stunnedIndefinitely > 0) {
             if (agent != null && agent.enabled) {
@@ -680,11 +680,11 @@ public partial class MahoragaAI {
         if (_forcingDoor != null) return;
 
         MahoragaConfig cfg = MahoragaConfig.Current;
-        if (currentBehaviourStateIndex == 0 || currentBehaviourStateIndex == 1 || currentBehaviourStateIndex == 2) {
+        if (currentBehaviourStateIndex == (int)MahoragaState.Patrolling || currentBehaviourStateIndex == (int)MahoragaState.Investigating || currentBehaviourStateIndex == (int)MahoragaState.Chasing) {
             // Engaging another monster outranks retaliation. A creature that is already chasing
             // does not switch to a retaliation target.
             if (EvaluateEnemyEngagementServer(cfg)) return;
-            if (currentBehaviourStateIndex != 2) {
+            if (currentBehaviourStateIndex != (int)MahoragaState.Chasing) {
                 PlayerControllerB retaliationPlayer = GetRetaliationPlayer(0f);
                 if (retaliationPlayer != null) {
                     EnterChaseStateServer(retaliationPlayer, null);

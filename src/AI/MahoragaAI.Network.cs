@@ -69,11 +69,11 @@ public partial class MahoragaAI
 
         // Brief stun + wheel animation on every client.
         stunNormalizedTimer = -1f;
-        // Any running stun is cleared and state 4 is forced. The previous state index is saved
+        // Any running stun is cleared and Adapting is forced. The previous state index is saved
         // first, because the next assignment overwrites it.
         stunnedIndefinitely = 0;
         previousBehaviourStateIndex = currentBehaviourStateIndex;
-        currentBehaviourStateIndex = 4;
+        currentBehaviourStateIndex = (int)MahoragaState.Adapting;
         if (creatureAnimator != null)
         {
             creatureAnimator.SetBool(IsStunnedHash, false);
@@ -114,9 +114,9 @@ public partial class MahoragaAI
         // A dead enemy still turns its wheel to the synced step, but plays no animation, flash or
         // sound.
         if (isEnemyDead) return;
-        // The adapt trigger is skipped during summon or submerge and in state 3, so it does not
-        // override those poses.
-        if (playSpinAnim && creatureAnimator != null && !IsSummonOrSubmergeActive && currentBehaviourStateIndex != 3) creatureAnimator.SetTrigger(AdaptHash);
+        // The adapt trigger is skipped during summon or submerge and while Attacking, so it does
+        // not override those poses.
+        if (playSpinAnim && creatureAnimator != null && !IsSummonOrSubmergeActive && currentBehaviourStateIndex != (int)MahoragaState.Attacking) creatureAnimator.SetTrigger(AdaptHash);
 
         _emissiveDelayTimer = 0f;
         // The flash grows with stage. At stage 2 a click peaks at 22 + 12 = 34 and a reveal at 36
@@ -152,9 +152,9 @@ public partial class MahoragaAI
         // relying on the caller's report of contact.
         if (!IsServer || isEnemyDead) return;
 
-        // Contact is ignored in states 3 and 4, during summon invulnerability and while any stun
-        // is active.
-        bool busy = currentBehaviourStateIndex == 4 || currentBehaviourStateIndex == 3
+        // Contact is ignored while Attacking or Adapting, during summon invulnerability and while
+        // any stun is active.
+        bool busy = currentBehaviourStateIndex == (int)MahoragaState.Adapting || currentBehaviourStateIndex == (int)MahoragaState.Attacking
             || IsSummonInvulnerable || stunNormalizedTimer > 0f || stunnedIndefinitely > 0;
         if (busy) return;
 
@@ -167,13 +167,13 @@ public partial class MahoragaAI
         RememberPlayerContact(targetPlayer.transform.position);
 
         // Off cooldown, contact starts an attack. On cooldown it only switches to chase, and only
-        // when not already in state 2.
+        // when not already Chasing.
         if (_attackCooldownTimer <= 0f)
         {
             bool isSlam = ShouldUseSlamAttack(false);
             EnterAttackStateServer(isSlam);
         }
-        else if (currentBehaviourStateIndex != 2) EnterChaseStateServer(targetPlayer);
+        else if (currentBehaviourStateIndex != (int)MahoragaState.Chasing) EnterChaseStateServer(targetPlayer);
     }
 
     [ServerRpc(RequireOwnership = false)]

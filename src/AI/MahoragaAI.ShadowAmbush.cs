@@ -690,7 +690,7 @@ namespace MahoragaLC.AI
                 }
 
                 if (stunResult.TriggeredWheelClick)
-                    TriggerWheelClickClientRpc(2, (byte)stunResult.StageAfter, _adaptation.AdaptedMask, _adaptation.WheelStepCount, enemyHP, false);
+                    TriggerWheelClickClientRpc((byte)AdaptationCategory.ZapGun, (byte)stunResult.StageAfter, _adaptation.AdaptedMask, _adaptation.WheelStepCount, enemyHP, false);
 
                 // Only the host scales the duration by the adaptation result.
                 setTime *= stunResult.StunTimeMultiplier;

@@ -496,7 +496,7 @@ namespace MahoragaLC.AI
             AdaptationSettings settings,
             float now)
         {
-            int stageBefore = _stages[2];
+            int stageBefore = _stages[(byte)AdaptationCategory.ZapGun];
 
             if (IsAdapted(AdaptationCategory.ZapGun) || isCurrentlyAdapting)
             {

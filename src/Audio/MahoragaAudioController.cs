@@ -42,10 +42,10 @@ public class MahoragaAudioController : MonoBehaviour
 
     public bool IsAlive => AI != null && !AI.isEnemyDead;
     /// <summary>
-    /// Behaviour state indices 2, 3 and 6 count as chasing or attacking. The music coordinator uses
-    /// this to pick the full state gain.
+    /// The Chasing, Attacking and EngagingEnemy states count as chasing or attacking. The music
+    /// coordinator uses this to pick the full state gain.
     /// </summary>
-    public bool IsChasingOrAttacking => AI != null && (AI.currentBehaviourStateIndex == 2 || AI.currentBehaviourStateIndex == 3 || AI.currentBehaviourStateIndex == 6);
+    public bool IsChasingOrAttacking => AI != null && (AI.currentBehaviourStateIndex == (int)MahoragaState.Chasing || AI.currentBehaviourStateIndex == (int)MahoragaState.Attacking || AI.currentBehaviourStateIndex == (int)MahoragaState.EngagingEnemy);
     public bool IsSummoning => AI != null && AI.IsSummoning;
 
     private void Awake()
