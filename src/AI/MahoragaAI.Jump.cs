@@ -184,10 +184,10 @@ namespace MahoragaLC.AI
                 return false;
             }
             Vector3 edge = wall.position + heading * 0.8f;
-            int hazards = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
+            int floorMask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
             // Floor within 0.85 below a point 0.8 past the edge means a corner or step, not a gap.
             if (Physics.Raycast(edge + Vector3.up * 0.3f, Vector3.down, 1.15f,
-                hazards, QueryTriggerInteraction.Ignore))
+                floorMask, QueryTriggerInteraction.Ignore))
             {
                 return false;
             }

@@ -37,7 +37,7 @@ public partial class MahoragaAI {
 
         // Every old bird in reach is struck, not just the first one. The result is true if any
         // strike landed.
-        bool pressedStrike = false;
+        bool anyStruck = false;
         var enemies = RoundManager.Instance.SpawnedEnemies;
         for (int i = 0; i < enemies.Count; i++) {
             EnemyAI enemy = enemies[i];
@@ -48,10 +48,10 @@ public partial class MahoragaAI {
             if (IsDestructionPending(bird)) continue;
             if (TryGetOldBirdStrikePoint(bird, isSlam, requireFacing: true, out Vector3 point)) {
                 StrikeOldBirdServer(bird, isSlam, cfg);
-                pressedStrike = true;
+                anyStruck = true;
             }
         }
-        return pressedStrike;
+        return anyStruck;
     }
 
     private bool HasClearStrikePath(Vector3 from, Vector3 to, EnemyAI target) {

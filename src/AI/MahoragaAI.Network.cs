@@ -158,13 +158,13 @@ public partial class MahoragaAI
             || IsSummonInvulnerable || stunNormalizedTimer > 0f || stunnedIndefinitely > 0;
         if (busy) return;
 
-        PlayerControllerB targetPlayer = ResolvePlayerByClientId(collidingPlayerClientId);
-        if (targetPlayer == null || !PlayerIsTargetable(targetPlayer, false, false, true)) return;
-        if (!CanSenseByProximity(targetPlayer)) return;
-        if (!HasClearStrikePathToPlayer(targetPlayer)) return;
+        PlayerControllerB player = ResolvePlayerByClientId(collidingPlayerClientId);
+        if (player == null || !PlayerIsTargetable(player, false, false, true)) return;
+        if (!CanSenseByProximity(player)) return;
+        if (!HasClearStrikePathToPlayer(player)) return;
 
-        this.targetPlayer = targetPlayer;
-        RememberPlayerContact(targetPlayer.transform.position);
+        targetPlayer = player;
+        RememberPlayerContact(player.transform.position);
 
         // Off cooldown, contact starts an attack. On cooldown it only switches to chase, and only
         // when not already Chasing.
@@ -173,7 +173,7 @@ public partial class MahoragaAI
             bool isSlam = ShouldUseSlamAttack(false);
             EnterAttackStateServer(isSlam);
         }
-        else if (currentBehaviourStateIndex != (int)MahoragaState.Chasing) EnterChaseStateServer(targetPlayer);
+        else if (currentBehaviourStateIndex != (int)MahoragaState.Chasing) EnterChaseStateServer(player);
     }
 
     [ServerRpc(RequireOwnership = false)]

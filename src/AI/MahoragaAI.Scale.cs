@@ -277,17 +277,17 @@ public partial class MahoragaAI
         oldBird.SwitchToBehaviourStateOnLocalClient(1);
 
         // Only broadcast when both network objects are spawned.
-        NetworkObject newNetworkObject = thisNetworkObject != null ? thisNetworkObject : NetworkObject;
-        NetworkObject hullNetworkObject = oldBird.thisNetworkObject != null ? oldBird.thisNetworkObject : oldBird.NetworkObject;
-        if (newNetworkObject != null && newNetworkObject.IsSpawned && hullNetworkObject != null && hullNetworkObject.IsSpawned)
+        NetworkObject selfNetworkObject = thisNetworkObject != null ? thisNetworkObject : NetworkObject;
+        NetworkObject oldBirdNetworkObject = oldBird.thisNetworkObject != null ? oldBird.thisNetworkObject : oldBird.NetworkObject;
+        if (selfNetworkObject != null && selfNetworkObject.IsSpawned && oldBirdNetworkObject != null && oldBirdNetworkObject.IsSpawned)
         {
-            oldBird.SetTargetToThreatClientRpc(new NetworkObjectReference(newNetworkObject), threatPos);
+            oldBird.SetTargetToThreatClientRpc(new NetworkObjectReference(selfNetworkObject), threatPos);
         }
 
         oldBird.SetMechAlertedToThreat();
         // The alert is always applied locally, but broadcast only when the old bird's network
         // object is spawned.
-        if (hullNetworkObject != null && hullNetworkObject.IsSpawned)
+        if (oldBirdNetworkObject != null && oldBirdNetworkObject.IsSpawned)
             oldBird.SetMechAlertedClientRpc();
     }
 }

@@ -28,12 +28,12 @@ namespace MahoragaLC.AI
         /// </summary>
         private Collider? GetMahoragaThreatCollider()
         {
-            var colliders = GetComponentsInChildren<EnemyAICollisionDetect>(false);
-            for (int i = 0; i < colliders.Length; i++)
+            var detectors = GetComponentsInChildren<EnemyAICollisionDetect>(false);
+            for (int i = 0; i < detectors.Length; i++)
             {
-                if (colliders[i] == null)
+                if (detectors[i] == null)
                     continue;
-                var collider = colliders[i].GetComponent<Collider>();
+                var collider = detectors[i].GetComponent<Collider>();
                 if (collider != null && collider.enabled)
                     return collider;
             }
@@ -171,7 +171,7 @@ namespace MahoragaLC.AI
             // The robot's own prefab spawns upright. The fallback prefab from StartOfRound is
             // pitched -90 degrees instead.
             GameObject explosionPrefab = oldBird != null ? oldBird.explosionPrefab : null;
-            bool legacyOldBirdExplosion = explosionPrefab != null;
+            bool usesOldBirdPrefab = explosionPrefab != null;
             if (explosionPrefab == null && StartOfRound.Instance != null)
                 explosionPrefab = StartOfRound.Instance.explosionPrefab;
 
@@ -184,7 +184,7 @@ namespace MahoragaLC.AI
                 for (int i = 0; i < 3; i++)
                 {
                     Vector3 spawnPos = position + Vector3.up * flameHeight * (0.15f + 0.35f * i);
-                    Quaternion rot = legacyOldBirdExplosion
+                    Quaternion rot = usesOldBirdPrefab
                         ? Quaternion.identity
                         : Quaternion.Euler(-90f, 0f, 0f);
                     var fx = UnityEngine.Object.Instantiate(explosionPrefab, spawnPos, rot, RoundManager.Instance.mapPropsContainer.transform);

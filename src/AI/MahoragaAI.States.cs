@@ -305,7 +305,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         float reach = (isSlam ? SlamReach : CleaveReach) * scale;
         float verticalTolerance = VerticalHitTolerance * scale;
         // Knockback grows with the square root of scale, so scale 4 doubles it.
-        float knockUpTakeHomeMultiplier = (cfg != null ? cfg.PlayerKnockbackMultiplier.Value : 1f) * Mathf.Sqrt(scale);
+        float knockbackMultiplier = (cfg != null ? cfg.PlayerKnockbackMultiplier.Value : 1f) * Mathf.Sqrt(scale);
 
         bool connected = false;
 
@@ -315,7 +315,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
             selfTransformPos + transform.forward * (isSlam ? 0.6f : 1.4f) * scale
             + Vector3.up * 1.4f * scale;
 
-        Vector3 localTorso = selfTransformPos + Vector3.up * VerticalHitTolerance * scale;
+        Vector3 strikeOrigin = selfTransformPos + Vector3.up * VerticalHitTolerance * scale;
 
         foreach (var player in StartOfRound.Instance.allPlayerScripts)
         {
@@ -343,13 +343,13 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
             Vector3 knockDir = flatDist > 0.05f ? flat.normalized : transform.forward;
             // Cleave pushes 9 out and 1.5 up, slam 14 and 3, both times the multiplier.
             Vector3 velocity = (knockDir * (isSlam ? 14f : 9f) + Vector3.up * (isSlam ? 3f : 1.5f))
-                               * knockUpTakeHomeMultiplier;
+                               * knockbackMultiplier;
 
             ApplyPlayerDamageClientRpc((int)player.playerClientId, damage, (int)cause, velocity);
             connected = true;
         }
 
-        if (ResolveEnemyHitsServer(isSlam, reach, localTorso, cfg))
+        if (ResolveEnemyHitsServer(isSlam, reach, strikeOrigin, cfg))
         {
             connected = true;
         }
@@ -641,9 +641,9 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         }
 
         // Includes inactive children so no contact detector stays live on the corpse.
-        foreach (var collider in GetComponentsInChildren<EnemyAICollisionDetect>(true))
+        foreach (var detector in GetComponentsInChildren<EnemyAICollisionDetect>(true))
         {
-            Collider col = collider.GetComponent<Collider>();
+            Collider col = detector.GetComponent<Collider>();
             if (col != null) col.enabled = false;
         }
 

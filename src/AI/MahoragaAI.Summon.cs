@@ -800,9 +800,9 @@ public partial class MahoragaAI
         var horizontal = delta.magnitude;
 
         // A large boss outdoors jumps farther and higher.
-        var rooftopBoss     = isOutside && ScaleFactor >= 1.3f;
-        var reach           = rooftopBoss ? 6f : 3.5f;
-        var upReach         = rooftopBoss ? 2.6f : 0.9f;
+        var largeOutdoors   = isOutside && ScaleFactor >= 1.3f;
+        var reach           = largeOutdoors ? 6f : 3.5f;
+        var upReach         = largeOutdoors ? 2.6f : 0.9f;
 
         // The jump is refused when the horizontal distance is under 0.6 m or beyond reach, or the
         // end is more than 0.8 m below or above upReach. A large outdoor boss reaches 6 m across
@@ -828,7 +828,7 @@ public partial class MahoragaAI
         // at 0.85.
         var height = Mathf.Clamp(horizontal * 0.28f,
             0.45f,
-            rooftopBoss ? 1.25f : 0.85f);
+            largeOutdoors ? 1.25f : 0.85f);
         if (!HasJumpClearance(from, endPosition, height, mask))
             return false;
 

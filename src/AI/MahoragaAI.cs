@@ -252,13 +252,13 @@ namespace MahoragaLC.AI
             if (force <= 0) return;
             // Missile sources are only looked at when no player made the hit. A source passed in
             // directly wins over the one the explosion patch tracked.
-            RadMechAI missile = playerWhoHit == null
+            RadMechAI missileSource = playerWhoHit == null
                 ? directMissileSource ?? MahoragaLC.Patches.ExplosionTrackingPatch.MissileSource
                 : null;
             uint blast = directMissileSource != null
                 ? directBlast
                 : MahoragaLC.Patches.ExplosionTrackingPatch.MissileBlastId;
-            if (missile != null && blast != 0)
+            if (missileSource != null && blast != 0)
             {
                 // One explosion can reach this method more than once. Repeats with the same blast
                 // id are dropped. A blast id of 0 is never deduplicated.
@@ -269,9 +269,9 @@ namespace MahoragaLC.AI
                 ? MahoragaLC.Patches.EnemyHitSourcePatch.GetAttacker(this)
                 : null;
             bool explosion = playerWhoHit == null && MahoragaLC.Patches.ExplosionTrackingPatch.InExplosion;
-            AdaptationCategory category = ResolveDamageCategory(playerWhoHit, hitID, force, explosion, missile != null,
+            AdaptationCategory category = ResolveDamageCategory(playerWhoHit, hitID, force, explosion, missileSource != null,
                 attacker != null);
-            int attackerClassifierReserve = 0;
+            int hpFloor = 0;
             if (category == AdaptationCategory.Shovel && playerWhoHit != null)
             {
                 // The instant kill needs a live, player-controlled striker whose strike Register
@@ -285,13 +285,13 @@ namespace MahoragaLC.AI
                     return;
                 }
 
-                // A shovel hit that does not complete the joint strike still passes a reserve of 1
-                // to the evaluation.
-                attackerClassifierReserve = 1;
+                // A shovel hit that does not complete the joint strike still sets an HP floor of 1
+                // for the evaluation.
+                hpFloor = 1;
             }
 
             bool oldBirdDefenseAccepted = false;
-            if (category == AdaptationCategory.OldBirdMissile && missile != null)
+            if (category == AdaptationCategory.OldBirdMissile && missileSource != null)
             {
                 float killWindow = cfg?.OldBirdKillWindowSeconds.Value ?? 6f;
                 // A new volley starts once the kill window has passed since the last one began.
@@ -303,21 +303,21 @@ namespace MahoragaLC.AI
                     _oldBirdVolleyStartedAt = now;
                     _oldBirdVolleyStage = _adaptation.GetStage(category);
                 }
-                _oldBirdAttackers.Register(missile.GetInstanceID(), now);
+                _oldBirdAttackers.Register(missileSource.GetInstanceID(), now);
                 // The number of Old Birds needed is the base count plus the stage at volley start.
                 // With the default base of 3 and stage 2, five registered Old Birds must hit
                 // within the window.
                 int needed = (cfg?.OldBirdVolleyBaseCount.Value ?? 3) + _oldBirdVolleyStage;
                 oldBirdDefenseAccepted = _oldBirdAttackers.Count(now, killWindow) >= needed;
-                // If a lone Old Bird falls short of the volley count, it gets a reserve of max(1,
+                // If a lone Old Bird falls short of the volley count, the HP floor is max(1,
                 // round(MaxHP * fraction)). With MaxHP 18 and fraction .3 that is round(5.4) = 5.
                 if (!oldBirdDefenseAccepted)
-                    attackerClassifierReserve = Mathf.Max(1,
+                    hpFloor = Mathf.Max(1,
                         Mathf.RoundToInt(max * (cfg?.OldBirdSoloHpFloorFraction.Value ?? .3f)));
             }
             bool adapting = currentBehaviourStateIndex == (int)MahoragaState.Adapting;
             DamageEvaluation evaluation = _adaptation.EvaluateDamage(category, force, enemyHP, max,
-                adapting, adaptation, now, attackerClassifierReserve,
+                adapting, adaptation, now, hpFloor,
                 oldBirdDefenseAccepted ? force : 0);
             enemyHP = evaluation.FinalHP;
             // This is stamped even when the hit was adapted away, so any hit restarts the
@@ -329,13 +329,13 @@ namespace MahoragaLC.AI
                 KillEnemyOnOwnerClient();
                 return;
             }
-            EnemyAI aggressor = missile != null ? missile : attacker;
+            EnemyAI aggressor = missileSource != null ? missileSource : attacker;
             // An Old Bird is only recorded as an aggressor when fighting Old Birds is enabled or
             // there is no config. A missile counts 3 and melee counts 1.
             if (aggressor != null &&
                 (!(aggressor is RadMechAI) ||
                  (cfg == null || cfg.FightOldBirds.Value)))
-                RegisterEnemyAggression(aggressor, missile != null ? 3f : 1f, now);
+                RegisterEnemyAggression(aggressor, missileSource != null ? 3f : 1f, now);
             if (playerWhoHit != null && PlayerIsTargetable(playerWhoHit, false, false, true))
             {
                 RegisterPlayerAggression(playerWhoHit, force, now);
@@ -362,8 +362,8 @@ namespace MahoragaLC.AI
             }
             // This runs before the adaptation and wheel returns below, so it happens for every Old
             // Bird hit that gets this far.
-            if (category == AdaptationCategory.OldBirdMissile && missile != null)
-                OnOldBirdDamagedMe(missile, blast);
+            if (category == AdaptationCategory.OldBirdMissile && missileSource != null)
+                OnOldBirdDamagedMe(missileSource, blast);
             // Only one kind of feedback is sent, in this order: adaptation state, wheel click, a
             // forced wheel step for Old Bird missiles, then deflect or impact.
             if (evaluation.TriggeredAdaptation)
@@ -542,11 +542,11 @@ namespace MahoragaLC.AI
             // This vector points from the Old Bird towards this monster, so the approach point
             // lands on the near side. If they are directly above each other it is zero and the
             // point is the Old Bird itself.
-            Vector3 awayFromPlayer = Vector3.ProjectOnPlane(transform.position - oldBird.transform.position, Vector3.up);
+            Vector3 towardSelf = Vector3.ProjectOnPlane(transform.position - oldBird.transform.position, Vector3.up);
             // At scale 1 this is min(1.8, .85 + 1) = 1.8.
             float engageOffset =
                 Mathf.Min(3f * ScaleFactor * .6f, (agent?.radius ?? .85f) + (oldBird.agent?.radius ?? 1f));
-            return oldBird.transform.position + awayFromPlayer.normalized * engageOffset;
+            return oldBird.transform.position + towardSelf.normalized * engageOffset;
         }
 
         private void EnterEngageEnemyStateServer(EnemyAI enemy, PlayerControllerB resumePlayer)
@@ -564,8 +564,8 @@ namespace MahoragaLC.AI
             targetPlayer = null;
             movingTowardsTargetPlayer = false;
             SwitchBehaviourAndSyncServer(MahoragaState.EngagingEnemy);
-            Vector3 approach = GetEnemyApproach(enemy, out float sr);
-            SetSafeDestinationServer(approach, sr);
+            Vector3 approach = GetEnemyApproach(enemy, out float sampleRadius);
+            SetSafeDestinationServer(approach, sampleRadius);
         }
 
         private Vector3 GetEnemyApproach(EnemyAI enemy, out float sampleRadius)
@@ -580,10 +580,10 @@ namespace MahoragaLC.AI
             float now = Time.time;
             EnemyAI enemy = _enemyTarget;
             RadMechAI oldBird = enemy as RadMechAI;
-            float walk = cfg != null ? cfg.ChaseSpeed.Value : 6.2f;
+            float chaseSpeed = cfg != null ? cfg.ChaseSpeed.Value : 6.2f;
             float perAdaptation = cfg != null ? cfg.ChaseSpeedPerAdaptation.Value : .35f;
             if (agent != null && agent.enabled)
-                agent.speed = walk + Mathf.Min(4, _adaptation.AdaptedCategoryCount) * perAdaptation;
+                agent.speed = chaseSpeed + Mathf.Min(4, _adaptation.AdaptedCategoryCount) * perAdaptation;
             openDoorSpeedMultiplier = 1.65f;
             // Old Birds are pursued while engageable. Other enemies are pursued only while their
             // grudge lasts.
@@ -620,12 +620,12 @@ namespace MahoragaLC.AI
                     return;
                 }
             }
-            Vector3 approach = GetEnemyApproach(enemy, out float sr);
-            bool moving = SetSafeDestinationServer(approach, sr);
+            Vector3 approach = GetEnemyApproach(enemy, out float sampleRadius);
+            bool moving = SetSafeDestinationServer(approach, sampleRadius);
             // If a grounded Old Bird's offset point has no path, the Old Bird's own position is
             // tried.
             if (!moving && oldBird != null && !oldBird.inFlyingMode)
-                moving = SetSafeDestinationServer(oldBird.transform.position, sr);
+                moving = SetSafeDestinationServer(oldBird.transform.position, sampleRadius);
             // Reachability is rechecked on every third interval, starting with the first. The
             // unreachable timer then grows by three intervals' worth at once.
             bool slowReevaluation = _engageRepathCounter++ % 3 == 0;
@@ -633,10 +633,10 @@ namespace MahoragaLC.AI
             {
                 // This is true when a partial path has run out within 1.2 units while the enemy
                 // surface is still beyond 2.6 * scale * 1.6, which is 4.16 at scale 1.
-                bool reached = agent != null && agent.enabled && agent.isOnNavMesh &&
+                bool stalledOnPartialPath = agent != null && agent.enabled && agent.isOnNavMesh &&
                                agent.pathStatus == NavMeshPathStatus.PathPartial && !agent.pathPending &&
                                agent.remainingDistance <= 1.2f && surface > EngageEntryRangeBase * ScaleFactor * 1.6f;
-                bool success = moving && !reached || surface <= EngageEntryRangeBase * ScaleFactor * 1.6f;
+                bool success = moving && !stalledOnPartialPath || surface <= EngageEntryRangeBase * ScaleFactor * 1.6f;
                 _engageUnreachableTimer = success ? 0f : _engageUnreachableTimer + AIIntervalTime * 3f;
             }
             // Melee on other enemies needs the surface within 2.6 * scale. The height gap must be

@@ -303,7 +303,7 @@ namespace MahoragaLC.AI
                 ? settings.ResistanceFor(category, settings.StageCount)
                 : settings.ResistanceFor(category, stageBefore);
 
-            int preview = Math.Max(0, rawForce);
+            int baseDamage = Math.Max(0, rawForce);
             int effective;
 
             // Near-total resistance deals nothing and leaves the fractional buffer untouched.
@@ -322,7 +322,7 @@ namespace MahoragaLC.AI
                 // A full take factor bypasses the buffer, so unresisted hits add no float drift.
                 if (takeFactor >= 0.999f)
                 {
-                    effective = preview;
+                    effective = baseDamage;
                 }
                 else
                 {
@@ -330,7 +330,7 @@ namespace MahoragaLC.AI
                     // resistance 0.5, adapting gives takeFactor 0.125, so 1.25 is buffered, 1 is
                     // dealt and 0.25 carries; the next identical hit buffers 1.5, deals 1 and
                     // carries 0.5.
-                    _fractionalDamageBuffer[index] += preview * takeFactor;
+                    _fractionalDamageBuffer[index] += baseDamage * takeFactor;
                     // The small epsilon keeps a float sum like 2.9999998 from flooring to 2.
                     effective = (int)Math.Floor(_fractionalDamageBuffer[index] + 0.00001f);
                     _fractionalDamageBuffer[index] = Math.Max(0f, _fractionalDamageBuffer[index] - effective);

@@ -332,11 +332,11 @@ public sealed class MahoragaMusicCoordinator : MonoBehaviour
         else if (!isSummoning) _summonMusicRestarted = false;
 
         bool isChasing = active.IsChasingOrAttacking;
-        float stategain = isChasing || isSummoning ? ChaseStateMultiplier : PatrolStateMultiplier;
+        float stateGain = isChasing || isSummoning ? ChaseStateMultiplier : PatrolStateMultiplier;
 
         // Gong ducking.
         if (Time.time < _gongDuckUntil)
-            stategain = Mathf.Min(stategain, GongDuckMultiplier);
+            stateGain = Mathf.Min(stateGain, GongDuckMultiplier);
 
         // Wall occlusion: cheap raycast at a pollable interval, cached in _isOccluded.
         _occlusionTimer -= Time.deltaTime;
@@ -354,7 +354,7 @@ public sealed class MahoragaMusicCoordinator : MonoBehaviour
         float occlusionFactor = _isOccluded ? OccludedVolumeMultiplier : 1f;
         // Example: distanceFactor 0.5 × patrol 0.65 × occluded 0.7 × master 0.75 gives about
         // 0.171.
-        float targetVolume = Mathf.Clamp01(distanceFactor * stategain * occlusionFactor * masterVolume);
+        float targetVolume = Mathf.Clamp01(distanceFactor * stateGain * occlusionFactor * masterVolume);
 
         // Volume rises at the fade-in rate and falls at the faster fade-out rate.
         float fadeRate = targetVolume >= _musicSource.volume ? NormalFadeInRate : NormalFadeOutRate;
