@@ -77,8 +77,8 @@ namespace MahoragaLC.AI
         private readonly Dictionary<int, float> _oldBirdHeights = new Dictionary<int, float>();
         private readonly Dictionary<int, float> _oldBirdDurability = new Dictionary<int, float>();
 
-        private readonly List<MahoragaAI.PendingDestruction> _pendingDestructions =
-            new List<MahoragaAI.PendingDestruction>();
+        private readonly List<PendingDestruction> _pendingDestructions =
+            new List<PendingDestruction>();
         private struct PendingDestruction { public RadMechAI OldBird; public float DespawnAt; }
 
         private SubmergeTimeline _submergeTimeline = new SubmergeTimeline(2.6f);

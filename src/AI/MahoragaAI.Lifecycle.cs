@@ -58,7 +58,7 @@ public partial class MahoragaAI {
         // Without a round instance there is no layer mask to test against, so the path counts as
         // clear.
         if (StartOfRound.Instance == null) return true;
-        if (!UnityEngine.Physics.Linecast(from, to, out RaycastHit hit,
+        if (!Physics.Linecast(from, to, out RaycastHit hit,
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault,
                 QueryTriggerInteraction.Ignore)) {
             return true;
@@ -88,9 +88,9 @@ public partial class MahoragaAI {
 
         // Any one of the three rays (body, eye, low chest) being unobstructed is enough. A player
         // half behind cover can still be hit.
-        return !UnityEngine.Physics.Linecast(from, bodyTarget, mask, QueryTriggerInteraction.Ignore)
-            || !UnityEngine.Physics.Linecast(from, headTarget, mask, QueryTriggerInteraction.Ignore)
-            || !UnityEngine.Physics.Linecast(from, chestTarget, mask, QueryTriggerInteraction.Ignore);
+        return !Physics.Linecast(from, bodyTarget, mask, QueryTriggerInteraction.Ignore)
+            || !Physics.Linecast(from, headTarget, mask, QueryTriggerInteraction.Ignore)
+            || !Physics.Linecast(from, chestTarget, mask, QueryTriggerInteraction.Ignore);
     }
 
     private bool TryGetOldBirdStrikePoint(RadMechAI bird, bool isSlam, bool requireFacing, out Vector3 point) {

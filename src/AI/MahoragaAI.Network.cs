@@ -170,8 +170,7 @@ public partial class MahoragaAI
         // when not already Chasing.
         if (_attackCooldownTimer <= 0f)
         {
-            bool isSlam = ShouldUseSlamAttack(false);
-            EnterAttackStateServer(isSlam);
+            EnterAttackStateServer(ShouldUseSlamAttack(false));
         }
         else if (currentBehaviourStateIndex != (int)MahoragaState.Chasing) EnterChaseStateServer(player);
     }

@@ -98,13 +98,13 @@ public partial class MahoragaAI
     private void TickScale(float deltaTime)
     {
         // Stops once current equals target, so ApplyScale is not called every frame at rest.
-        if (UnityEngine.Mathf.Approximately(_currentScale, _targetScale)) return;
+        if (Mathf.Approximately(_currentScale, _targetScale)) return;
         _currentScale = GrowthMath.Approach(_currentScale, _targetScale, deltaTime, _growthTransitionSeconds);
         ApplyScale(_currentScale);
     }
 
     // Server: when the effective growth target changes, apply it locally and broadcast it.
-    private void TickGrowthServer(MahoragaLC.Config.MahoragaConfig cfgRef)
+    private void TickGrowthServer(MahoragaConfig cfgRef)
     {
         // With no config, growth counts as enabled.
         bool growthOn = cfgRef == null || cfgRef.GrowthEnabled.Value;
@@ -123,7 +123,7 @@ public partial class MahoragaAI
     // Outdoors, each new old-bird blast that hits this enemy moves the earned growth toward the old bird's height.
     private void OnOldBirdDamagedMe(RadMechAI oldBird, uint blast)
     {
-        MahoragaLC.Config.MahoragaConfig cfgRef = MahoragaLC.Config.MahoragaConfig.Current;
+        MahoragaConfig cfgRef = MahoragaConfig.Current;
         // Growth comes only from outdoor hits. Each blast id counts once, and zero means no blast.
         if (!isOutside || blast == 0u || blast == _lastGrowthBlast || (cfgRef != null && !cfgRef.GrowthEnabled.Value)) return;
 
@@ -204,7 +204,7 @@ public partial class MahoragaAI
     {
         _targetScale = GrowthMath.SanitizeScale(targetScale);
         // The transition time is clamped to between 0.2 and 10 seconds.
-        _growthTransitionSeconds = UnityEngine.Mathf.Clamp(transitionSeconds, 0.2f, 10f);
+        _growthTransitionSeconds = Mathf.Clamp(transitionSeconds, 0.2f, 10f);
     }
 
     // =====================================================================
@@ -223,7 +223,7 @@ public partial class MahoragaAI
         return false;
     }
 
-    private void StrikeOldBirdServer(RadMechAI oldBird, bool isSlam, MahoragaLC.Config.MahoragaConfig cfgRef)
+    private void StrikeOldBirdServer(RadMechAI oldBird, bool isSlam, MahoragaConfig cfgRef)
     {
         if (oldBird == null || oldBird.isEnemyDead || IsDestructionPending(oldBird)) return;
         int id = oldBird.GetInstanceID();

@@ -78,8 +78,7 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
 
             if ((inMeleeRange || canSlamApproach) && HasClearStrikePathToPlayer(retainedTarget))
             {
-                bool useSlam = ShouldUseSlamAttack(canSlamApproach);
-                EnterAttackStateServer(useSlam);
+                EnterAttackStateServer(ShouldUseSlamAttack(canSlamApproach));
             }
         }
     }
@@ -565,10 +564,9 @@ public partial class MahoragaAI : EnemyAI, IVisibleThreat
         // refresh contact above.
         if (currentBehaviourStateIndex is (int)MahoragaState.Patrolling or (int)MahoragaState.Investigating)
         {
-            PlayerControllerB chosen = suspectedPlayer;
-            if (chosen != null)
+            if (suspectedPlayer != null)
             {
-                EnterChaseStateServer(chosen, noisePosition);
+                EnterChaseStateServer(suspectedPlayer, noisePosition);
             }
             else
             {

@@ -420,7 +420,7 @@ namespace MahoragaLC.AI
             // allows 19 types. Types seen after that stay Other.
             int next = 12 + _customWeaponCategories.Count;
             if (next >= 31) return category;
-            existing = (AdaptationCategory)(byte)next;
+            existing = (AdaptationCategory)next;
             _customWeaponCategories.Add(weaponType, existing);
             return existing;
         }

@@ -364,7 +364,7 @@ namespace MahoragaLC.Patches
                 // Resets to a random offset, e.g. a variance of 0.4 starts the timer between -0.2
                 // and 0.2.
                 __instance.shootTimer =
-                    0f + UnityEngine.Random.Range(
+                    UnityEngine.Random.Range(
                         -__instance.fireRateVariance * 0.5f,
                         __instance.fireRateVariance * 0.5f);
                 __instance.StartShootGun();
