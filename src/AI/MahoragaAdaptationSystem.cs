@@ -192,7 +192,7 @@ namespace MahoragaLC.AI
             _wheelStepCount = Math.Max(0, wheelStepCount);
         }
 
-        /// <summary> Adds one exploration step without changing per-category adaptation masks. </summary>
+        /// <summary> Adds one wheel step without changing per-category adaptation masks. </summary>
         public int AdvanceWheelStep()
         {
             _wheelStepCount++;
