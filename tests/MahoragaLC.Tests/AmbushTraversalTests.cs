@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Jobs 17 and 18: the shadow ambush, gap and link jumps, boarding the landed ship.</summary>
+/// <summary>The shadow ambush, gap and link jumps, boarding the landed ship.</summary>
 public class AmbushTraversalTests
 {
     private const float Y = -200f;

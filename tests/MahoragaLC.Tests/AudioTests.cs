@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Jobs 22 (creature sounds) and 23 (proximity music).</summary>
+/// <summary>Creature sounds and proximity music.</summary>
 public class AudioTests
 {
     private static readonly Vector3 Origin = new(0f, -200f, 0f);

@@ -7,7 +7,7 @@ using static MahoragaLC.Tests.AmbushTraversalTests;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Job 19: a late joiner gets the server's state and running sequences; the host ignores its own sync.</summary>
+/// <summary>A late joiner gets the server's state and running sequences; the host ignores its own sync.</summary>
 public class ClientSyncTests
 {
     private static float Sunk(MahoragaAI ai) => ai.transform.Find("SummonOffset").localPosition.y;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Jobs 14, 15, 16 and 24: fights with other enemies and Old Birds, growth, Old Bird compatibility.</summary>
+/// <summary>Fights with other enemies and Old Birds, growth, Old Bird compatibility.</summary>
 public class EnemyFightTests
 {
     private const int Engaging = 6;

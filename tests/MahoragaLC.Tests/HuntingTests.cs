@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Jobs 5-8, 12 and 13: patrol, chase and melee, hearing, contact, locked doors, regeneration, retaliation.</summary>
+/// <summary>Patrol, chase and melee, hearing, contact, locked doors, regeneration, retaliation.</summary>
 public class HuntingTests
 {
     /// <summary>An AI node: spawned here, it stands still, facing +z, until its first AI interval.</summary>

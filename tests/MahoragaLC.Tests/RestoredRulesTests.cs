@@ -4,8 +4,8 @@ using Xunit;
 
 namespace MahoragaLC.Tests;
 
-// Rules of the classes restored in src/AI that the targeting, engagement, regeneration, stun, ambush,
-// summon, growth and Old Bird jobs (4, 11-17) rest on.
+// Rules of the classes in src/AI that the targeting, engagement, regeneration, stun, ambush,
+// summon, growth and Old Bird code rests on.
 public class RestoredRulesTests
 {
     [Fact]

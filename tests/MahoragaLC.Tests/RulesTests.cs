@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MahoragaLC.Tests;
 
-// Rules the damage, adaptation, stun, shovel-strike, spawn-weight and hunt jobs (2, 9, 10, 11, 15) rest on.
+// Rules the damage, adaptation, stun, shovel-strike, spawn-weight and hunt code rests on.
 public class RulesTests
 {
     private static AdaptationSettings Defaults => AdaptationSettings.CreateProgressive();

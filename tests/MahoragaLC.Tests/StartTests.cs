@@ -14,7 +14,7 @@ using static LethalLib.Modules.Levels.LevelTypes;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Jobs 1-4: the plug-in loads, reads its per-moon weights and live config, and a spawned Mahoraga summons itself.</summary>
+/// <summary>The plug-in loads, reads its per-moon weights and live config, and a spawned Mahoraga summons itself.</summary>
 public class StartTests
 {
     private static Host WithConfig(string cfg, bool load = true) =>

@@ -7,7 +7,7 @@ using static MahoragaLC.Tests.AmbushTraversalTests;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Jobs 20 and 21: what another enemy reads off it as a threat, and its death.</summary>
+/// <summary>What another enemy reads off it as a threat, and its death.</summary>
 public class ThreatDeathTests
 {
     /// <summary>What an enemy watching for threats finds: the threats on the colliders around it.</summary>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace MahoragaLC.Tests;
 
-/// <summary>Jobs 9, 10 and 11: the game's weapons, the joint shovel strike and stuns.</summary>
+/// <summary>The game's weapons, the joint shovel strike and stuns.</summary>
 public class WeaponTests
 {
     private class Blade : GrabbableObject { }
